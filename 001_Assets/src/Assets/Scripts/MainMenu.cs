@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class MainMenu : MonoBehaviour
+{
+    public void QuitGame()
+    {
+        Application.Quit();
+    }
+}

@@ -1,0 +1,9 @@
+public enum TrashType
+{
+    Paper,
+    Metal,
+    Plastic,
+    Garbage,
+    Fuel,
+    Mirror
+}
