@@ -72,6 +72,8 @@ namespace SonDurak
             return m;
         }
 
+        public static Material Tex(string texName, Vector2 tiling) => Tex(texName, tiling, Color.white);
+
         public static Material Tex(string texName, float tx = 1f, float ty = 1f)
             => Tex(texName, new Vector2(tx, ty), Color.white);
 

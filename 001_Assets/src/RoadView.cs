@@ -91,9 +91,9 @@ namespace SonDurak
         private readonly Dictionary<string, Material> facadeMats = new Dictionary<string, Material>();
         private readonly Dictionary<string, Material> darkFacadeMats = new Dictionary<string, Material>();
         private static readonly string[] Facades = { "facade_brick", "facade_concrete", "facade_plaster" };
-        private readonly Transform[] zoneRoots = new Transform[4];
-        private readonly float[] zoneStart = new float[4];
-        private readonly float[] zoneLen = new float[4];
+        private readonly Transform[] zoneRoots = new Transform[7];
+        private readonly float[] zoneStart = new float[7];
+        private readonly float[] zoneLen = new float[7];
         private readonly List<Light> tunnelLights = new List<Light>();
         private readonly List<Renderer> tunnelFixtures = new List<Renderer>();
         private readonly List<float> tunnelFixtureZ = new List<float>();
@@ -159,7 +159,7 @@ namespace SonDurak
 
         public enum Zone
         {
-            Tunnel, Crossing, Loop, Depot
+            Tunnel, Crossing, Loop, Depot, Arc, Gap, Trees
         }
     }
 }

@@ -80,7 +80,7 @@ namespace SonDurak
             get
             {
                 int m = UpgradesOwned;
-                if (!NazarEquipped) m &= ~(1 << (int)Upgrade.Nazarlik);
+                if (!NazarEquipped) m &= ~(1 << (int)Upgrade.Nazar);
                 return m;
             }
         }

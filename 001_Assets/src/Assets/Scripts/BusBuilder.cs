@@ -615,6 +615,11 @@ namespace SonDurak
             MatLib.Visual(PrimitiveType.Cube, body, new Vector3(-0.39f, 0.4f, 5.0f),
                 new Vector3(0.03f, 0.26f, 0.34f), new Color(0.08f, 0.08f, 0.09f), 0f, "KoltukCebi");
 
+            // Kemal Usta'nın notları (otobüs içindeki yerler)
+            for (int n = 1; n <= 4; n++)
+                if (Campaign.NoteWhere(n) != Campaign.NoteSpot.StopBoard)
+                    StoryNote.Create(body, Campaign.NoteBusPos(n), Campaign.NoteWhere(n), -1, 0f, Campaign.NoteWhere(n) == Campaign.NoteSpot.Dashboard);
+
             // ========= DIŞ ÇEVRE (çarpışma sınırları) =========
             var ground = new GameObject("DisZemin");
             ground.transform.SetParent(transform, false);

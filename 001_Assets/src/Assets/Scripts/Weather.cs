@@ -241,6 +241,7 @@ namespace SonDurak
         Blackout = 12,
         Pursuit = 13,
         Fork = 14,
+        Lineside = None,   // bölüm yok: arada yalnız yol kenarı olayları
     }
 
     public enum GamePhase : int

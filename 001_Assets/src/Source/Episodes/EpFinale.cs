@@ -257,7 +257,7 @@ namespace SonDurak
             {
                 sw = WorldItem.Create(depot, SwitchRoad, new Vector3(0.8f, 1.2f, 0.8f), ItemSwitch,
                     delegate(PlayerController p) { return D.Stage.Value == 2 ? "[E basılı tut] ŞALTERİ İNDİR" : (D.Stage.Value >= 3 ? "Kapı açık" : "Depo kapısı şalteri"); },
-                    delegate(PlayerController p) { return D.Stage.Value == 2 ? (p.Role.Value == (int)Role.Mechanic ? 2.5f : (BusState.Solo ? 2.5f : 5f)) : 0f; });
+                    delegate(PlayerController p) { return D.Stage.Value == 2 ? (p.Role.Value == (int)RoleType.Mechanic ? 2.5f : (BusState.Solo ? 2.5f : 5f)) : 0f; });
                 BusState bs = BusState.Instance;
                 if (bs != null && bs.IsSpawned && bs.Night.Value == (int)BusState.NightId.Finale)
                     BuildDesk(depot);

@@ -376,7 +376,7 @@ namespace SonDurak
             // Top left
             int ns = bus.NextStop.Value;
             string stopLabel;
-            if (bus.CurrentPhase == GamePhase.Lobby) stopLabel = "Garaj";
+            if (bus.CurrentPhase == GamePhase.Garage) stopLabel = "Garaj";
             else if (ns >= 8) stopLabel = "Sefer bitti";
             else
             {
@@ -428,7 +428,7 @@ namespace SonDurak
 
             // Event banner (hint / darkness)
             float y = 150f;
-            if (bus.CurrentPhase == GamePhase.Lobby)
+            if (bus.CurrentPhase == GamePhase.Garage)
             {
                 string chapter = bus.Night.Value > 0 ? $"<color=#d4271c>{Campaign.Name(bus.Night.Value)}</color>   " : "";
                 Banner(w, y, isHost

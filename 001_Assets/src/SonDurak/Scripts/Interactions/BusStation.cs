@@ -63,7 +63,7 @@ namespace SonDurak
             if (type == StationType.Radio) return 1.4f;
             if (type == StationType.Engine && b != null)
             {
-                bool trucker = p.Role.Value == (int)RoleType.Trucker;
+                bool trucker = p.Role.Value == (int)RoleType.Mechanic;
                 if (!b.EngineBroken.Value) return trucker ? 0.7f : 1.5f;
                 return trucker ? 1.2f : 3f;
             }

@@ -57,11 +57,11 @@ namespace SonDurak
                                 if (BusState.Solo || Bus.Diff.Value == 0)
                                     Bus.MessageRpc("Telsizden fısıltı: \"...tabelalardan biri tersten yazıyor... ona inanma...\"");
                         }
-                        if (Rel > fork + 30f) { D.ServerFinish(ok: true); return; }
+                        if (Rel > fork + 30f) { D.ServerFinish(true); return; }
                         break;
                     }
                 case 2:   // doğru seçim
-                    if (ServerTime > endAt) { D.ServerFinish(ok: true); return; }
+                    if (ServerTime > endAt) { D.ServerFinish(true); return; }
                     break;
                 case 3:   // yanlış seçim
                     {

@@ -11,6 +11,7 @@ namespace SonDurak
     /// </summary>
     public class EpInspector : Episode
     {
+        enum Mode { Frozen, Hunt, Grab, Leaving }
         static readonly Vector3 RearSpot = new Vector3(0f, 0f, -5.55f);
         static readonly string[] Poses = { "point", "z_idle", "strangling", "idle_look", "clown_walk", "z_attack" };
         Vector3 pos;
@@ -99,11 +100,11 @@ namespace SonDurak
                     {
                         D.EventRpc((int)Type, 2, pos + Vector3.up, 0f);
                         Bus.MessageRpc("Kontrolör indi. Koltuğun üstünde zımbalanmış bir bilet: \"GEÇERSİZ\"");
-                        D.ServerFinish(ok: true);
+                        D.ServerFinish(true);
                     }
                     break;
                 default:
-                    if (ServerTime > 260f) { D.ServerFinish(ok: true); return; }
+                    if (ServerTime > 260f) { D.ServerFinish(true); return; }
                     var group = EpisodeDirector.AliveInside();
                     if (group.Count == 0) { SetFrozen(); break; }
                     bool seen = false;

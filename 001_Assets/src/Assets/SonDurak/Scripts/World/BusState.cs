@@ -130,6 +130,7 @@ namespace SonDurak
 
         public readonly NetworkVariable<int> Map = new NetworkVariable<int>(0);
         public readonly NetworkVariable<int> Night = new NetworkVariable<int>(0);
+        public enum NightId { Finale = 5 }
 
         public static float ForkD(int seg) => Route.SegStart(seg) + ForkAt;
         public static bool HasFork(int seg, int night = 0)
@@ -1140,7 +1141,7 @@ namespace SonDurak
             HighBeam.Value = false;
             ServerTrafficClear();
             if (reason.Length > 60) reason = reason.Substring(0, 60);
-            Phase.Value = (int)GamePhase.EndOfRound;
+            Phase.Value = (int)GamePhase.Finished;
             EndReason.Value = reason;
             DoorOpen.Value = false;
             AtStop.Value = false;

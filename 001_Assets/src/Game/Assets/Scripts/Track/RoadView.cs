@@ -243,6 +243,7 @@ namespace SonDurak
                 var lamp = sign.AddComponent<Light>();
                 lamp.type = LightType.Point; lamp.range = 8f; lamp.intensity = 2f;
                 lamp.color = isFinal ? new Color(1f, 0.25f, 0.2f) : new Color(0.6f, 0.8f, 1f);
+                StoryNote.Create(s, Campaign.NoteBoardLocal, Campaign.NoteSpot.StopBoard, i, 90f, false);
                 stops.Add(s);
             }
 
