@@ -19,7 +19,8 @@ namespace UnityEngine
         private static int nextId;
         private int id = ++nextId;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        private string label = "";
+        public virtual string name { get => label; set => label = value; }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
@@ -109,6 +110,7 @@ namespace UnityEngine
                 {
                     var v = f.GetValue(c);
                     if (v is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(c, mapped);
+                    else if (v is Unity.Netcode.INetworkCopy n) f.SetValue(c, n.CopyForInstantiate());
                     else if (v is Array arr && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
                     {
                         var copy = (Array)arr.Clone();
@@ -269,6 +271,7 @@ namespace UnityEngine
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => owner.transform;
         public string tag => owner.tag;
+        public override string name { get => owner.name; set => owner.name = value; }
         internal bool awoken;
 
         public T GetComponent<T>() => owner.GetComponent<T>();

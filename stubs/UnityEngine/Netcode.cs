@@ -288,7 +288,13 @@ namespace Unity.Netcode
     public enum NetworkVariableReadPermission { Everyone, Owner }
     public enum NetworkVariableWritePermission { Server, Owner }
 
-    public class NetworkVariable<T>
+    // Instantiate gives each copy of a component its own NetworkVariable/NetworkList (same values, no subscribers).
+    internal interface INetworkCopy
+    {
+        object CopyForInstantiate();
+    }
+
+    public class NetworkVariable<T> : INetworkCopy
     {
         T value;
         public OnValueChangedDelegate OnValueChanged;
@@ -312,9 +318,11 @@ namespace Unity.Netcode
                 OnValueChanged?.Invoke(previous, value);
             }
         }
+
+        object INetworkCopy.CopyForInstantiate() => new NetworkVariable<T>(value);
     }
 
-    public class NetworkList<T>
+    public class NetworkList<T> : INetworkCopy
     {
         readonly List<T> items = new List<T>();
 
@@ -322,6 +330,13 @@ namespace Unity.Netcode
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) => items.Add(item);
         public void Clear() => items.Clear();
+
+        object INetworkCopy.CopyForInstantiate()
+        {
+            var copy = new NetworkList<T>();
+            copy.items.AddRange(items);
+            return copy;
+        }
     }
 
     public struct NetworkObjectReference

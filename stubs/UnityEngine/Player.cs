@@ -95,8 +95,8 @@ namespace UnityEngine
                 }
             context.Run();
             SendAll(live, "LateUpdate");
-            //HOOK ParticleSystem.TickAll(Time.deltaTime);
-            //HOOK Unity.Netcode.NetworkManager.TickAll(Time.deltaTime);
+            ParticleSystem.TickAll(Time.deltaTime);
+            Unity.Netcode.NetworkManager.TickAll(Time.deltaTime);
             var onGui = live.Where(b => Message(b.GetType(), "OnGUI") != null).ToList();
             foreach (var e in GUI.FrameEvents())
             {

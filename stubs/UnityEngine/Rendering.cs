@@ -123,12 +123,10 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
-        public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
