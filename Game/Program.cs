@@ -12,10 +12,11 @@ public static class Program
     public static int Main(string[] args)
     {
         string name = args.FirstOrDefault(a => !a.StartsWith("--"));
-        if (name == "particles") SceneManager.Register("AmbientParticlesDemo", ParticlesScene.Build);
+        if (name == "sondurak") SceneManager.Register("SonDurak", SonDurakScene.Build);
+        else if (name == "particles") SceneManager.Register("AmbientParticlesDemo", ParticlesScene.Build);
         else
         {
-            Console.WriteLine("usage: dotnet run --project Game -- particles [--development]");
+            Console.WriteLine("usage: dotnet run --project Game -- sondurak|particles [--development]");
             return 2;
         }
         PlayerCommands.Start(typeof(Program).Assembly, args.Contains("--development"));

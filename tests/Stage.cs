@@ -29,3 +29,27 @@ static class Stage
 
     public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
 }
+
+/// <summary>Son Durak's scene, as `dotnet run --project Game -- sondurak` starts it.</summary>
+static class SonDurakStage
+{
+    /// <summary>A fresh start: the network shut down, every object of an earlier test gone, the scene built
+    /// and woken, the splash behind it (the menus come up on the title page).</summary>
+    public static void Start()
+    {
+        Unity.Netcode.NetworkManager.Singleton?.Shutdown();
+        foreach (var go in GameObject.live.ToArray()) UnityEngine.Object.DestroyImmediate(go);
+        Stage.Load(SonDurakScene.Build);
+    }
+
+    /// <summary>From the start: host a local room through the play page and start the round with Enter.</summary>
+    public static SonDurak.BusState HostRound()
+    {
+        Start();
+        SonDurak.GameBootstrap.Instance.HostLocal();
+        PlayerCommands.Frames(5);
+        Stage.Run("press", "Enter");
+        Stage.Run("wait", "1");
+        return SonDurak.BusState.Instance;
+    }
+}
