@@ -8,7 +8,7 @@ public class ParticlesDemoTests
 {
     static AmbientBiomeParticles Effect()
     {
-        Stage.Load(ParticlesScene.Build);
+        Stage.Load("AmbientParticlesDemo");
         return Stage.Find<AmbientBiomeParticles>();
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,12 +15,15 @@ static class Stage
         var dir = Path.Combine(Path.GetTempPath(), "sondurak-tests-" + Environment.ProcessId);
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+        SceneManager.Register("SonDurak", SonDurakScene.Build);
+        SceneManager.Register("AmbientParticlesDemo", ParticlesScene.Build);
     }
 
-    public static void Load(Action build)
+    /// <summary>Loads a program's scene as the start does and runs its first frames.</summary>
+    public static void Load(string scene)
     {
-        Player.UnloadScene();
-        build();
+        SceneManager.LoadScene(scene);
+        SceneManager.EndFrame();
         PlayerCommands.Frames(2);
     }
 
@@ -34,12 +38,13 @@ static class Stage
 static class SonDurakStage
 {
     /// <summary>A fresh start: the network shut down, every object of an earlier test gone, the scene built
-    /// and woken, the splash behind it (the menus come up on the title page).</summary>
-    public static void Start()
+    /// and woken; without the splash, the menus come up on the title page as after a return to the main menu.</summary>
+    public static void Start(bool splash = false)
     {
+        typeof(SonDurak.MenuUI).GetField("splashShown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, !splash);
         Unity.Netcode.NetworkManager.Singleton?.Shutdown();
         foreach (var go in GameObject.live.ToArray()) UnityEngine.Object.DestroyImmediate(go);
-        Stage.Load(SonDurakScene.Build);
+        Stage.Load("SonDurak");
     }
 
     /// <summary>From the start: host a local room through the play page and start the round with Enter.</summary>

@@ -13,7 +13,7 @@ namespace UnityEngine
     public enum TextClipping { Overflow, Clip }
     public enum ScaleMode { StretchToFill, ScaleToFit }
     public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Repaint, Layout, Used }
-    public enum KeyCode { None, A, D, E, Q, S, W, F1, LeftShift, RightShift }
+    public enum KeyCode { None, A, D, E, Q, S, W, F1, LeftShift, RightShift, Backspace }
 
     public class Event
     {
@@ -197,6 +197,9 @@ namespace UnityEngine
                 typed = null;
                 if (text.Length > maxLength) text = text.Substring(0, maxLength);
             }
+            if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Backspace && enabled
+                && (focus == id || (focus < 0 && id == 0)) && !string.IsNullOrEmpty(text))
+                text = text.Substring(0, text.Length - 1);
             Record("textfield", position, text, focus == id ? "focused" : null);
             return text;
         }

@@ -12,7 +12,7 @@ namespace UnityEngine.InputSystem
     {
         A, B, D, E, F, G, M, Q, R, S, T, W, Y,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7,
-        Space, Enter, NumpadEnter, Escape, Delete, Home, End, PageUp, PageDown,
+        Space, Enter, NumpadEnter, Escape, Backspace, Delete, Home, End, PageUp, PageDown,
         UpArrow, DownArrow, LeftArrow, RightArrow, LeftShift, RightShift,
         F1, F5, F6, F7, F8, F9, F10, F11, F12,
     }
@@ -26,7 +26,7 @@ namespace UnityEngine.InputSystem
 
         internal void Step()
         {
-            before = now;
+            before = now && !(pulse && !held);   // a press right after a one-frame press is a new press
             now = held || pulse;
             pulse = false;
         }
@@ -158,7 +158,7 @@ namespace UnityEngine
                 bool was = pair.Value.now;
                 pair.Value.Step();
                 any |= pair.Value.now;
-                if (pair.Value.now != was && Enum.TryParse(pair.Key.ToString(), out KeyCode code)) GUI.QueueKey(code, pair.Value.now);
+                if ((pair.Value.now != was || pair.Value.wasPressedThisFrame) && Enum.TryParse(pair.Key.ToString(), out KeyCode code)) GUI.QueueKey(code, pair.Value.now);
             }
             kb.anyKey.held = any;
             kb.anyKey.Step();

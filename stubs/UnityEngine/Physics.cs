@@ -89,6 +89,7 @@ namespace UnityEngine
                 var from = transform.position;
                 transform.position = from + step;
                 var me = bounds;
+                me.Expand(-0.01f);   // a touching face does not block (Unity keeps a skin width)
                 bool blocked = Physics.Solids().Any(c => c != this && !c.transform.IsChildOf(transform) && c.bounds.Intersects(me));
                 if (!blocked) continue;
                 if (step.y < 0f) isGrounded = true;

@@ -49,10 +49,11 @@ namespace UnityEngine
                     return true;
                 case "clickat": GUI.Click(Number(a, 0), Number(a, 1)); Frames(1); return true;
                 case "type": GUI.Type(arg); Frames(1); return true;
-                case "key":
-                    if (a.Length == 0 || !Input.SetKey(a[0], true)) return false;
+                case "key":   // `key LeftShift+W 2` holds several keys together
+                    var held = a.Length > 0 ? a[0].Split('+') : new string[0];
+                    if (held.Length == 0 || !Array.TrueForAll(held, k => Input.SetKey(k, true))) return false;
                     Frames(Mathf.Max(1, Mathf.RoundToInt(Number(a, 1) * 60f)));
-                    Input.SetKey(a[0], false);
+                    foreach (var k in held) Input.SetKey(k, false);
                     Frames(1);
                     return true;
                 case "press":

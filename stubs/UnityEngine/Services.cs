@@ -398,8 +398,9 @@ namespace Unity.Services.Vivox
         public static VivoxService Instance { get; } = new VivoxService();
 
         bool initialized;
-        bool inputMuted;
-        readonly Dictionary<string, Vector3> channels = new Dictionary<string, Vector3>();
+        internal bool inputMuted;
+        // Joined channels, each with its one participant here (the local player) and that player's 3D position.
+        internal readonly Dictionary<string, Vector3> channels = new Dictionary<string, Vector3>();
 
         public bool IsLoggedIn { get; private set; }
 

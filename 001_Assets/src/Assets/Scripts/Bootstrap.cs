@@ -477,7 +477,8 @@ namespace SonDurak
                             + PlayerName.Replace("|", " ") + "|" + n + "|" + MaxPlayers + "|"
                             + StatusText().Replace("|", " ");
                         byte[] b = Encoding.UTF8.GetBytes(msg);
-                        try { lanSend.Send(b, b.Length, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort)); }
+                        var lanAddr = IPAddress.TryParse(Environment.GetEnvironmentVariable("SONDURAK_LAN_ADDRESS"), out var a) ? a : IPAddress.Broadcast;
+                        try { lanSend.Send(b, b.Length, new IPEndPoint(lanAddr, DiscoveryPort)); }
                         catch (Exception) { }
                         try { lanSend.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, DiscoveryPort)); }
                         catch (Exception) { }     // aynı bilgisayardakiler de görür
