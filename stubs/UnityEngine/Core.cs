@@ -485,7 +485,7 @@ namespace UnityEngine
         public static string persistentDataPath =>
             Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SonDurak");
-        public static string dataPath => Path.Combine(persistentDataPath, "Data");
+        public static string dataPath => Path.Combine(persistentDataPath, "Player", "Data");   // "../.." stays in persistentDataPath
         public static void Quit() => Player.quitRequested = true;
         internal static void Logged(string message, string stack, LogType type) => logMessageReceived?.Invoke(message, stack, type);
     }

@@ -44,7 +44,6 @@ namespace Unity.Netcode
         [NonSerialized] bool isPlayerObject;
 
         public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true);
 
         internal void SpawnInScene()
@@ -91,8 +90,6 @@ namespace Unity.Netcode
             }
             if (destroy) Destroy(gameObject);
         }
-
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
         // Shutdown leaves in-scene objects in the scene and destroys the ones spawned at run time.
         internal void DespawnOnShutdown() => Despawn(!isSceneObject);
@@ -173,11 +170,8 @@ namespace Unity.Netcode
         readonly Dictionary<ulong, NetworkClient> clients = new Dictionary<ulong, NetworkClient>();
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => clients;
         public IReadOnlyList<ulong> ConnectedClientsIds => clients.Keys.ToList();
-        public IReadOnlyList<NetworkClient> ConnectedClientsList => clients.Values.ToList();
-        public NetworkClient LocalClient => clients.TryGetValue(LocalClientId, out var c) ? c : null;
 
         public Action OnServerStarted;
-        public Action<ulong> OnClientConnectedCallback;
         public Action<ulong> OnClientDisconnectCallback;
         public Action OnTransportFailure;
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
@@ -208,7 +202,6 @@ namespace Unity.Netcode
         internal ulong NextObjectId() => nextObjectId++;
 
         public bool StartHost() => StartServing(true);
-        public bool StartServer() => StartServing(false);
 
         public bool StartClient()
         {
@@ -237,9 +230,8 @@ namespace Unity.Netcode
             IsHost = IsClient = host;
             foreach (var no in FindObjectsByType<NetworkObject>(FindObjectsSortMode.None))
                 if (!no.IsSpawned) no.SpawnInScene();
-            bool connected = host && ConnectLocalClient();
+            if (host) ConnectLocalClient();
             OnServerStarted?.Invoke();
-            if (connected) OnClientConnectedCallback?.Invoke(LocalClientId);
             return true;
         }
 

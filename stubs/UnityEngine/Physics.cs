@@ -18,7 +18,7 @@ namespace UnityEngine
         internal virtual Vector3 LocalCenter => Vector3.zero;
         internal virtual Vector3 LocalSize => Vector3.one;
 
-        public Bounds bounds => BoundsAt(transform.position, transform.rotation);
+        public Bounds bounds => BoundsAt(transform.position, this is CharacterController ? Quaternion.identity : transform.rotation);   // the character's capsule stays upright
 
         internal Bounds BoundsAt(Vector3 position, Quaternion rotation)
         {
@@ -88,13 +88,26 @@ namespace UnityEngine
                 if (step == Vector3.zero) continue;
                 var from = transform.position;
                 transform.position = from + step;
-                var me = bounds;
-                me.Expand(-0.01f);   // a touching face does not block (Unity keeps a skin width)
-                bool blocked = Physics.Solids().Any(c => c != this && !c.transform.IsChildOf(transform) && c.bounds.Intersects(me));
-                if (!blocked) continue;
+                var hit = Blocker();
+                if (hit == null) continue;
+                if (step.y == 0f)   // a box met at its side by a few centimetres is slid past, as the round capsule does
+                {
+                    var side = step.x != 0f ? Vector3.forward : Vector3.right;
+                    float up = Vector3.Dot(hit.bounds.max - bounds.min, side), down = Vector3.Dot(hit.bounds.min - bounds.max, side);
+                    float push = up < -down ? up : down;
+                    transform.position += side * push;
+                    if (Mathf.Abs(push) < radius * 0.5f && Blocker() == null) continue;
+                }
                 if (step.y < 0f) isGrounded = true;
                 transform.position = from;
             }
+        }
+
+        private Collider Blocker()
+        {
+            var me = bounds;
+            me.Expand(-0.01f);   // a touching face does not block (Unity keeps a skin width)
+            return Physics.Solids().FirstOrDefault(c => c != this && !c.transform.IsChildOf(transform) && c.bounds.Intersects(me));
         }
     }
 

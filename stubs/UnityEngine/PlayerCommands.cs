@@ -14,6 +14,7 @@ namespace UnityEngine
         public static void Start(Assembly game, bool development)
         {
             Debug.isDebugBuild = development;
+            Directory.CreateDirectory(Application.persistentDataPath);   // Unity makes it before anything runs
             Player.RunInitializers(game, RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.LoadScene(0);
             SceneManager.EndFrame();

@@ -141,7 +141,7 @@ namespace SonDurak
 
                 bool goodEnd = ending == 1 || ending == 2 || ending == 8;
                 if (goodEnd && Bus.DarkCount >= 1 && Bus.Night.Value == 5) ending = 13;
-                if (Bus.Night.Value == 5 && inside > 0 && Bus.Money.Value >= BusState.Quota && ending != 4)
+                if (Bus.Night.Value == 5 && inside > 0 && Bus.Money.Value >= BusState.Quota && ending != 4 && ending != 13)
                 {
                     D.Stage.Value = 5;
                     mobs.Clear(D);

@@ -1340,7 +1340,7 @@ namespace SonDurak
                 if (ps != null) ps.Fade = Mathf.Clamp01(leftBehindTimer / 1.5f);
                 if (leftBehindTimer > 1.6f)
                 {
-                    leftBehindTimer = 0f;
+                    leftBehindTimer = 1.5f;   // otobüse dönünce ekran yeniden açılsın
                     cc.enabled = false;
                     transform.position = new Vector3(0f, 0.05f, -4.6f);
                     cc.enabled = true;
