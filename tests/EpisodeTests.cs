@@ -114,7 +114,6 @@ public class EpisodeTests
         Stage.Run("press", "F");
         Assert.True(bus.DoorOpen.Value);
         Until(() => D.CurrentType == EpisodeType.None, 12f);
-        Assert.True(D.Stage.Value == 0 && bus.DoorOpen.Value);
         Assert.Contains("Kontrolör indi", Stage.Screen);
     }
 

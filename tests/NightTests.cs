@@ -143,7 +143,7 @@ public class NightTests
         Assert.Contains("Arka camda iki ışık", Stage.Screen);
 
         LeaveTheWheel();
-        var p = LookFrom(Vector3.zero, new Vector3(0.15f, 1.6f, -6f));
+        var p = LookFrom(Vector3.zero, new Vector3(1f, 1.6f, -6f));
         Stage.Run("key", "W 3");
         Stage.Run("key", "S 0.3");
         Assert.True(p.transform.position.z < -4.5f, "down the aisle to the back of the bus");

@@ -90,7 +90,8 @@ namespace UnityEngine
                 transform.position = from + step;
                 var hit = Blocker();
                 if (hit == null) continue;
-                if (step.y == 0f)   // a box met at its side by a few centimetres is slid past, as the round capsule does
+                bool ahead = step.x != 0f ? Mathf.Abs(motion.x) > Mathf.Abs(motion.z) : step.z != 0f && Mathf.Abs(motion.z) >= Mathf.Abs(motion.x);
+                if (ahead)   // a box grazed at its side on the way ahead is slid past, as the round capsule does
                 {
                     var side = step.x != 0f ? Vector3.forward : Vector3.right;
                     float up = Vector3.Dot(hit.bounds.max - bounds.min, side), down = Vector3.Dot(hit.bounds.min - bounds.max, side);
@@ -150,9 +151,19 @@ namespace UnityEngine
     {
         internal static IEnumerable<Collider> Solids() => All(QueryTriggerInteraction.Ignore);
 
+        private static List<Collider> colliders;
+        private static int listedFrame = -1;
+
+        /// <summary>The colliders are listed once a frame (SyncTransforms lists them again), as Unity syncs them.</summary>
         private static IEnumerable<Collider> All(QueryTriggerInteraction q)
-            => GameObject.live.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<Collider>())
-                .Where(c => c.Live && (q == QueryTriggerInteraction.Collide || !c.isTrigger)).ToList();
+        {
+            if (colliders == null || listedFrame != Time.frameCount)
+            {
+                colliders = GameObject.live.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<Collider>()).ToList();
+                listedFrame = Time.frameCount;
+            }
+            return colliders.Where(c => c.Live && (q == QueryTriggerInteraction.Collide || !c.isTrigger));
+        }
 
         private static bool Layer(Collider c, int mask) => (mask & (1 << c.gameObject.layer)) != 0;
 
@@ -227,7 +238,7 @@ namespace UnityEngine
             return true;
         }
 
-        public static void SyncTransforms() { }
+        public static void SyncTransforms() => colliders = null;
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
     }
 }
