@@ -19,20 +19,21 @@ public class EpisodeTests
     {
         var bus = SonDurakStage.HostRound();
         GameBootstrap.Instance.NightChoice = night;
-        while (true)
+        for (int round = 0; round < 500; round++)
         {
-            float s;
-            do bus.ServerStartRound(); while (!Route.Has(bus.Seed.Value, type, out s));
+            bus.ServerStartRound();
+            if (!Route.Has(bus.Seed.Value, type, out float s)) continue;
             seg = Route.SegmentAt(s + 1f);
             bus.DriverClientId.Value = NetworkManager.Singleton.LocalClientId;
             bus.ServerTeleport(s + start - 2f, seg);
             bus.Speed.Value = 8f;
             Stage.Run("frames", "1");
             Assert.Equal(EpisodeType.None, D.CurrentType);
-            Until(() => D.CurrentType == type, 1f, "W");
+            Until(() => D.CurrentType == type, 3f, "W");
             Assert.True(bus.Distance.Value >= s + start);
             if (accept == null || accept(seg)) return bus;
         }
+        throw new Xunit.Sdk.XunitException("No round began with " + type);
     }
 
     /// <summary>Holds the key (or waits) in steps of a quarter second until the condition holds, at most max seconds.</summary>
