@@ -47,13 +47,7 @@ public class CrewTests : IDisposable
         Me.transform.position = at;
         cc.enabled = true;
         Stage.Run("frames", "2");
-        var d = target - Me.Cam.transform.position;
-        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-        float now = Me.Head.localEulerAngles.x > 180f ? Me.Head.localEulerAngles.x - 360f : Me.Head.localEulerAngles.x;
-        float s = GameUI.MouseSensitivity;
-        Stage.Run("mouse", Inv($"{Mathf.DeltaAngle(Me.transform.eulerAngles.y, yaw) / s} {(now - pitch) / s * (GameSettings.InvertY ? -1 : 1)}"));
-        Stage.Run("frames", "1");
+        SonDurakStage.LookAt(target);
     }
 
     static void Use(int digit)

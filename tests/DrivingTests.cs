@@ -31,25 +31,11 @@ public class DrivingTests : IDisposable
         Stage.Run("mouse", FormattableString.Invariant($"{yaw / s} {-pitch / s * (GameSettings.InvertY ? -1f : 1f)}"));
     }
 
-    /// <summary>Turns the view onto a point.</summary>
-    static void LookAt(Vector3 point)
-    {
-        var to = point - Me.Cam.transform.position;
-        float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
-        Turn(Mathf.DeltaAngle(Me.transform.eulerAngles.y, yaw), pitch - Me.HeadPitch.Value);
-    }
-
     /// <summary>Holds W until the prompt in front of the player holds the text.</summary>
     static void WalkTo(string prompt)
     {
         for (int i = 0; i < 60 && !Me.CurrentPrompt.Contains(prompt); i++) Stage.Run("key", "W 0.1");
         Assert.Contains(prompt, Me.CurrentPrompt);
-    }
-
-    static void WaitFor(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 0.25f) Stage.Run("wait", "0.25");
-        Assert.True(done());
     }
 
     /// <summary>Walks from the spawn point up the aisle to the driver seat and sits with E.</summary>
@@ -119,17 +105,17 @@ public class DrivingTests : IDisposable
         Assert.True(bus.AtStop.Value);
         Assert.Contains("DURAKTASINIZ", Stage.Screen);
         Stage.Run("press", "F");
-        WaitFor(() => Passenger.All.Any(p => p.CurrentState == PassengerState.AtDoor), 12f);
+        Stage.Until(() => Passenger.All.Any(p => p.CurrentState == PassengerState.AtDoor), 12f);
         var rider = Passenger.All.First(p => p.CurrentState == PassengerState.AtDoor);
 
-        LookAt(rider.transform.position + Vector3.up * 0.9f);
+        SonDurakStage.LookAt(rider.transform.position + Vector3.up * 0.9f);
         Stage.Run("press", "E");
         Assert.Contains("BİLET  ·  " + rider.DisplayName, Stage.Screen);
         Stage.Run("press", "R");
         Assert.Equal(PassengerState.Boarding, rider.CurrentState);
         Assert.Equal(1, bus.FaresCollected.Value);
         Assert.Equal(rider.IsMimic ? 0 : BusState.Fare, bus.Money.Value);
-        WaitFor(() => rider.CurrentState == PassengerState.Seated, 8f);
+        Stage.Until(() => rider.CurrentState == PassengerState.Seated, 8f);
         Assert.Equal(BusBuilder.SeatPosition(rider.SeatIndex), rider.transform.position);
     }
 
@@ -152,7 +138,7 @@ public class DrivingTests : IDisposable
 
         Stage.Run("press", "F");
         bus.Speed.Value = 12f;                           // the bus leaves before the others are through
-        WaitFor(() => bus.NextStop.Value == 1, 4f);
+        Stage.Until(() => bus.NextStop.Value == 1, 4f);
         Assert.Equal(1, stuck.Dest);
         Assert.All(queue, p => Assert.Equal(PassengerState.Refused, p.CurrentState));
         Assert.Equal(-5 * queue.Count(p => !p.IsMimic) - 5, bus.Money.Value);
@@ -165,7 +151,7 @@ public class DrivingTests : IDisposable
         var bus = AtTheWheel();
         var p = Spawn(Passenger.InspectSpot, q => q.ServerSetupAtDoor(3, (int)Trait.BadTicket, 77, 0));
         Stage.Run("frames", "2");
-        LookAt(p.transform.position + Vector3.up * 0.9f);
+        SonDurakStage.LookAt(p.transform.position + Vector3.up * 0.9f);
         Stage.Run("frames", "1");
         Assert.Contains("[G] İN (reddet)", Me.CurrentPrompt);
         Stage.Run("press", "E");
@@ -242,10 +228,10 @@ public class DrivingTests : IDisposable
         var mimic = Spawn(BusBuilder.SeatPosition(8), q => q.ServerSetupSeated(8, 7, (int)Trait.GlowEyes, 31));
         Stage.Run("frames", "2");
         bus.LightsOn.Value = false;
-        WaitFor(() => mimic.CurrentState == PassengerState.Hunting, 5f);
+        Stage.Until(() => mimic.CurrentState == PassengerState.Hunting, 5f);
         Stage.Run("press", "F");
-        LookAt(mimic.transform.position + Vector3.up * 1.5f);
-        WaitFor(() => mimic.CurrentState == PassengerState.Fleeing, 3f);
+        SonDurakStage.LookAt(mimic.transform.position + Vector3.up * 1.5f);
+        Stage.Until(() => mimic.CurrentState == PassengerState.Fleeing, 3f);
         Assert.Equal(25, bus.Money.Value);
         Assert.Equal(1, bus.MimicsCaught.Value);
         Assert.Contains("feneri o şeyin yüzüne tuttu", Stage.Screen);
@@ -403,7 +389,7 @@ public class DrivingTests : IDisposable
         bus.Speed.Value = 12f;
         Stage.Run("wait", "2");
         Assert.Contains("GERİDE KALIYORSUN", Stage.Screen);
-        WaitFor(() => bus.Money.Value == -20, 5f);
+        Stage.Until(() => bus.Money.Value == -20, 5f);
         Assert.True(BusBuilder.IsInside(Me.transform.position));
         Assert.Contains("karanlıkta geride kaldı", Stage.Screen);
         Stage.Run("wait", "1");

@@ -29,31 +29,11 @@ public class EpisodeTests
             bus.Speed.Value = 8f;
             Stage.Run("frames", "1");
             Assert.Equal(EpisodeType.None, D.CurrentType);
-            Until(() => D.CurrentType == type, 3f, "W");
+            Stage.Until(() => D.CurrentType == type, 3f, "W");
             Assert.True(bus.Distance.Value >= s + start);
             if (accept == null || accept(seg)) return bus;
         }
         throw new Xunit.Sdk.XunitException("No round began with " + type);
-    }
-
-    /// <summary>Holds the key (or waits) in steps of a quarter second until the condition holds, at most max seconds.</summary>
-    static void Until(Func<bool> done, float max, string key = null)
-    {
-        for (float t = 0f; t < max && !done(); t += 0.25f)
-            Stage.Run(key == null ? "wait" : "key", key == null ? "0.25" : key + " 0.25");
-        Assert.True(done());
-    }
-
-    /// <summary>Turns the local player's view (mouse) onto a point.</summary>
-    static void LookAt(Vector3 point)
-    {
-        var to = point - Me.Head.position;
-        float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
-        float pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
-        float dx = Mathf.DeltaAngle(Me.transform.eulerAngles.y, yaw) / GameUI.MouseSensitivity;
-        float dy = (Me.HeadPitch.Value - pitch) / GameUI.MouseSensitivity;
-        Stage.Run("mouse", FormattableString.Invariant($"{dx} {dy}"));
-        Stage.Run("frames", "1");
     }
 
     static int TunnelLightsOn() => UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Count(l => l.name == "TunelIsigi" && l.enabled);
@@ -63,28 +43,28 @@ public class EpisodeTests
     {
         var bus = Begin(EpisodeType.Tunnel, 105f, out int seg);
         float mouth = Route.SegStart(seg) + 150f;
-        Until(() => D.Stage.Value == 1, 5f, "W");
+        Stage.Until(() => D.Stage.Value == 1, 5f, "W");
         Assert.True(bus.Distance.Value >= mouth);
         Assert.Equal(1, D.Mode.Value);                                     // duvarda, arkadan koşuyor
         Assert.True(D.P.Value.z < -30f && Mathf.Abs(D.P.Value.x) > 4f);
-        Until(() => D.Mode.Value == 2, 13f, "W");                          // yanımıza geldi
+        Stage.Until(() => D.Mode.Value == 2, 13f, "W");                          // yanımıza geldi
         Assert.True(TunnelLightsOn() > 0);
 
-        Until(() => Me.Health.Value < 2, 15f, "S");                       // yavaşladık: arka camı kırıp girdi
+        Stage.Until(() => Me.Health.Value < 2, 15f, "S");                       // yavaşladık: arka camı kırıp girdi
         Assert.True(bus.Speed.Value < 3f);
         Assert.Contains("Arka cam patladı", Stage.Screen);
 
         bus.DriverClientId.Value = NetworkManager.Singleton.LocalClientId;   // direksiyona geri
         bus.ServerTeleport(mouth + 0.56f * 460f, seg);
         bus.Speed.Value = 15f;
-        Until(() => D.Mode.Value == PuzzleMode.GizemTunel, 3f, "W");       // tavanda: tünel lambaları söner
+        Stage.Until(() => D.Mode.Value == PuzzleMode.GizemTunel, 3f, "W");       // tavanda: tünel lambaları söner
         Stage.Run("frames", "2");
         Assert.Equal(0, TunnelLightsOn());
-        Until(() => !bus.LightsOn.Value, 5f, "W");                         // otobüsün ışıkları da
+        Stage.Until(() => !bus.LightsOn.Value, 5f, "W");                         // otobüsün ışıkları da
         Assert.Equal(EpisodeType.Tunnel, D.CurrentType);
 
         bus.ServerTeleport(mouth + 0.87f * 460f, seg);
-        Until(() => D.CurrentType == EpisodeType.None, 8f, "W");
+        Stage.Until(() => D.CurrentType == EpisodeType.None, 8f, "W");
         Assert.True(bus.Distance.Value > mouth + 480f);
         Assert.Contains("Tünelden çıktınız", Stage.Screen);
     }
@@ -98,11 +78,11 @@ public class EpisodeTests
         Vector3 rear = D.P.Value;
         Assert.Contains("Arka kapının önünde biri duruyor", Stage.Screen);
 
-        Until(() => D.Mode.Value == 1, 7f);                                // şoför yola bakıyor: yürür
+        Stage.Until(() => D.Mode.Value == 1, 7f);                                // şoför yola bakıyor: yürür
         Stage.Run("wait", "1");
         Assert.True(D.P.Value.z > rear.z + 0.5f);
 
-        LookAt(Cctv.MonitorPos);                                           // kamera ekranına bakınca donar
+        SonDurakStage.LookAt(Cctv.MonitorPos);                                           // kamera ekranına bakınca donar
         Stage.Run("frames", "2");
         Assert.Equal(0, D.Mode.Value);
         Vector3 held = D.P.Value;
@@ -111,10 +91,10 @@ public class EpisodeTests
 
         bus.ServerTeleport(BusState.StopDistance(seg) - 4f, seg);         // durakta durup kapıyı açınca iner
         bus.Speed.Value = 0f;
-        Until(() => bus.AtStop.Value, 1f);
+        Stage.Until(() => bus.AtStop.Value, 1f);
         Stage.Run("press", "F");
         Assert.True(bus.DoorOpen.Value);
-        Until(() => D.CurrentType == EpisodeType.None, 12f);
+        Stage.Until(() => D.CurrentType == EpisodeType.None, 12f);
         Assert.Contains("Kontrolör indi", Stage.Screen);
     }
 
@@ -143,7 +123,7 @@ public class EpisodeTests
         bus.BusX.Value = 0f;
         bus.Speed.Value = 12f;
         Stage.Run("key", "W+" + lane + " 0.6");
-        Until(() => Mathf.RoundToInt(D.F1.Value) > laps || D.CurrentType != EpisodeType.Loop, 2f, "W");
+        Stage.Until(() => Mathf.RoundToInt(D.F1.Value) > laps || D.CurrentType != EpisodeType.Loop, 2f, "W");
     }
 
     [Fact]
@@ -161,7 +141,7 @@ public class EpisodeTests
             Assert.Equal(right, D.I1.Value);
         }
         Assert.Equal(2, D.Stage.Value);                                    // çıkış açıldı: bu tur başa dönmez
-        Until(() => D.CurrentType == EpisodeType.None, 4f, "W");
+        Stage.Until(() => D.CurrentType == EpisodeType.None, 4f, "W");
         Assert.Contains("Döngü kırıldı", Stage.Screen);
         Assert.Equal(GamePhase.Driving, bus.CurrentPhase);
     }
@@ -203,7 +183,7 @@ public class EpisodeTests
         bus.ServerTeleport(BusState.ForkD(seg) - 12f, seg);
         bus.BusX.Value = 0f;
         bus.Speed.Value = speed;
-        Until(() => (bus.RouteDone.Value & (1 << seg)) != 0, 3f, lane);
+        Stage.Until(() => (bus.RouteDone.Value & (1 << seg)) != 0, 3f, lane);
     }
 
     [Fact]
@@ -221,7 +201,7 @@ public class EpisodeTests
         Assert.Equal(2, D.Stage.Value);
         Assert.Contains("DOĞRU YOL", Stage.Screen);
         Assert.False(HorrorDirector.Instance.StalkerOn.Value);
-        Until(() => D.CurrentType == EpisodeType.None, 5f, "W");
+        Stage.Until(() => D.CurrentType == EpisodeType.None, 5f, "W");
     }
 
     [Fact]
@@ -235,7 +215,7 @@ public class EpisodeTests
         Stage.Run("wait", "1");
         Assert.True(HorrorDirector.Instance.StalkerOn.Value);             // arkada bir şey yola çıktı
         bus.ServerTeleport(Route.SegEnd(seg) - 69f, seg);                  // durak göründü
-        Until(() => D.CurrentType == EpisodeType.None, 1f);
+        Stage.Until(() => D.CurrentType == EpisodeType.None, 1f);
         Assert.False(HorrorDirector.Instance.StalkerOn.Value);
         Assert.Contains("Kurtuldunuz", Stage.Screen);
     }
@@ -247,11 +227,11 @@ public class EpisodeTests
         Func<float> dist = () => Vector2.Distance(new Vector2(Me.transform.position.x, Me.transform.position.z), new Vector2(point.x, point.z));
         for (int i = 0; i < 40 && dist() > reach; i++)
         {
-            LookAt(new Vector3(point.x, Me.Head.position.y, point.z));
+            SonDurakStage.LookAt(new Vector3(point.x, Me.Head.position.y, point.z));
             Stage.Run("key", "W 0.2");
         }
         Assert.True(dist() <= reach);
-        LookAt(point);
+        SonDurakStage.LookAt(point);
     }
 
     [Fact]
@@ -262,12 +242,12 @@ public class EpisodeTests
         Assert.Contains("tren çanı", Stage.Screen);
         bus.ServerTeleport(rails - 25f, seg);
         bus.Speed.Value = 6f;
-        Until(() => bus.Distance.Value >= rails - 9.7f, 4f, "W");         // bariyere dayandı
+        Stage.Until(() => bus.Distance.Value >= rails - 9.7f, 4f, "W");         // bariyere dayandı
         Stage.Run("key", "W 0.5");
         Assert.Equal(rails - 9.6f, bus.Distance.Value, 2);
-        Until(() => D.Stage.Value == 2, 1f);                               // çan çalıyor, tren yok
-        Until(() => D.Stage.Value == 3, 14f);                              // hayalet tren geçiyor
-        Until(() => D.Stage.Value == 4, 36f);                              // geçti, bariyer inik kaldı
+        Stage.Until(() => D.Stage.Value == 2, 1f);                               // çan çalıyor, tren yok
+        Stage.Until(() => D.Stage.Value == 3, 14f);                              // hayalet tren geçiyor
+        Stage.Until(() => D.Stage.Value == 4, 36f);                              // geçti, bariyer inik kaldı
         Stage.Run("key", "W 0.5");
         Assert.Equal(rails - 9.6f, bus.Distance.Value, 2);
 
@@ -283,7 +263,7 @@ public class EpisodeTests
 
         bus.DriverClientId.Value = NetworkManager.Singleton.LocalClientId;   // direksiyona dönüldü
         Stage.Run("press", "F");
-        Until(() => D.CurrentType == EpisodeType.None, 7f, "W");
+        Stage.Until(() => D.CurrentType == EpisodeType.None, 7f, "W");
         Assert.True(bus.Distance.Value + 6.2f > rails + 30f);
     }
 
@@ -295,7 +275,7 @@ public class EpisodeTests
         Assert.True(bus.ServerBarrierD < 0f);                              // bariyerler kalkık
         bus.ServerTeleport(rails - 15f, seg);
         bus.Speed.Value = 6f;
-        Until(() => D.Stage.Value == 6, 3f, "W");
+        Stage.Until(() => D.Stage.Value == 6, 3f, "W");
         Assert.True(bus.EngineBroken.Value);
         Assert.Contains("RAYLARIN ÜSTÜNDE", Stage.Screen);
         Stage.Run("key", "W 0.5");
@@ -307,10 +287,10 @@ public class EpisodeTests
         Assert.False(bus.EngineBroken.Value);
         Assert.Contains("motoru tamir etti", Stage.Screen);
         bus.DriverClientId.Value = NetworkManager.Singleton.LocalClientId;
-        Until(() => bus.Distance.Value - 6.2f > rails + 1.7f, 4f, "W");    // raylardan çıktı
+        Stage.Until(() => bus.Distance.Value - 6.2f > rails + 1.7f, 4f, "W");    // raylardan çıktı
         Stage.Run("key", "S 2");
         float damage = bus.Damage.Value;
-        Until(() => D.Stage.Value == 3, 40f);
+        Stage.Until(() => D.Stage.Value == 3, 40f);
         Assert.Contains("Kıl payı", Stage.Screen);
         Assert.Equal(damage, bus.Damage.Value);
     }

@@ -45,13 +45,8 @@ public class NightTests
         var p = PlayerController.Local;
         if (at != Vector3.zero) p.transform.position = at;
         Stage.Run("frames", "2");
-        Vector3 to = target - p.Head.position;
-        float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
-        float pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
-        float dx = Mathf.DeltaAngle(p.transform.eulerAngles.y, yaw) / GameUI.MouseSensitivity;
-        float dy = (p.HeadPitch.Value - pitch) / GameUI.MouseSensitivity;
-        Stage.Run("mouse", FormattableString.Invariant($"{dx} {dy}"));
-        Stage.Run("frames", "2");
+        SonDurakStage.LookAt(target);
+        Stage.Run("frames", "1");
         return p;
     }
 

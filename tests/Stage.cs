@@ -32,6 +32,15 @@ static class Stage
     public static string Screen => string.Join("\n", GUI.Items.Select(i => i.kind + " " + i.text + (i.state == null ? "" : " " + i.state)));
 
     public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
+
+    /// <summary>Runs the game (holding the key, when one is given) a quarter second at a time until done, at most
+    /// max seconds.</summary>
+    public static void Until(Func<bool> done, float max, string key = null)
+    {
+        for (float t = 0f; t < max && !done(); t += 0.25f)
+            Run(key == null ? "wait" : "key", key == null ? "0.25" : key + " 0.25");
+        Assert.True(done());
+    }
 }
 
 /// <summary>Son Durak's scene, as `dotnet run --project Game -- sondurak` starts it.</summary>
@@ -45,6 +54,18 @@ static class SonDurakStage
         Unity.Netcode.NetworkManager.Singleton?.Shutdown();
         foreach (var go in GameObject.live.ToArray()) UnityEngine.Object.DestroyImmediate(go);
         Stage.Load("SonDurak");
+    }
+
+    /// <summary>Turns the local player's view onto a point with the mouse, as a player turns.</summary>
+    public static void LookAt(Vector3 point)
+    {
+        var me = SonDurak.PlayerController.Local;
+        var to = point - me.Head.position;
+        float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
+        float pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+        float s = SonDurak.GameUI.MouseSensitivity, invert = SonDurak.GameSettings.InvertY ? -1f : 1f;
+        Stage.Run("mouse", FormattableString.Invariant($"{Mathf.DeltaAngle(me.transform.eulerAngles.y, yaw) / s} {(me.HeadPitch.Value - pitch) / s * invert}"));
+        Stage.Run("frames", "1");
     }
 
     /// <summary>From the start: host a local room through the play page and start the round with Enter.</summary>
