@@ -72,7 +72,7 @@ public static class SonDurakScene
         game.AddComponent<GameUI>();
         game.AddComponent<SoundFx>();
         game.AddComponent<ProximityVoice>();
-        Make("PS1Ekran").AddComponent<PS1Screen>();
+        Make("PS1Ekran").AddComponent<PS1Screen>().screenMaterial = new Material(Shader.Find("SonDurak/PS1Screen"));
 
         var bus = Make("Otobus");
         bus.AddComponent<BusBuilder>();

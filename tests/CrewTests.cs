@@ -38,18 +38,6 @@ public class CrewTests : IDisposable
 
     static string Inv(FormattableString s) => FormattableString.Invariant(s);
 
-    /// <summary>Stands the player at 'at' and turns the view onto 'target' with the mouse.</summary>
-    static void Face(Vector3 at, Vector3 target)
-    {
-        Stage.Run("frames", "1");   // a seat or the wheel just left puts the player down first
-        var cc = Me.GetComponent<CharacterController>();
-        cc.enabled = false;
-        Me.transform.position = at;
-        cc.enabled = true;
-        Stage.Run("frames", "2");
-        SonDurakStage.LookAt(target);
-    }
-
     static void Use(int digit)
     {
         Stage.Run("press", "Digit" + digit);
@@ -84,7 +72,7 @@ public class CrewTests : IDisposable
 
     static void Drive()
     {
-        Face(new Vector3(0.2f, 0.05f, 3.8f), Station(StationType.DriverSeat));
+        SonDurakStage.Face(new Vector3(0.2f, 0.05f, 3.8f), Station(StationType.DriverSeat));
         Stage.Run("press", "E");
     }
 
@@ -121,14 +109,14 @@ public class CrewTests : IDisposable
             Stage.Run("wait", "0.25");
             atDoor = Passenger.All.FirstOrDefault(p => p.CurrentState == PassengerState.AtDoor);
         }
-        Face(new Vector3(0.2f, 0.05f, 3f), atDoor.transform.position + Vector3.up * 1.2f);
+        SonDurakStage.Face(new Vector3(0.2f, 0.05f, 3f), atDoor.transform.position + Vector3.up * 1.2f);
         Stage.Run("press", "E");
         Assert.Contains("BİLET  ·  " + atDoor.DisplayName, Stage.Screen);
         Stage.Run("press", "R");
         Assert.Equal(PassengerState.Boarding, atDoor.CurrentState);
 
         var seated = Seated(4);
-        Face(new Vector3(0f, 0.05f, 0.3f), seated.transform.position + Vector3.up * 0.9f);
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 0.3f), seated.transform.position + Vector3.up * 0.9f);
         Stage.Run("press", "E");
         Assert.Contains(seated.DisplayName + ": \"", Stage.Screen);
     }
@@ -138,7 +126,7 @@ public class CrewTests : IDisposable
     {
         var bus = SonDurakStage.HostRound();
         bus.Night.Value = 1;   // the first night's note lies on the dashboard
-        Face(new Vector3(0.6f, 0.05f, 4.6f), Campaign.NoteBusPos(1));
+        SonDurakStage.Face(new Vector3(0.6f, 0.05f, 4.6f), Campaign.NoteBusPos(1));
         Assert.Contains("[E basılı tut] Al ve oku", Me.CurrentPrompt);
         Stage.Run("key", "E 0.5");
         Assert.False(bus.NoteTaken.Value);
@@ -159,7 +147,7 @@ public class CrewTests : IDisposable
         Stage.Run("frames", "3");
         Assert.Equal(EpisodeType.Pursuit, ep.CurrentType);
         int crates = ep.I2.Value;
-        Face(new Vector3(0f, 0.05f, -4.2f), new Vector3(-0.85f, 0.6f, -4.95f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -4.2f), new Vector3(-0.85f, 0.6f, -4.95f));
         Assert.Contains("KARGO SANDIĞI", Me.CurrentPrompt);
         Stage.Run("key", "E 1.2");
         Assert.Equal(crates - 1, ep.I2.Value);
@@ -175,7 +163,7 @@ public class CrewTests : IDisposable
         SonDurakStage.HostRound();
         var mate = Mate(1, new Vector3(0f, 0f, -1.5f));
         mate.Health.Value = 1;
-        Face(new Vector3(0f, 0.05f, 0f), mate.transform.position + Vector3.up);
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 0f), mate.transform.position + Vector3.up);
         Assert.Contains("YARALI", Me.CurrentPrompt);
         Stage.Run("key", "E 2");
         Assert.Equal(1, mate.Health.Value);
@@ -195,7 +183,7 @@ public class CrewTests : IDisposable
         Stage.Run("wait", "1");
         Assert.All(builder.interiorLights, l => Assert.False(l.enabled));
         Assert.True(builder.emergencyLights[0].enabled);
-        Face(new Vector3(-0.2f, 0.05f, 3f), Station(StationType.Breaker));
+        SonDurakStage.Face(new Vector3(-0.2f, 0.05f, 3f), Station(StationType.Breaker));
         Assert.Equal("[E] SİGORTAYI KALDIR", Me.CurrentPrompt);
         Stage.Run("press", "E");
         Stage.Run("wait", "1");
@@ -214,7 +202,7 @@ public class CrewTests : IDisposable
     public void TheRadioGivesAHintAndThenOnlyStatic()
     {
         SonDurakStage.HostRound();
-        Face(new Vector3(0.2f, 0.05f, 4.6f), Station(StationType.Radio));
+        SonDurakStage.Face(new Vector3(0.2f, 0.05f, 4.6f), Station(StationType.Radio));
         Stage.Run("key", "E 1.5");
         Assert.Contains("TELSİZ · Merkez: ", Stage.Screen);
         Stage.Run("key", "E 1.5");
@@ -230,7 +218,7 @@ public class CrewTests : IDisposable
         Stage.Run("wait", "3");
         Stage.Run("press", "F");
         Assert.True(Me.Battery < 0.99f);
-        Face(new Vector3(-0.2f, 0.05f, 3.3f), Station(StationType.Vending));
+        SonDurakStage.Face(new Vector3(-0.2f, 0.05f, 3.3f), Station(StationType.Vending));
         Stage.Run("key", "E 2.6");
         Assert.Equal(1f, Me.Battery);
         Assert.Contains("Fener doldu.", Stage.Screen);
@@ -240,13 +228,18 @@ public class CrewTests : IDisposable
         Stage.Run("press", "Digit1");
         Assert.Equal(40, bus.Money.Value);
         Assert.Equal(1, Shop.BagCount(Me.Bag.Value, (int)ItemType.Battery));
+        Stage.Run("press", "G");
+        Assert.False(GameUI.VendingOpen);
+        Stage.Run("press", "Digit2");
+        Assert.Equal(40, bus.Money.Value);
+        Assert.Equal(1, Me.SelectedItem);
     }
 
     [Fact]
     public void TheVendingMachineWantsCashRoomPowerAWoundAndACustomerAtHand()
     {
         var bus = SonDurakStage.HostRound();
-        Face(new Vector3(-0.2f, 0.05f, 3.3f), Station(StationType.Vending));
+        SonDurakStage.Face(new Vector3(-0.2f, 0.05f, 3.3f), Station(StationType.Vending));
         Stage.Run("press", "G");
         bus.Money.Value = 5;
         Stage.Run("press", "Digit1");
@@ -268,7 +261,7 @@ public class CrewTests : IDisposable
         Stage.Run("press", "Digit2");
         Assert.Contains("Otomatın ekranı karanlık (akım yok).", Stage.Screen);
         EpisodeDirector.Instance.PowerOut.Value = false;
-        Face(new Vector3(0f, 0.05f, -3f), Vector3.zero);
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -3f), Vector3.zero);
         bus.BuyRpc(11);
         Assert.Equal(80, bus.Money.Value);
         Assert.Equal(Shop.BagSet(0, (int)ItemType.Battery, 3), Me.Bag.Value);
@@ -391,7 +384,7 @@ public class CrewTests : IDisposable
         float b0 = Me.Battery;
         Stage.Run("wait", "1");
         float standing = Me.Battery - b0;
-        Face(new Vector3(0f, 0.05f, 0.3f), BusBuilder.SeatPosition(5) + new Vector3(0f, 0.55f, 0f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 0.3f), BusBuilder.SeatPosition(5) + new Vector3(0f, 0.55f, 0f));
         Stage.Run("press", "E");
         b0 = Me.Battery;
         Stage.Run("wait", "1");
@@ -416,7 +409,7 @@ public class CrewTests : IDisposable
 
         Me.Role.Value = (int)RoleType.Mechanic;
         bus.EngineHeat.Value = 80f;
-        Face(new Vector3(0f, 0.05f, -4.6f), Station(StationType.Engine));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -4.6f), Station(StationType.Engine));
         Stage.Run("press", "T");
         Assert.Equal(0f, bus.EngineHeat.Value, 1);
         Assert.Contains("radyatöre su döktü", Stage.Screen);
@@ -437,7 +430,7 @@ public class CrewTests : IDisposable
 
         Stage.Run("press", "T");
         Assert.Contains("motor kapağının (arka) yanına git", Stage.Screen);
-        Face(new Vector3(0f, 0.05f, -4.6f), Station(StationType.Engine));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -4.6f), Station(StationType.Engine));
         Stage.Run("press", "T");
         bus.EngineHeat.Value = 80f;
         Stage.Run("press", "T");
@@ -451,7 +444,7 @@ public class CrewTests : IDisposable
     public void PlayersSitInSeatsAndKeepTheRearWatch()
     {
         SonDurakStage.HostRound();
-        Face(new Vector3(0f, 0.05f, 0.3f), BusBuilder.SeatPosition(4) + new Vector3(0f, 0.55f, 0f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 0.3f), BusBuilder.SeatPosition(4) + new Vector3(0f, 0.55f, 0f));
         Stage.Run("press", "E");
         Stage.Run("frames", "1");
         Assert.Equal(4, Me.Seat.Value);
@@ -459,7 +452,7 @@ public class CrewTests : IDisposable
         Stage.Run("press", "E");
         Assert.Equal(-1, Me.Seat.Value);
 
-        Face(new Vector3(0f, 0.05f, -4.6f), Station(StationType.RearWatch));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -4.6f), Station(StationType.RearWatch));
         Stage.Run("press", "E");
         Assert.True(Me.Watching.Value);
         Assert.Equal(PlayerController.RearWatchSpot.z, Me.transform.position.z, 2);
@@ -473,7 +466,7 @@ public class CrewTests : IDisposable
     public void APassengersSeatIsGivenUpAndCannotBeTaken()
     {
         SonDurakStage.HostRound();
-        Face(new Vector3(0f, 0.05f, 1.6f), BusBuilder.SeatPosition(3) + new Vector3(0f, 0.55f, 0f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 1.6f), BusBuilder.SeatPosition(3) + new Vector3(0f, 0.55f, 0f));
         Stage.Run("press", "E");
         Assert.Equal(3, Me.Seat.Value);
         Seated(3);
@@ -576,9 +569,9 @@ public class CrewTests : IDisposable
         Assert.Equal(-1f, glass.mainTextureScale.x);
 
         RenderSettings.fogColor = Color.red;
-        Face(new Vector3(0f, 0.05f, -3f), new Vector3(0f, 1.6f, -6f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -3f), new Vector3(0f, 1.6f, -6f));
         Assert.NotEqual(Color.red, inner.backgroundColor);
-        Face(new Vector3(0f, 0.05f, 3f), new Vector3(0f, 1.6f, 6f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 3f), new Vector3(0f, 1.6f, 6f));
         Assert.Equal(Color.red, inner.backgroundColor);
         Assert.NotEqual(Color.red, side.backgroundColor);
         Drive();

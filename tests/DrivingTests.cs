@@ -389,11 +389,19 @@ public class DrivingTests : IDisposable
         bus.Speed.Value = 12f;
         Stage.Run("wait", "2");
         Assert.Contains("GERİDE KALIYORSUN", Stage.Screen);
-        Stage.Until(() => bus.Money.Value == -20, 5f);
+        var screen = PS1Screen.Instance.GetComponentInChildren<UnityEngine.UI.RawImage>().material;
+        float darkest = 0f;
+        for (int frame = 0; frame < 300 && bus.Money.Value != -20; frame++)
+        {
+            Stage.Run("frames", "1");
+            darkest = Mathf.Max(darkest, screen.Get("_Fade", 0f));
+        }
+        Assert.Equal(1f, darkest);
+        Assert.Equal(-20, bus.Money.Value);
         Assert.True(BusBuilder.IsInside(Me.transform.position));
         Assert.Contains("karanlıkta geride kaldı", Stage.Screen);
         Stage.Run("wait", "1");
-        Assert.Equal(0f, PS1Screen.Instance.Fade);
+        Assert.Equal(0f, screen.Get("_Fade", -1f));
     }
 
     [Fact]

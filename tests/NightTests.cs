@@ -39,24 +39,6 @@ public class NightTests
         return seg;
     }
 
-    /// <summary>The local player put at `at` and turned with the mouse, as a player turns, to look at `target`.</summary>
-    static PlayerController LookFrom(Vector3 at, Vector3 target)
-    {
-        var p = PlayerController.Local;
-        if (at != Vector3.zero) p.transform.position = at;
-        Stage.Run("frames", "2");
-        SonDurakStage.LookAt(target);
-        Stage.Run("frames", "1");
-        return p;
-    }
-
-    /// <summary>Runs the game in tenths of a second until `done`, at most `seconds`.</summary>
-    static void Until(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 0.1f) Stage.Run("wait", "0.1");
-        Assert.True(done());
-    }
-
     static T Item<T>(Func<T, bool> which) where T : UnityEngine.Object
         => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(which);
 
@@ -68,7 +50,7 @@ public class NightTests
     /// <summary>The local player takes the wheel at the driver's seat station.</summary>
     static void TakeTheWheel()
     {
-        LookFrom(BusBuilder.DriverSeatPos + new Vector3(0.9f, 0.05f, -0.5f), BusBuilder.DriverSeatPos + new Vector3(0f, 0.7f, 0f));
+        SonDurakStage.Face(BusBuilder.DriverSeatPos + new Vector3(0.9f, 0.05f, -0.5f), BusBuilder.DriverSeatPos + new Vector3(0f, 0.7f, 0f));
         Stage.Run("press", "E");
         Assert.True(PlayerController.Local.IsDriving);
     }
@@ -103,7 +85,7 @@ public class NightTests
         Stage.Run("wait", "0.2");
         Assert.Equal(3, d.Mode.Value);
         Assert.Contains("farlar söndü", Stage.Screen);
-        Until(() => d.CurrentType == EpisodeType.None, 8f);
+        Stage.Until(() => d.CurrentType == EpisodeType.None, 8f);
         Assert.Equal(2, PlayerController.Local.Health.Value);
     }
 
@@ -112,7 +94,7 @@ public class NightTests
     {
         var bus = Round(0, p => p.Contains(EpisodeType.TwinBus), out _);
         var d = EpisodeDirector.Instance;
-        var p = LookFrom(new Vector3(-0.9f, 0.05f, 0f), new Vector3(-3f, 1.6f, 0f));
+        var p = SonDurakStage.Face(new Vector3(-0.9f, 0.05f, 0f), new Vector3(-3f, 1.6f, 0f));
         Approach(bus, EpisodeType.TwinBus, 1f, 4f);
         Stage.Run("wait", "0.5");
         Set(d.Get(EpisodeType.TwinBus), "gap", 2f);
@@ -138,18 +120,18 @@ public class NightTests
         Assert.Contains("Arka camda iki ışık", Stage.Screen);
 
         LeaveTheWheel();
-        var p = LookFrom(Vector3.zero, new Vector3(1f, 1.6f, -6f));
+        var p = SonDurakStage.Face(null, new Vector3(1f, 1.6f, -6f));
         Stage.Run("key", "W 3");
         Stage.Run("key", "S 0.3");
         Assert.True(p.transform.position.z < -4.5f, "down the aisle to the back of the bus");
         var crates = Item<WorldItem>(w => w.Prompt(p).StartsWith("KARGO"));
-        LookFrom(Vector3.zero, crates.transform.position);
+        SonDurakStage.Face(null, crates.transform.position);
         Stage.Run("key", "E 1.2");
         Assert.Equal(EpPursuit.MaxCrates - 1, d.I2.Value);
         Assert.Contains("tam yüzüne! Sendeledi", Stage.Screen);
         Assert.Equal(2, d.Stage.Value);
 
-        LookFrom(new Vector3(0f, 0.05f, -4.6f), BusStation.ByType[StationType.RearWatch].transform.position);
+        SonDurakStage.Face(new Vector3(0f, 0.05f, -4.6f), BusStation.ByType[StationType.RearWatch].transform.position);
         Stage.Run("press", "E");
         Stage.Run("press", "F");
         Stage.Run("wait", "0.5");
@@ -161,7 +143,7 @@ public class NightTests
         Stage.Run("wait", "0.2");
         Assert.Equal(4, d.Stage.Value);
         Assert.Contains("Köprü!", Stage.Screen);
-        Until(() => d.CurrentType == EpisodeType.None, 7.5f);
+        Stage.Until(() => d.CurrentType == EpisodeType.None, 7.5f);
         Assert.Equal(GamePhase.Driving, bus.CurrentPhase);
     }
 
@@ -174,7 +156,7 @@ public class NightTests
         Stage.Run("wait", "0.2");
         d.I1.Value = EpPursuit.MaxCatches - 1;
         bus.Speed.Value = 0f;
-        Until(() => bus.CurrentPhase == GamePhase.Finished, 8f);
+        Stage.Until(() => bus.CurrentPhase == GamePhase.Finished, 8f);
         Assert.Equal(Endings.Swallowed, bus.Ending.Value);
         Stage.Run("frames", "2");
         Assert.Contains("YUTULDUNUZ", Stage.Screen);
@@ -196,7 +178,7 @@ public class NightTests
         Assert.Contains("kamera ekranı kendiliğinden açıldı", Stage.Screen);
 
         var ep = d.Get(EpisodeType.Camera);
-        LookFrom(Vector3.zero, Cctv.MonitorPos);
+        SonDurakStage.Face(null, Cctv.MonitorPos);
         Set(ep, "cooldown", 0f);
         var at = d.P.Value;
         Stage.Run("wait", "1");
@@ -221,10 +203,10 @@ public class NightTests
         var d = EpisodeDirector.Instance;
         Approach(bus, EpisodeType.Camera, 1f, 6f);
         Stage.Run("wait", "0.3");
-        var p = LookFrom(new Vector3(0f, 0.05f, -2.4f), new Vector3(0f, 1.6f, -8f));
+        var p = SonDurakStage.Face(new Vector3(0f, 0.05f, -2.4f), new Vector3(0f, 1.6f, -8f));
         Set(d.Get(EpisodeType.Camera), "cooldown", 0f);
-        Until(() => d.Mode.Value == 1, 0.5f);
-        Until(() => d.I1.Value == 1, 5f);
+        Stage.Until(() => d.Mode.Value == 1, 0.5f);
+        Stage.Until(() => d.I1.Value == 1, 5f);
         Assert.Equal(1, p.Health.Value);
         Assert.Contains("Kimse ekrana bakmıyordu", Stage.Screen);
     }
@@ -235,7 +217,7 @@ public class NightTests
         var bus = Round(0, p => p.Contains(EpisodeType.Blackout), out _);
         var d = EpisodeDirector.Instance;
         Approach(bus, EpisodeType.Blackout, 2f, 6f);
-        Until(() => d.Stage.Value == 2, 3f);
+        Stage.Until(() => d.Stage.Value == 2, 3f);
         Assert.Equal(EpisodeType.Blackout, d.CurrentType);
         Assert.True(d.PowerOut.Value);
         Assert.True(bus.Speed.Value < 0.2f);
@@ -243,13 +225,13 @@ public class NightTests
         Assert.Contains("ELEKTRİK YOK", d.ClientEpisode.ClientHud());
 
         var sw = Item<WorldItem>(w => w.Prompt(PlayerController.Local).StartsWith("TRAFO"));
-        var p = LookFrom(new Vector3(sw.transform.position.x - 1.6f, -0.65f, sw.transform.position.z), sw.transform.position);
+        var p = SonDurakStage.Face(new Vector3(sw.transform.position.x - 1.6f, -0.65f, sw.transform.position.z), sw.transform.position);
         Assert.True(p.IsOutside);
         Stage.Run("key", "E 3.2");
         Assert.False(d.PowerOut.Value);
         Assert.True(bus.LightsOn.Value);
         Assert.Contains("trafonun şalterini kaldırdı", Stage.Screen);
-        Until(() => d.CurrentType == EpisodeType.None, 2.5f);
+        Stage.Until(() => d.CurrentType == EpisodeType.None, 2.5f);
     }
 
     /// <summary>Night 5's finale from its start to the depot: the gate switch thrown from outside, the bus driven in.</summary>
@@ -269,7 +251,7 @@ public class NightTests
         Assert.True(HorrorDirector.Instance.StalkerOn.Value);
 
         var sw = Item<WorldItem>(w => w.Prompt(PlayerController.Local).Contains("ŞALTERİ İNDİR"));
-        LookFrom(new Vector3(sw.transform.position.x - 1.5f, -0.65f, sw.transform.position.z), sw.transform.position);
+        SonDurakStage.Face(new Vector3(sw.transform.position.x - 1.5f, -0.65f, sw.transform.position.z), sw.transform.position);
         Stage.Run("key", "E 2.6");
         Assert.True(d.GateOpen.Value);
         Assert.Contains("KAPI AÇILIYOR", Stage.Screen);
@@ -291,7 +273,7 @@ public class NightTests
         LeaveTheWheel();
 
         var desk = Item<WorldItem>(w => w.Prompt(PlayerController.Local).Contains("telsiz"));
-        LookFrom(new Vector3(desk.transform.position.x - 1.6f, -0.65f, desk.transform.position.z), desk.transform.position);
+        SonDurakStage.Face(new Vector3(desk.transform.position.x - 1.6f, -0.65f, desk.transform.position.z), desk.transform.position);
         Stage.Run("wait", "1.5");
         Assert.Equal(6, d.Stage.Value);
         Assert.Contains(Campaign.KemalLines[0], Stage.Screen);
@@ -315,10 +297,10 @@ public class NightTests
         DriveIntoTheDepot(bus, EpisodeDirector.Instance);
         LeaveTheWheel();
         var desk = Item<WorldItem>(w => w.Prompt(PlayerController.Local).Contains("telsiz"));
-        LookFrom(new Vector3(desk.transform.position.x - 1.6f, -0.65f, desk.transform.position.z), desk.transform.position);
+        SonDurakStage.Face(new Vector3(desk.transform.position.x - 1.6f, -0.65f, desk.transform.position.z), desk.transform.position);
         Stage.Run("key", "E 3.1");
         Assert.Contains("Artık ben inebilirim", Stage.Screen);
-        Until(() => bus.CurrentPhase == GamePhase.Finished, 5f);
+        Stage.Until(() => bus.CurrentPhase == GamePhase.Finished, 5f);
         Assert.Equal(Endings.Handover, bus.Ending.Value);
 
         bus = Round(5, p => true, out _);
@@ -348,7 +330,7 @@ public class NightTests
         var errors = new List<string>();
         Application.LogCallback log = (m, st, t) => { if (t == LogType.Exception) errors.Add(m); };
         Application.logMessageReceived += log;
-        LookFrom(new Vector3(0f, 0.05f, 0f), new Vector3(0f, 1.6f, 6f));
+        SonDurakStage.Face(new Vector3(0f, 0.05f, 0f), new Vector3(0f, 1.6f, 6f));
         bus.ServerTeleport(Route.SegStart(1) + 30f, 1);
         var played = new HashSet<HorrorEvent>();
         for (int i = 0; i < 10; i++)
@@ -382,20 +364,20 @@ public class NightTests
     {
         var bus = Round(0, p => true, out _);
         var h = HorrorDirector.Instance;
-        var p = LookFrom(new Vector3(3.5f, -0.65f, 0f), new Vector3(3.5f, 1f, 30f));
+        var p = SonDurakStage.Face(new Vector3(3.5f, -0.65f, 0f), new Vector3(3.5f, 1f, 30f));
         h.ServerSpawnStalker(new Vector3(6f, -0.7f, -30f), 1f);
         Stage.Run("wait", "1");
         Assert.False(h.StalkerFrozen.Value);
         Assert.True(h.StalkerPos.Value.z > -27f);
 
-        LookFrom(Vector3.zero, h.StalkerPos.Value + Vector3.up * 2.3f);
+        SonDurakStage.Face(null, h.StalkerPos.Value + Vector3.up * 2.3f);
         Stage.Run("wait", "0.5");
         var held = h.StalkerPos.Value;
         Stage.Run("wait", "1");
         Assert.True(h.StalkerFrozen.Value);
         Assert.Equal(held, h.StalkerPos.Value);
 
-        LookFrom(Vector3.zero, new Vector3(3.5f, 1f, -30f));
+        SonDurakStage.Face(null, new Vector3(3.5f, 1f, -30f));
         h.ServerSpawnStalker(new Vector3(3f, -0.7f, 30f), 1f);
         bus.HighBeam.Value = true;
         Stage.Run("wait", "1");
@@ -414,7 +396,7 @@ public class NightTests
         var bus = Round(1, p => true, out _);
         var note = Item<StoryNote>(n => n.spot == Campaign.NoteSpot.Dashboard);
         Assert.False(StoryNote.Visible(Campaign.NoteSpot.LineBoard, -1));
-        var p = LookFrom(new Vector3(0.8f, 0.05f, 5f), note.transform.position);
+        var p = SonDurakStage.Face(new Vector3(0.8f, 0.05f, 5f), note.transform.position);
         Assert.Contains("Al ve oku", p.CurrentPrompt);
         Stage.Run("key", "E 1");
         Assert.True(bus.NoteTaken.Value);
@@ -444,7 +426,7 @@ public class NightTests
         Assert.False(bus.NoteTaken.Value);
 
         var note = Item<StoryNote>(n => n.spot == Campaign.NoteSpot.StopBoard && n.stop == 2);
-        LookFrom(new Vector3(note.transform.position.x - 0.5f, -0.65f, note.transform.position.z - 0.9f), note.transform.position);
+        SonDurakStage.Face(new Vector3(note.transform.position.x - 0.5f, -0.65f, note.transform.position.z - 0.9f), note.transform.position);
         Stage.Run("key", "E 1");
         Assert.True(bus.NoteTaken.Value);
         Assert.Contains("Durak 3 panosu", Stage.Screen);
@@ -455,17 +437,17 @@ public class NightTests
     public void OnTheThirdNightAnUncountedRiderAppearsInABackSeatAndIsRemoved()
     {
         var bus = Round(3, p => p[2] == EpisodeType.Lineside, out _);
-        LookFrom(new Vector3(0.3f, 0.05f, 4f), new Vector3(0.3f, 1.6f, 8f));
+        SonDurakStage.Face(new Vector3(0.3f, 0.05f, 4f), new Vector3(0.3f, 1.6f, 8f));
         bus.ServerTeleport(BusState.StopDistance(1) + 100f, 2);
         bus.Speed.Value = 9f;
-        Until(() => Passenger.All.Count == 1, 3f);
+        Stage.Until(() => Passenger.All.Count == 1, 3f);
         var rider = Passenger.All[0];
         Assert.True(Traits.Has(rider.TraitBits.Value, Trait.Uninvited));
         Assert.True(rider.SeatIndex >= BusBuilder.SeatCount / 2);
         Assert.Equal(0, bus.Boarded.Value);
 
         var seat = BusBuilder.SeatPosition(rider.SeatIndex);
-        LookFrom(BusBuilder.AisleAt(seat.z) + new Vector3(0f, 0.05f, 0.6f), seat + Vector3.up * 0.9f);
+        SonDurakStage.Face(BusBuilder.AisleAt(seat.z) + new Vector3(0f, 0.05f, 0.6f), seat + Vector3.up * 0.9f);
         Stage.Run("press", "G");
         Assert.Equal(1, bus.MimicsCaught.Value);
         Assert.Contains("O BİZDEN DEĞİLDİ", Stage.Screen);

@@ -131,12 +131,17 @@ public class OnlineTests
         Stage.Run("press", "M");
         Assert.Contains("Mikrofon: AÇIK [M]", Stage.Screen);
         Assert.False(VivoxService.Instance.inputMuted);
+        Stage.Run("press", "M");                         // left muted: the next room opens with it on
         Stage.Run("press", "Escape");
         Stage.Run("click", "ANA MENÜYE DÖN");
         Assert.Empty(VivoxService.Instance.channels);
         Assert.DoesNotContain(MultiplayerService.Sessions, s => s.Id == id);
         Stage.Run("frames", "2");
-        Assert.Contains("OYNA", Stage.Screen);
+        Stage.Run("click", "OYNA");
+        Stage.Run("frames", "2");
+        Stage.Run("click", "ODA KUR");
+        Assert.Contains("Mikrofon: AÇIK [M]", Stage.Screen);
+        Assert.False(VivoxService.Instance.inputMuted);
     }
 
     // A fresh start, through the title page to the play page (its room list fetched).

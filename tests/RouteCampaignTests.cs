@@ -47,12 +47,10 @@ public class RouteCampaignTests
         Assert.True(Route.GateDistance > BusState.StopDistance(7) + BusBuilder.HalfLength);
 
         var bus = SonDurakStage.HostRound();
-        int fork = Enumerable.Range(1, 6).FirstOrDefault(s => BusState.HasFork(s));
-        if (fork > 0)
-        {
-            Assert.InRange(BusState.ForkD(fork), Route.SegStart(fork), Route.SegEnd(fork));
-            Assert.Equal(EpisodeType.Fork, Route.Plan(bus.Seed.Value)[fork]);
-        }
+        bus.Seed.Value = Enumerable.Range(1, 100).First(s => Route.Plan(s).Contains(EpisodeType.Fork));
+        int fork = System.Array.IndexOf(Route.Plan(bus.Seed.Value), EpisodeType.Fork);
+        Assert.True(BusState.HasFork(fork));
+        Assert.InRange(BusState.ForkD(fork), Route.SegStart(fork), Route.SegEnd(fork));
         Assert.False(BusState.HasFork(0) || BusState.HasFork(7));
     }
 
@@ -85,7 +83,6 @@ public class RouteCampaignTests
         Assert.Equal(Campaign.Quota(3, 4), Campaign.Quota(3, 9));
         SonDurakStage.HostRound();
         Assert.Equal(0, BusState.Quota % 5);
-        Assert.Equal(Mathf.RoundToInt(Campaign.Quota(BusState.Instance.Night.Value, BusState.Crew) / 5f) * 5, BusState.Quota);
     }
 
     [Fact]

@@ -68,6 +68,23 @@ static class SonDurakStage
         Stage.Run("frames", "1");
     }
 
+    /// <summary>Stands the local player at 'at' (null: where it stands) and turns the view onto 'target' with the mouse.</summary>
+    public static SonDurak.PlayerController Face(Vector3? at, Vector3 target)
+    {
+        var me = SonDurak.PlayerController.Local;
+        Stage.Run("frames", "1");   // a seat or the wheel just left puts the player down first
+        if (at != null)
+        {
+            var cc = me.GetComponent<CharacterController>();
+            cc.enabled = false;
+            me.transform.position = at.Value;
+            cc.enabled = true;
+        }
+        Stage.Run("frames", "2");
+        LookAt(target);
+        return me;
+    }
+
     /// <summary>From the start: host a local room through the play page and start the round with Enter.</summary>
     public static SonDurak.BusState HostRound()
     {

@@ -51,12 +51,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            var go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.keepOnLoad = true;
-        }
-
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -126,7 +120,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-        internal bool keepOnLoad, isPrefab;
+        internal bool isPrefab;
         private bool awake;
         public Transform transform { get; private set; }
         public bool activeSelf { get; internal set; } = true;
@@ -466,11 +460,10 @@ namespace UnityEngine
         public const float FrameTime = 1f / 60f;
         public static float time { get; internal set; }
         public static double timeAsDouble => time;
-        public static float deltaTime => FrameTime * timeScale;
+        public static float deltaTime => FrameTime;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime => FrameTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 

@@ -663,27 +663,6 @@ namespace UnityEngine
             colors = (GradientColorKey[])colorKeys.Clone();
             this.alphaKeys = alphaKeys;
         }
-
-        // Linear blend between the keys around t; keys are in time order.
-        public Color Evaluate(float t)
-        {
-            Color c = colors[0].color;
-            for (int i = 1; i < colors.Length; i++)
-            {
-                if (t <= colors[i - 1].time) break;
-                float span = colors[i].time - colors[i - 1].time;
-                c = Color.Lerp(colors[i - 1].color, colors[i].color, span > 0f ? (t - colors[i - 1].time) / span : 1f);
-            }
-            float a = alphas[0].alpha;
-            for (int i = 1; i < alphas.Length; i++)
-            {
-                if (t <= alphas[i - 1].time) break;
-                float span = alphas[i].time - alphas[i - 1].time;
-                a = Mathf.Lerp(alphas[i - 1].alpha, alphas[i].alpha, span > 0f ? (t - alphas[i - 1].time) / span : 1f);
-            }
-            c.a = a;
-            return c;
-        }
     }
 
     public class AnimationCurve
@@ -704,18 +683,5 @@ namespace UnityEngine
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(timeStart, valueStart, timeEnd, valueEnd, 0f);
-
-        public float Evaluate(float time)
-        {
-            int n = times.Length;
-            if (time <= times[0]) return values[0];
-            if (time >= times[n - 1]) return values[n - 1];
-            int i = 1;
-            while (times[i] < time) i++;
-            float dt = times[i] - times[i - 1];
-            float s = (time - times[i - 1]) / dt, s2 = s * s, s3 = s2 * s;
-            return (2f * s3 - 3f * s2 + 1f) * values[i - 1] + (s3 - 2f * s2 + s) * dt * tangents[i - 1]
-                + (-2f * s3 + 3f * s2) * values[i] + (s3 - s2) * dt * tangents[i];
-        }
     }
 }

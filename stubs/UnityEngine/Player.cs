@@ -120,10 +120,10 @@ namespace UnityEngine
             SceneManagement.SceneManager.EndFrame();
         }
 
-        /// <summary>Destroys every object that is not kept by DontDestroyOnLoad (scene unload).</summary>
+        /// <summary>Destroys every root object (scene unload).</summary>
         public static void UnloadScene()
         {
-            foreach (var go in GameObject.live.Where(g => g.transform.parent == null && !g.keepOnLoad).ToList())
+            foreach (var go in GameObject.live.Where(g => g.transform.parent == null).ToList())
                 go.DestroyNow();
         }
 

@@ -74,7 +74,7 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => values[Shader.PropertyToID(name + "_Scale")] = value;
         public void SetTextureOffset(string name, Vector2 value) => values[Shader.PropertyToID(name + "_Offset")] = value;
 
-        private T Get<T>(string name, T fallback) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is T t ? t : fallback;
+        internal T Get<T>(string name, T fallback) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is T t ? t : fallback;
     }
 
     public sealed class MaterialPropertyBlock

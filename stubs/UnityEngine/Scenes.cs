@@ -1,7 +1,7 @@
 // Stand-in for Unity's SceneManagement and the screen settings.
 // Scenes are built in code: the start registers each with SceneManager.Register (build index 0, 1, ...).
 // LoadScene asks for a load; the frame loop performs it at the end of the frame (SceneManager.EndFrame):
-// every root GameObject not kept by DontDestroyOnLoad is destroyed, then the scene's build action runs.
+// every root GameObject is destroyed, then the scene's build action runs.
 using System;
 using System.Collections.Generic;
 

@@ -56,6 +56,7 @@ namespace SonDurak
 
                 inChannel = true;
                 Muted = false;
+                VivoxService.Instance.UnmuteInputDevice();
                 StatusText = "Mikrofon: AÇIK [M]";
             }
             catch (Exception e)

@@ -73,7 +73,7 @@ namespace SonDurak
         /// "pressed" for that frame too, so reading the key directly would toggle it straight back open.
         /// </summary>
         public static int ShopClosedFrame = -1;
-        static int vendingOpenedFrame;
+        static int vendingOpenedFrame, vendingClosedFrame = -1;
 
         public static void Chapter(string title)
         {
@@ -106,6 +106,7 @@ namespace SonDurak
 
         public static void OpenVending()
         {
+            if (VendingOpen || Time.frameCount == vendingClosedFrame) return;
             VendingOpen = true;
             vendingOpenedAt = Time.time;
             vendingOpenedFrame = Time.frameCount;
@@ -725,7 +726,7 @@ namespace SonDurak
                 return;
             }
             // [G] closes the panel, but not on the frame it was opened with [G].
-            if (Time.frameCount != vendingOpenedFrame && kb.gKey.wasPressedThisFrame) { VendingOpen = false; return; }
+            if (Time.frameCount != vendingOpenedFrame && kb.gKey.wasPressedThisFrame) { VendingOpen = false; vendingClosedFrame = Time.frameCount; return; }
             Key[] digits = { Key.Digit1, Key.Digit2, Key.Digit3, Key.Digit4, Key.Digit5, Key.Digit6, Key.Digit7 };
             for (int i = 0; i < digits.Length; i++)
             {
