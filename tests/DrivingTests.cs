@@ -238,12 +238,14 @@ public class DrivingTests : IDisposable
     }
 
     /// <summary>A seed whose route has a fork (the fork's segment out).</summary>
-    static int ForkSeed(out int seg)
+    /// <summary>New rounds are started, as Enter does in the garage, until one plans a fork (its obstacles and traffic
+    /// laid for that seed); the fork's segment.</summary>
+    static int ForkRound(BusState bus)
     {
-        for (int seed = 1; ; seed++)
+        for (int seg = -1; ; seg = Array.IndexOf(Route.Plan(bus.Seed.Value), EpisodeType.Fork))
         {
-            seg = Array.IndexOf(Route.Plan(seed), EpisodeType.Fork);
-            if (seg > 0) return seed;
+            if (seg > 0) return seg;
+            bus.ServerStartRound();
         }
     }
 
@@ -261,8 +263,7 @@ public class DrivingTests : IDisposable
     public void AtTheForkTheRoadTheRadioNamesLeadsOnToItsMapAndPays()
     {
         var bus = AtTheWheel();
-        int seed = ForkSeed(out int seg);
-        bus.Seed.Value = seed;
+        int seg = ForkRound(bus), seed = bus.Seed.Value;
         BusState.ForkInfo(seed, seg, out int target, out _, out bool left, out _);
         bus.ServerTeleport(BusState.ForkD(seg) - 200f, seg);
         Stage.Run("frames", "3");
@@ -284,8 +285,7 @@ public class DrivingTests : IDisposable
     public void TheOtherRoadAtTheForkIsDarkUntilTheNextStopAndCosts()
     {
         var bus = AtTheWheel();
-        int seed = ForkSeed(out int seg);
-        bus.Seed.Value = seed;
+        int seg = ForkRound(bus), seed = bus.Seed.Value;
         BusState.ForkInfo(seed, seg, out _, out int wrong, out bool left, out _);
         DriveThroughFork(bus, seg, !left);
         Assert.Equal(1 << seg, bus.RouteDark.Value);
