@@ -237,16 +237,13 @@ public class DrivingTests : IDisposable
         Assert.Contains("feneri o şeyin yüzüne tuttu", Stage.Screen);
     }
 
-    /// <summary>A seed whose route has a fork (the fork's segment out).</summary>
     /// <summary>New rounds are started, as Enter does in the garage, until one plans a fork (its obstacles and traffic
     /// laid for that seed); the fork's segment.</summary>
     static int ForkRound(BusState bus)
     {
-        for (int seg = -1; ; seg = Array.IndexOf(Route.Plan(bus.Seed.Value), EpisodeType.Fork))
-        {
-            if (seg > 0) return seg;
-            bus.ServerStartRound();
-        }
+        int seg;
+        while ((seg = Array.IndexOf(Route.Plan(bus.Seed.Value), EpisodeType.Fork)) < 1) bus.ServerStartRound();
+        return seg;
     }
 
     /// <summary>From 60 m before the fork, drives through it keeping to the left or right lane.</summary>
