@@ -103,12 +103,8 @@ public class CrewTests : IDisposable
         bus.Distance.Value = BusState.StopDistance(0);
         Stage.Run("frames", "3");
         bus.DoorOpen.Value = true;
-        Passenger atDoor = null;
-        for (int i = 0; i < 40 && atDoor == null; i++)
-        {
-            Stage.Run("wait", "0.25");
-            atDoor = Passenger.All.FirstOrDefault(p => p.CurrentState == PassengerState.AtDoor);
-        }
+        Stage.Until(() => Passenger.All.Any(p => p.CurrentState == PassengerState.AtDoor), 15f);   // an old rider needs 11 s
+        var atDoor = Passenger.All.First(p => p.CurrentState == PassengerState.AtDoor);
         SonDurakStage.Face(new Vector3(0.2f, 0.05f, 3f), atDoor.transform.position + Vector3.up * 1.2f);
         Stage.Run("press", "E");
         Assert.Contains("BİLET  ·  " + atDoor.DisplayName, Stage.Screen);
