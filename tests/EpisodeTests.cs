@@ -234,10 +234,22 @@ public class EpisodeTests
         SonDurakStage.LookAt(point);
     }
 
+    static Transform SwitchBox() => UnityEngine.Object.FindObjectsByType<WorldItem>(FindObjectsSortMode.None).Single(w => w.transform.parent.name == "SalterKutusu").transform;
+
+    /// <summary>With the bus brought to the barrier, no coast hillside rock ("Yamac") stands within 3 m of the switch
+    /// box: the roadside keeps no room round it, so such a rock can bar the walk or the look.</summary>
+    static bool SwitchBoxClear(int seg)
+    {
+        BusState.Instance.ServerTeleport(Route.SegStart(seg) + 330f - 25f, seg);
+        Stage.Run("frames", "1");
+        var near = new Bounds(SwitchBox().position, new Vector3(6f, 100f, 6f));
+        return !UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None).Any(r => r.transform.parent?.name == "Yamac" && r.bounds.Intersects(near));
+    }
+
     [Fact]
     public void CrossingBarrierHoldsTheBusTheGhostTrainPassesAndTheSwitchBoxLiftsTheBarrierSoTheBusCrosses()
     {
-        var bus = Begin(EpisodeType.Crossing, 140f, out int seg, accept: _ => D.Mode.Value == 0);
+        var bus = Begin(EpisodeType.Crossing, 140f, out int seg, accept: s => D.Mode.Value == 0 && SwitchBoxClear(s));
         float rails = Route.SegStart(seg) + 330f;
         Assert.Contains("tren çanı", Stage.Screen);
         bus.ServerTeleport(rails - 25f, seg);
@@ -252,8 +264,7 @@ public class EpisodeTests
         Assert.Equal(rails - 9.6f, bus.Distance.Value, 2);
 
         Stage.Run("press", "F");
-        var box = UnityEngine.Object.FindObjectsByType<WorldItem>(FindObjectsSortMode.None).Single(w => w.transform.parent.name == "SalterKutusu");
-        WalkTo(box.transform.position, 1.4f);
+        WalkTo(SwitchBox().position, 1.4f);
         Assert.True(Me.IsOutside);
         Assert.Contains("BARİYERİ KALDIR", Me.CurrentPrompt);
         Stage.Run("key", "E 3.2");
