@@ -111,7 +111,7 @@ public class CrewTests : IDisposable
         Stage.Run("press", "R");
         Assert.Equal(PassengerState.Boarding, atDoor.CurrentState);
 
-        var seated = Seated(4);
+        var seated = Seated(atDoor.SeatIndex == 4 ? 5 : 4);   // not the seat the accepted rider took
         SonDurakStage.Face(new Vector3(0f, 0.05f, 0.3f), seated.transform.position + Vector3.up * 0.9f);
         Stage.Run("press", "E");
         Assert.Contains(seated.DisplayName + ": \"", Stage.Screen);

@@ -266,7 +266,9 @@ public class EpisodeTests
         Stage.Run("press", "F");
         WalkTo(SwitchBox().position, 1.4f);
         Assert.True(Me.IsOutside);
-        Assert.Contains("BARİYERİ KALDIR", Me.CurrentPrompt);
+        Stage.Run("wait", "0.5");                                                // bakış yürüyüşten durulsun
+        SonDurakStage.LookAt(SwitchBox().position);
+        Stage.Until(() => Me.CurrentPrompt.Contains("BARİYERİ KALDIR"), 1f, "W");  // önünde bir çit varsa ona dek
         Stage.Run("key", "E 3.2");
         Assert.Equal(5, D.Stage.Value);
         Assert.True(bus.ServerBarrierD < 0f);
