@@ -296,6 +296,23 @@ public class DrivingTests : IDisposable
     }
 
     [Fact]
+    public void ANewRoundOnAnotherMapLeavesNoRoadsideOfTheLastBesideTheBus()
+    {
+        var bus = SonDurakStage.HostRound();
+        bool rocks() => UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None).Any(r => r.transform.parent?.name == "Yamac");
+        bus.Map.Value = 3;
+        bus.ServerTeleport(176f, 0);
+        Stage.Run("frames", "2");
+        Assert.True(rocks());
+        bus.Damage.Value = 100f;
+        Stage.Run("frames", "2");
+        Stage.Run("press", "Enter");
+        Stage.Run("frames", "2");
+        Assert.Equal(0, bus.Map.Value);
+        Assert.False(rocks());
+    }
+
+    [Fact]
     public void RunningIntoACarCostsDamageAndCash()
     {
         var bus = AtTheWheel();

@@ -286,9 +286,8 @@ namespace SonDurak
                 int perSide = sc.items.Count / sides;
                 if (!active)
                 {
-                    if (sc.items.Count > 0 && sc.items[0].gameObject.activeSelf || sc.items.Count > 1 && sc.items[sc.items.Count - 1].gameObject.activeSelf)
-                        foreach (var it in sc.items)
-                            if (it.gameObject.activeSelf) it.gameObject.SetActive(false);
+                    foreach (var it in sc.items)
+                        if (it.gameObject.activeSelf) it.gameObject.SetActive(false);
                     continue;
                 }
                 int baseSlot = Mathf.FloorToInt((D - sc.behind) / sc.gap);
