@@ -78,6 +78,14 @@ public class MenuTests : IDisposable
     {
         Title();
         Stage.Run("click", "AYARLAR");
+        foreach (string row in new[] { "Çözünürlük", "Ekran modu" })
+        {
+            ClickRow(row, "›");
+            ClickRow(row, "‹");                       // stepped back to the current one: nothing left to apply
+        }
+        Assert.Contains("1920 x 1080", Stage.Screen);
+        Assert.Contains("Kenarlıksız tam ekran", Stage.Screen);
+        Assert.DoesNotContain("UYGULA", Stage.Screen);
         ClickRow("Dikey senkron (VSync)", "AÇIK");
         Stage.Run("frames", "1");
         Assert.Contains("Kare hızı sınırı", Stage.Screen);

@@ -232,7 +232,9 @@ namespace SonDurak
 
         public void ServerSetObjective(string text)
         {
-            Objective.Value = new FixedString128Bytes(text.Length > 120 ? text.Substring(0, 120) : text);
+            if (text.Length > 120) text = text.Substring(0, 120);
+            while (System.Text.Encoding.UTF8.GetByteCount(text) > 125) text = text.Substring(0, text.Length - 1);   // FixedString128Bytes: 125 bayt
+            Objective.Value = new FixedString128Bytes(text);
         }
 
         // ---- ortak yardımcılar ----

@@ -298,7 +298,7 @@ namespace SonDurak
                         Count = 30,
                         FilterOptions = new List<FilterOption>
                         {
-                            new FilterOption(FilterField.AvailableSlots, "0", FilterOperation.GreaterOrEqual)
+                            new FilterOption(FilterField.AvailableSlots, "1", FilterOperation.GreaterOrEqual)
                         },
                         SortOptions = new List<SortOption>
                         {

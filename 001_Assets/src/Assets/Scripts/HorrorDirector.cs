@@ -787,19 +787,20 @@ namespace SonDurak
         private IEnumerator HandprintRoutine(Vector3 pos, int side, int n)
         {
             Material mat = MatLib.Cutout("handprint", Color.white, 0.15f, 0.5f);
+            var mine = new List<GameObject>();
             for (int i = 0; i < n; i++)
             {
                 Vector3 p = pos + new Vector3(side * -0.06f, Random.Range(-0.35f, 0.35f), Random.Range(-0.6f, 0.6f));
                 var go = MatLib.Quad(null, p, new Vector2(0.22f, 0.22f), mat, side < 0 ? 90f : -90f, "ElIzi");
                 go.transform.Rotate(0f, 0f, Random.Range(-25f, 25f), Space.Self);
-                handprints.Add(go);
+                handprints.Add(go); mine.Add(go);
                 if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("knock", p, 0.35f, 0.6f, 10f);
                 yield return new WaitForSeconds(Random.Range(0.25f, 0.55f));
             }
             yield return new WaitForSeconds(25f);
-            foreach (var go in handprints)
+            foreach (var go in mine)
                 if (go != null) Destroy(go);
-            handprints.Clear();
+            handprints.RemoveAll(mine.Contains);   // yalnız bu rutinin izleri
         }
 
         public void LocalRearWindowSmash()

@@ -53,6 +53,22 @@ public class LaserWall : NetworkBehaviour
         }
     }
 
+    private void OnTriggerExit(
+        Collider other)
+    {
+        PlayerMovement player =
+            other.GetComponentInParent<PlayerMovement>();
+
+        if (player == null)
+            return;
+
+        NetworkObject networkObject =
+            player.GetComponent<NetworkObject>();
+
+        if (networkObject != null)
+            processedPlayers.Remove(networkObject.NetworkObjectId);
+    }
+
     private void HandlePlayer(
         PlayerMovement player)
     {

@@ -513,11 +513,11 @@ namespace SonDurak
                         ? $"{resolutions[curRes].width} x {resolutions[curRes].height} @ {Mathf.RoundToInt((float)resolutions[curRes].refreshRateRatio.value)}Hz"
                         : $"{Screen.width} x {Screen.height}";
                     int newRes = Selector(ref yy, lx, vx, vw, "Çözünürlük", curLabel, curRes, resolutions.Length);
-                    if (newRes != FindCurrentResolution(resolutions)) pendingResolution = newRes;
+                    pendingResolution = newRes != FindCurrentResolution(resolutions) ? newRes : -1;
 
                     int curWin = pendingWindow >= 0 ? pendingWindow : GameSettings.WindowMode;
                     int newWin = Selector(ref yy, lx, vx, vw, "Ekran modu", GameSettings.WindowModeNames[curWin], curWin, GameSettings.WindowModeNames.Length);
-                    if (newWin != GameSettings.WindowMode) pendingWindow = newWin;
+                    pendingWindow = newWin != GameSettings.WindowMode ? newWin : -1;
 
                     if (pendingResolution >= 0 || pendingWindow >= 0)
                     {

@@ -36,7 +36,7 @@ namespace SonDurak
             for (int i = s.Length - 1; i >= 0; i--)
             {
                 if (Vowels.IndexOf(s[i]) >= 0)
-                    return char.ToLowerInvariant(s[i]);
+                    return s[i] == 'I' ? 'ı' : char.ToLowerInvariant(s[i]);
             }
             return 'e';
         }

@@ -15,6 +15,7 @@ public class Trash : NetworkBehaviour
     [SerializeField] private float knockbackMultiplier = 2f;
     [SerializeField] private float maxKnockbackForce = 20f;
     private Rigidbody rb;
+    private Vector3 lastVelocity;
 
     public TrashType Type => trashType;
 
@@ -32,6 +33,11 @@ public class Trash : NetworkBehaviour
 
         rb.AddForce(Vector3.up * upwardForce, ForceMode.Impulse);
     }
+
+    private void FixedUpdate()
+    {
+        lastVelocity = rb.linearVelocity; // the velocity before a collision rebounds it
+    }
     private void OnCollisionEnter(Collision collision)
     {
         if (!IsServer)
@@ -42,7 +48,7 @@ public class Trash : NetworkBehaviour
         if (player == null)
             return;
 
-        Vector3 hitVelocity = rb.linearVelocity;
+        Vector3 hitVelocity = lastVelocity;
 
         if (hitVelocity.sqrMagnitude < 0.01f)
             return;

@@ -11,6 +11,7 @@ namespace SonDurak
         public const int HiddenLayer = 30;
         Camera inner, side;
         RenderTexture innerRt, sideRt;
+        readonly System.Collections.Generic.List<Material> mirrorMats = new System.Collections.Generic.List<Material>();
         int frame;
 
         void Start()
@@ -35,6 +36,7 @@ namespace SonDurak
             rt = new RenderTexture(w, h, 16) { filterMode = FilterMode.Point, name = name + "RT" };
             // Aynadaki dünya, gerçek dikiz aynası gibi yatayı ters çevirir.
             var mirrorMat = MatLib.Unique(Color.white);
+            mirrorMats.Add(mirrorMat);
             mirrorMat.mainTexture = rt;
             if (mirrorMat.HasProperty("_BaseMap")) mirrorMat.SetTexture("_BaseMap", rt);
             mirrorMat.mainTextureScale = new Vector2(-1, 1);
@@ -94,8 +96,9 @@ namespace SonDurak
 
         void OnDestroy()
         {
-            if (innerRt != null) innerRt.Release();
-            if (sideRt != null) sideRt.Release();
+            if (innerRt != null) { innerRt.Release(); Destroy(innerRt); }
+            if (sideRt != null) { sideRt.Release(); Destroy(sideRt); }
+            foreach (var m in mirrorMats) Destroy(m);
         }
     }
 }

@@ -143,7 +143,7 @@ namespace SonDurak
                     {
                         D.EventRpc((int)Type, 3, new Vector3(0f, 1.4f, -6.2f), 0f);
                         pos = new Vector3(side * 3f, -0.7f, -6f);
-                        SetMode(f >= 0.55f ? 6 : 2, 0f);
+                        SetMode(2, 0f);   // yanımıza döner; f >= 0.55 ise oradan yine tavana çıkar
                         attackCooldown = 18f;
                     }
                     break;

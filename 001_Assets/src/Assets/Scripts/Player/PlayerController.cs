@@ -173,6 +173,7 @@ namespace SonDurak
                 Local = this;
                 string n = GameBootstrap.Instance != null ? GameBootstrap.Instance.PlayerName : "Oyuncu";
                 if (n.Length > 12) n = n.Substring(0, 12);
+                while (System.Text.Encoding.UTF8.GetByteCount(n) > 29) n = n.Substring(0, n.Length - 1);   // FixedString32Bytes: 29 bayt
                 PlayerName.Value = n;
                 var camGo = new GameObject("OyuncuKamera");
                 camGo.tag = "MainCamera";

@@ -1128,7 +1128,7 @@ namespace SonDurak
         // ---------- Toasts and radio subtitles ----------
         void DrawToasts(float w, float h)
         {
-            float y = h - 210f;
+            float y = h - 210f, subY = h - 290f;
             for (int i = toasts.Count - 1; i >= 0; i--)
             {
                 var t = toasts[i];
@@ -1139,8 +1139,9 @@ namespace SonDurak
                 {
                     var sub = UiStyle.C(1043, sSub, () => new GUIStyle(sSub));
                     sub.normal.textColor = new Color(0.95f, 0.9f, 0.75f, a);
-                    Fill(new Rect(w / 2f - 520f, h - 290f, 1040f, 56f), new Color(0f, 0f, 0f, 0.5f * a));
-                    GUI.Label(new Rect(w / 2f - 510f, h - 290f, 1020f, 56f), t.text.Substring(6).Trim(), sub);
+                    Fill(new Rect(w / 2f - 520f, subY, 1040f, 56f), new Color(0f, 0f, 0f, 0.5f * a));
+                    GUI.Label(new Rect(w / 2f - 510f, subY, 1020f, 56f), t.text.Substring(6).Trim(), sub);
+                    subY -= 62f;   // eski altyazı yenisinin üstünde
                 }
                 else
                 {

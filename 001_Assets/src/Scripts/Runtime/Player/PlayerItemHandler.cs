@@ -67,7 +67,7 @@ public class PlayerItemHandler : NetworkBehaviour
 
         if (pickupAction.action.WasPressedThisFrame())
         {
-            if (nearbyBox != null)
+            if (nearbyBox != null && heldItem.Value.TryGet(out _))
             {
                 TrySubmit();
             }

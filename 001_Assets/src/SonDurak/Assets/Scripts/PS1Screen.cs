@@ -120,6 +120,8 @@ namespace SonDurak
             if (screenMaterial != null) { mat = new Material(screenMaterial); image.material = mat; }
         }
 
+        void OnDestroy() { if (mat != null) Destroy(mat); }
+
         void LateUpdate()
         {
             var ps1 = PS1Camera.Current;

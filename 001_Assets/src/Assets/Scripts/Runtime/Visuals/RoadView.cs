@@ -289,7 +289,7 @@ namespace SonDurak
                     {
                         for (int p = 0; p < 3; p++)
                         {
-                            float mz = p == 2 ? 1.2f : (p == 1 ? x + 0.3f : x + 1.4f);
+                            float mz = p == 2 ? x + 1.2f : (p == 1 ? x + 0.3f : x + 1.4f);
                             var rigp = Figure(ev.root, new Vector3(mz, p < 2 ? -0.63f : -0.73f, p * 160f),
                                 -90f + (p == 2 ? -90f : 0f), look, 1.76f, p == 0 ? "waving" : "idle");
                             if (rigp != null)

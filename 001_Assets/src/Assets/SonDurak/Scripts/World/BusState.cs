@@ -248,7 +248,7 @@ namespace SonDurak
             float mul = Difficulty.DamageMul(Diff.Value);
             if (Damage.Value > diffDamageSeen + 0.001f && mul != 1f)
                 Damage.Value = Mathf.Min(100f, diffDamageSeen + (Damage.Value - diffDamageSeen) * mul);
-            diffDamageSeen = Damage.Value;
+            diffDamageSeen = lastDamage = Damage.Value;   // zırh bu artışı bir daha azaltmasın
         }
 
         [Rpc(SendTo.ClientsAndHost)]
