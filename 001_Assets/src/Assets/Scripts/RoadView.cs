@@ -1,418 +1,415 @@
+using System;
+using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace SonDurak
 {
+    /// <summary>
+    /// The endless road beside the bus, set in one of five environments picked per night
+    /// (city, forest, industrial, coast, village). World origin tracks the bus.
+    /// </summary>
     public partial class RoadView : MonoBehaviour
     {
-        void UpdateRoadEvents(float D)
-        {
-            float T = Time.time;
-            bool blink = Mathf.Repeat(T, 0.9f) < 0.45f;
-            for (int ei = 0; ei < roadEvents.Count; ei++)
-            {
-                var e = roadEvents[ei];
-                if (e.root == null) continue;
-                float rel = e.abs - D;
-                float aheadLimit = e.type == 8 ? 40f : 20f;
-                float extraBehind = e.type == 3 ? 330f : 0f;
-                bool show = rel > -Behind - extraBehind && rel < Ahead + aheadLimit && (!IsDark(e.abs) || e.type == 4 || e.type == 6);
-                if (e.root.gameObject.activeSelf != show)
-                {
-                    e.root.gameObject.SetActive(show);
-                    if (show && e.loop != null) e.loop.Play();
-                }
-                if (!show) continue;
-                e.root.localPosition = new Vector3(0f, 0f, rel);
-                if (e.loop != null)
-                    e.loop.volume = Mathf.MoveTowards(e.loop.volume, (e.stage == 9 ? 0f : 0.8f) * GameSettings.Sfx, Time.deltaTime);
-                switch (e.type)
-                {
-                    case 0:
-                        foreach (var b in e.blinks) if (b != null) b.sharedMaterial = blink ? amberOn : amberOff;
-                        foreach (var l in e.lights) if (l != null) l.enabled = blink;
-                        if (e.rigs.Count > 0 && e.rigs[0] != null)
-                        {
-                            var ch = e.rigs[0];
-                            if (rel < 32f && e.stage == 0)
-                            {
-                                e.stage = 1;
-                                ch.Anim.Play("idle", 0.4f, 1f);
-                            }
-                            if (e.stage == 1)
-                                LookAtBus(ch, Mathf.Clamp01((32f - rel) / TileLen), rel < TileLen ? 25f : 0f);
-                            if (rel < 3f && e.stage == 1)
-                            {
-                                e.stage = 2;
-                                ch.Root.SetActive(false);
-                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("whispers", new Vector3(1.8f, 1.5f, 0f), 0.6f, 0.8f, TileLen);
-                            }
-                        }
-                        break;
-                    case 1:
-                        foreach (var b in e.blinks) if (b != null) b.sharedMaterial = blink ? amberOn : amberOff;
-                        foreach (var l in e.lights) if (l != null) l.intensity = blink ? 2f : 0.2f;
-                        if (e.rigs.Count > 0 && e.rigs[0] != null)
-                        {
-                            var ch = e.rigs[0];
-                            LookAtBus(ch, Mathf.Clamp01((60f - Mathf.Abs(rel - 18f)) / 30f));
-                            if (rel < 25f && e.stage == 0)
-                            {
-                                e.stage = 1;
-                                ch.Anim.PlayOnce("point", 0.2f);
-                            }
-                        }
-                        break;
-                    case 2: // yanıp-sönen ışık
-                        for (int i = 0; i < e.blinks.Count; i++)
-                            if (e.blinks[i] != null)
-                                e.blinks[i].enabled = i == 1 ? Mathf.PerlinNoise(T * 8f, i) > 0.4f : i != 2;
-                        if (e.lights.Count > 0) e.lights[0].intensity = Mathf.PerlinNoise(T * 8f, 1f) > 0.4f ? 2.2f : 0.6f;
-                        if (e.rigs.Count > 0 && e.rigs[0] != null) LookAtBus(e.rigs[0], 1f, rel < 0f ? 30f : 0f);
-                        break;
-                    case 3:
-                        for (int i = 0; i < e.rigs.Count; i++)
-                        {
-                            var ch = e.rigs[i];
-                            if (ch == null || !ch.Root.activeSelf) continue;
-                            float lr = rel + i * 160f;
-                            if (i < 2) LookAtBus(ch, Mathf.Clamp01((40f - lr) / 20f), i == 1 ? 20f : 0f);
-                            else ch.HeadExtra = Quaternion.Euler(10f, 0f, 35f);
-                            if (i == 2 && lr < 9f)
-                            {
-                                ch.Root.SetActive(false);
-                                HorrorDirector.FlickerUntil = Mathf.Max(HorrorDirector.FlickerUntil, T + 1.2f);
-                                if (PS1Screen.Instance != null) PS1Screen.Instance.Fear = Mathf.Max(PS1Screen.Instance.Fear, 0.9f);
-                                if (SoundFx.Instance != null)
-                                {
-                                    SoundFx.Instance.PlayUINamed("sub_boom", 0.8f);
-                                    SoundFx.Instance.PlayNamed("whispers", new Vector3(0f, 1.6f, 1f), 0.8f, 0.7f, TileLen);
-                                }
-                            }
-                            else if (i < 2 && lr < -6f) ch.Root.SetActive(false);
-                        }
-                        break;
-                    case 4:
-                    {
-                        bool on = Mathf.Repeat(T, 0.5f) < 0.25f;
-                        if (e.lights.Count == 2) { e.lights[0].enabled = on; e.lights[1].enabled = !on; }
-                        if (e.blinks.Count == 2) { e.blinks[0].enabled = on; e.blinks[1].enabled = !on; }
-                        break;
-                    }
-                    case 5:
-                        if (e.lights.Count > 0) e.lights[0].enabled = Mathf.PerlinNoise(T * 6f, 3f) > 0.3f;
-                        if (rel < 4f && e.stage == 0)
-                        {
-                            e.stage = 9;
-                            if (e.loop != null) e.loop.Stop();
-                            if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("static_burst", new Vector3(1.4f, 1.4f, 0f), 0.6f, 1f, 15f);
-                        }
-                        break;
-                    case 6:
-                    {
-                        foreach (var p in e.parts)
-                            if (p != null) p.localScale = new Vector3(0.6f,
-                                0.8f + (Mathf.PerlinNoise(T * 7f, p.GetInstanceID() * 0.01f) * 0.5f), 1f);
-                        if (e.lights.Count > 0) e.lights[0].intensity = 1.8f + Mathf.PerlinNoise(T * 9f, 2f) * 1.2f;
-                        float wantT = (rel < 35f && rel > -25f) ? 1f : 0f;
-                        e.t = Mathf.MoveTowards(e.t, wantT, Time.deltaTime * 1.4f);
-                        foreach (var ch in e.rigs) LookAtBus(ch, e.t);
-                        break;
-                    }
-                    case 7:
-                        if (e.parts.Count > 0 && e.parts[0] != null)
-                        {
-                            var mouse = e.parts[0];
-                            CharacterRig rat = e.rigs.Count > 0 ? e.rigs[0] : null;
-                            if (e.stage == 0 && rel < 48f && rel > 15f)
-                            {
-                                e.stage = 1;
-                                if (rat != null) rat.Anim.SetSpeed(1.4f);
-                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("skitter", mouse.position, 1f, 0.8f, 60f);
-                            }
-                            if (e.stage == 1)
-                            {
-                                var lp = mouse.localPosition;
-                                lp.x -= 6.5f * Time.deltaTime;
-                                mouse.localPosition = lp;
-                                if (lp.x < -11f) { e.stage = 2; mouse.gameObject.SetActive(false); }
-                            }
-                        }
-                        break;
-                    case 8:
-                        if (e.rigs.Count > 0 && e.rigs[0] != null)
-                        {
-                            float gz = Mathf.Clamp01((40f - Mathf.Abs(rel)) / 40f);
-                            e.rigs[0].HeadExtra = Quaternion.Euler(12f * gz, -70f * gz, 0f);
-                            if (rel < TileLen && e.stage == 0)
-                            {
-                                e.stage = 1;
-                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("sub_boom", e.rigs[0].Root.transform.position + Vector3.up * 8f, 1f, 0.7f, 150f);
-                            }
-                        }
-                        break;
-                }
-            }
-        }
+        const float RoadY = -0.75f; // road surface under the bus wheels
+        const float Behind = 70f;   // GROUND geometry behind the bus
+        const float Ahead = 190f;   // GROUND geometry ahead
+        const float TileLen = 10f;  // ~one street block per tile
+        const float FloorH = 3.2f;  // height of one building storey
 
-        bool ForkBlocks(float abs, int side)
+        public const int MapCity = 0;
+        public const int MapForest = 1;
+        public const int MapIndustry = 2;
+        public const int MapCoast = 3;
+        public const int MapVillage = 4;
+        const int MaskForest = 2;
+        const int MaskIndustry = 4;
+        const int MaskCoast = 8;
+        const int MaskVillage = 16;
+
+        Transform sea;
+        Transform seaGlint;
+        Mesh pineMesh;
+
+        [NonSerialized] public Transform CrossingTrain;
+        [NonSerialized] public Transform[] CrossingArms;
+        [NonSerialized] public Renderer[] CrossingLamps;
+        [NonSerialized] public Light[] CrossingLights;
+        [NonSerialized] public AudioSource CrossingBell;
+        [NonSerialized] public Transform[] TrainWindowSpots;
+
+        Material lampRedOn, lampRedOff;
+        int lastSeed;
+        Material tailDim, tailBright, headOn, headOff;
+        public static Color? LampOverride;
+        public static bool TallBuildings;
+        Material bulbOn, bulbOff, fixtureOn, fixtureOff;
+        Transform gatePanel;
+        Light[] gateLights;
+        Font font;
+
+        // ================= Ambient road events =================
+        public const int RoadEventTypes = 9;
+
+        Material amberOn, amberOff, redOn, blueOn, darkGlass; // shared light materials
+        public static float FogBoostUntil;
+
+        Transform world;
+        int builtDark = -1;
+        Transform ghostStop;
+        Light ghostLight;
+
+        bool RoadEventBlocks(float abs, int side)
         {
-            if (forkNight < 0) return false;
-            for (int seg = 1; seg <= 6; seg++)
+            for (var i = 0; i < roadEvents.Count; i++)
             {
-                if (!BusState.HasFork(seg, 0)) continue;
-                float D = BusState.ForkD(seg);
-                if (abs < D - 170f || abs > D + 100f) continue;
-                if (Mathf.Abs(abs - (D - 40f)) < 5f) return true;
-                if (side > 0 && Mathf.Abs(abs - (D - 160f)) < 4f) return true;
-                if (side == ExitSide(seg) && abs > D - TileLen && abs < D + 96f) return true;
+                var reo = roadEvents[i];
+                if (reo.type != 2 && reo.type != 6) continue;
+                if (reo.side == side && Mathf.Abs(abs - reo.abs) < 20f) return true;
             }
             return false;
         }
 
-        int ExitSide(int seg)
+        void ClearRoadEvents()
         {
-            foreach (var v in forkVis) if (v.seg == seg) return v.exitLeft ? -1 : 1;
-            return -1;
+            foreach (var ev in roadEvents) if (ev.root) Destroy(ev.root.gameObject);
+            roadEvents.Clear();
         }
 
-        void ClearForks()
+        void BuildRoadEvents(int seed)
         {
-            foreach (var v in forkVis) if (v.root != null) Destroy(v.root.gameObject);
-            forkVis.Clear();
-        }
-
-        void BuildForks(int seed, int night)
-        {
-            ClearForks();
-            forkNight = night;
+            ClearRoadEvents();
             if (world == null) return;
-            if (font == null) font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-            float halfW = 5f;
-            var topChrome = MatLib.Tex("metal", new Vector2(1f, 4f), new Color(0.32f, 0.32f, 0.34f));
-            var asphalt2 = MatLib.Tex("asphalt", new Vector2(2f, 8f), new Color(0.35f, 0.35f, 0.38f));
+            amberOn = MatLib.Get(new Color(1f, 0.55f, 0.08f), 5f);
+            amberOff = MatLib.Get(new Color(0.25f, 0.15f, 0.05f), 0f);
+            redOn = MatLib.Get(new Color(1f, 0.08f, 0.05f), 6f);
+            blueOn = MatLib.Get(new Color(0.15f, 0.3f, 1f), 6f);
+            darkGlass = MatLib.Get(new Color(0.02f, 0.025f, 0.03f), 0f);
 
-            for (int seg = 1; seg <= 6; seg++)
+            // Deterministic per seed.
+            var plan = Route.Plan(seed);
+            var rr = new System.Random(seed ^ 0x2E7E11);
+            var bag = new List<int>();
+            for (int k = 0; k < RoadEventTypes; k++) bag.Add(k);
+            // Shuffle once, then deal in order, cycling the deck.
+            for (int i = bag.Count - 1; i > 0; i--)
             {
-                if (!BusState.HasFork(seg, 0)) continue;
-                BusState.ForkInfo(seed, seg, out int sa, out int sb, out bool mirE, out bool mirIns);
-                var root = new GameObject("Kavsak" + seg).transform;
-                root.SetParent(world, false);
-                Vector3 pylon0 = new Vector3(halfW + 1.7f, 0.35f, -160f);
-                MatLib.VisualMat(PrimitiveType.Cylinder, root, pylon0, new Vector3(0.1f, 1.1f, 0.1f), topChrome);
-                MatLib.Visual(PrimitiveType.Cube, root, pylon0 + Vector3.up * 1.5f, new Vector3(0.08f, 1.1f, 1.6f), new Color(0.95f, 0.75f, 0.1f), 0.5f, "KavsakUyari");
-                Label(root, "UyariYazi", "KAVŞAK\n150 m", pylon0 + new Vector3(-0.08f, 1.5f, 0), 0.05f, Color.black, -90);
-                MatLib.Visual(PrimitiveType.Cube, root, new Vector3(-0.25f, -0.63f, -35f), new Vector3(0.45f, 0.18f, Behind), new Color(0.85f, 0.7f, 0.1f), 0.25f, "Ada");
-                for (int i = 0; i < 6; i++)
-                    MatLib.Visual(PrimitiveType.Cube, root, new Vector3(-0.25f, -0.25f, -66f + i * 13f), new Vector3(0.12f, 0.6f, 0.12f), Color.white, 0.6f, "AdaDikme");
-                foreach (float xs in new[] { -1f, 1f })
-                    MatLib.SolidMat(PrimitiveType.Cube, root, new Vector3(xs * (halfW + 1.6f), 2.55f, -40f), new Vector3(0.35f, 6.6f, 0.35f), topChrome, "KopruAyak");
-                MatLib.VisualMat(PrimitiveType.Cube, root, new Vector3(0f, 5.55f, -40f),
-                    new Vector3(halfW * 2 + 3.6f, 0.35f, 0.35f), topChrome);
-                Color boardC = new Color(0.04f, 0.3f, 0.1f);
-                for (int board = 0; board < 2; board++)
+                int j = rr.Next(i + 1);
+                int sw = bag[i]; bag[i] = bag[j]; bag[j] = sw;
+            }
+            int deck = 0;
+            for (int i = 0; i < 7; i++)
+            {
+                if (plan[i] != EpisodeType.Lineside) continue;
+                float startAhead = Route.SegStart(i) + (i == 0 ? Behind : 80f);
+                float endAhead = Route.SegEnd(i) - 210f;
+                if (endAhead - startAhead < 60f) continue;
+                float span = endAhead - startAhead;
+                int count = span > 420f ? 2 : 1;
+                for (var q = 0; q < count; q++)
                 {
-                    bool sideCity = (board == 0) == mirE;
-                    bool sideLeft = board == 0;
-                    float xb = sideLeft ? -2.6f : 2.6f;
-                    string name = BusState.MapNames[sideCity || mirIns ? sa : sb];
-                    string txt = sideLeft ? "<< " + name : name + " >>";
-                    Color bg = boardC; Color fg = Color.white;
-                    if (!sideCity && mirIns)
+                    float abs = Mathf.Lerp(startAhead, endAhead, (q + 0.5f) / count + ((float)rr.NextDouble() - 0.5f) * 0.18f);
+                    if (Route.NoObstacles(seed, abs)) continue;
+                    int type = bag[deck++ % bag.Count];
+                    // The figures of type 3 stretch 330 m down the road; swap when they would overrun the segment.
+                    if (type == 3 && abs + 330f > endAhead + 60f) type = 4;
+                    TestLog.Log($"YOL OLAYI tür={type} m={abs:F0} ara={i}");
+                    try { roadEvents.Add(CreateRoadEvent(type, abs, rr)); }
+                    catch (Exception ex) { Debug.LogException(ex); }
+                }
+            }
+        }
+
+        // ---------------------- rigs ----------------------
+        /// <summary>A passenger figure playing the given animation; null when the character library is unavailable.</summary>
+        CharacterRig Figure(Transform parent, Vector3 local, float yaw, int look, float height, string anim,
+            Color? tint = null, float mix = 0.85f)
+        {
+            if (!CharacterLibrary.Available) return null;
+            var holder = new GameObject("Kisi").transform;
+            holder.SetParent(parent, false);
+            holder.localPosition = local;
+            holder.localRotation = Quaternion.Euler(0f, yaw, 0f);
+            var rig = CharacterRig.Spawn(CharacterLibrary.Passenger(look), holder, height);
+            if (rig == null) return null;
+            if (tint.HasValue) rig.Recolor(tint.Value, mix);
+            if (!rig.Anim.Play(anim, 0f, 1f, -1f)) rig.Anim.Play("idle", 0f, 1f, -1f);
+            return rig;
+        }
+
+        /// <summary>Blocky saloon car with flashers at the corners; returns them for blinking.</summary>
+        Transform SimpleCar(Transform parent, Vector3 local, float yaw, Color paint, out Renderer[] corners)
+        {
+            var car = new GameObject("YolArabasi").transform;
+            car.SetParent(parent, false);
+            car.localPosition = local;
+            car.localRotation = Quaternion.Euler(0f, yaw, 0f);
+            var paintMat = MatLib.Tex("metal", Vector2.one, paint);
+            MatLib.VisualMat(PrimitiveType.Cube, car, new Vector3(0f, -0.2f, 0f), new Vector3(1.9f, 0.8f, 4.2f), paintMat);
+            MatLib.VisualMat(PrimitiveType.Cube, car, new Vector3(0f, 0.4f, -0.3f), new Vector3(1.7f, 0.6f, 2.2f), paintMat);
+            MatLib.VisualMat(PrimitiveType.Cube, car, new Vector3(0f, 0.4f, -0.3f), new Vector3(1.72f, 0.45f, 2f), darkGlass);
+            for (int i = 0; i < 4; i++)
+                MatLib.Visual(PrimitiveType.Cylinder, car,
+                        new Vector3(i < 2 ? -0.9f : 0.9f, -0.4f, i % 2 == 0 ? 1.3f : -1.3f),
+                        new Vector3(0.7f, 0.12f, 0.7f), new Color(0.05f, 0.05f, 0.05f), 0f)
+                    .transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
+            corners = new Renderer[4];
+            for (int i = 0; i < 4; i++)
+                corners[i] = MatLib.VisualMat(PrimitiveType.Cube, car,
+                    new Vector3(i % 2 == 0 ? -0.8f : 0.8f, -0.05f, i < 2 ? 2.12f : -2.12f),
+                    new Vector3(0.22f, 0.14f, 0.05f), amberOff, "Dortlu").GetComponent<Renderer>();
+            return car;
+        }
+
+        Light PointLight(Transform parent, Vector3 local, Color c, float range, float intensity)
+        {
+            var go = new GameObject("OlayIsigi");
+            var l = go.AddComponent<Light>();
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = local;
+            l.type = LightType.Point;
+            l.color = c;
+            l.range = range;
+            l.intensity = intensity;
+            l.shadows = LightShadows.None;
+            return l;
+        }
+
+        AudioSource LoopSound(Transform parent, string clip, float vol, float maxDist)
+        {
+            var c = GameAssets.Clip(clip);
+            if (c == null) return null;
+            var go = new GameObject("OlaySesi_" + clip);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = new Vector3(0f, 1f, 0f);
+            var src = go.AddComponent<AudioSource>();
+            src.clip = c;
+            src.loop = true;
+            src.spatialBlend = 1f;
+            src.rolloffMode = AudioRolloffMode.Linear;
+            src.minDistance = 2f;
+            src.maxDistance = maxDist;
+            src.dopplerLevel = 0f; // the fire, the ring, the static: they do not move toward you
+            src.volume = vol * GameSettings.Sfx;
+            return src;
+        }
+
+        RoadEvent CreateRoadEvent(int type, float abs, System.Random r)
+        {
+            float x = 5f;
+            var ev = new RoadEvent { type = type, abs = abs, side = 1 };
+            ev.root = new GameObject("YolOlayi_" + type).transform;
+            ev.root.SetParent(world, false);
+            int look = r.Next(0, 1000);
+
+            switch (type)
+            {
+                case 0: // Park Memuru — waves on the verge beside a parked car with its flashers on
                     {
-                        txt = BusState.Mirror(txt);
-                        bg = new Color(0.06f, 0.24f, 0.09f);
-                        fg = new Color(1f, 0.82f, 0.8f);
-                        for (int i = 0; i < 5; i++)
-                            MatLib.Visual(PrimitiveType.Cube, root, new Vector3(xb - 1.8f + i * 0.85f, 3.4f - i % 3 * 0.12f, -40.05f),
-                                new Vector3(0.07f, 0.45f + i % 3 * 0.2f, 0.02f), new Color(0.45f, 0.02f, 0.01f), 0.2f, "Kan");
+                        var car = SimpleCar(ev.root, new Vector3(x + 0.7f, 0.08f, 0f),
+                            4f, Color.HSVToRGB((float)r.NextDouble(), 0.3f, 0.45f), out var corners);
+                        // Bonnet propped open.
+                        MatLib.Visual(PrimitiveType.Cube, car, new Vector3(0f, 0.6f, 1.6f),
+                            new Vector3(1.6f, 0.05f, 1.1f), new Color(0.2f, 0.2f, 0.22f)).transform.localRotation = Quaternion.Euler(-55f, 0f, 0f);
+                        ev.blinks.AddRange(corners);
+                        ev.lights.Add(PointLight(ev.root, new Vector3(x + 0.7f, 0.05f, 2.6f), new Color(1f, 0.55f, 0.1f), 7f, 1.6f));
+                        var rig = Figure(ev.root, new Vector3(x + 2.3f, -0.63f, 3.5f), -90f, look, 1.75f, "waving");
+                        if (rig != null) ev.rigs.Add(rig);
+                        break;
                     }
-                    MatLib.Visual(PrimitiveType.Cube, root, new Vector3(xb, 4.45f, -40f),
-                        new Vector3(4.6f, 1.7f, 0.12f), bg, 0.35f, board == 0 ? "SolTabela" : "SagTabela");
-                    Label(root, board == 0 ? "SolYazi" : "SagYazi", txt, new Vector3(xb, 4.45f, -40.08f), 0.075f, fg);
-                }
-                bool goLeft = ((seed ^ (seg * 31)) & 1) == 0;
-                float sx = goLeft ? 1f : -1f;
-                var exit = new GameObject("AyrilanYol").transform;
-                exit.SetParent(root, false);
-                exit.localPosition = new Vector3(sx * (-halfW + 1f), 0, -6f);
-                exit.localRotation = Quaternion.Euler(0f, sx * -17f, 0f);
-                MatLib.VisualMat(PrimitiveType.Cube, exit, new Vector3(sx * -3f, -0.69f, 45f), new Vector3(7f, 0.1f, 95f), asphalt2, "AyrilanAsfalt");
-                MatLib.Visual(PrimitiveType.Cube, exit, new Vector3(sx * -3f, -0.63f, 45f), new Vector3(0.15f, 0.01f, 95f), new Color(0.55f, 0.5f, 0.35f), 0.05f, "AyrilanCizgi");
-                for (int i = 0; i < 4; i++)
-                {
-                    float az = 15f + i * 22f;
-                    MatLib.VisualMat(PrimitiveType.Cylinder, exit, new Vector3(sx * -7.2f, 1.75f, az), new Vector3(0.14f, 2.5f, 0.14f), topChrome, "OluLamba");
-                    // kararmış ampul
-                    MatLib.Visual(PrimitiveType.Sphere, exit, new Vector3(sx * -6.4f, 4.15f, az), new Vector3(0.35f, 0.16f, 0.3f),
-                        new Color(0.15f, 0.1f, 0.06f), 0f, "OluAmpul");
-                }
-                root.gameObject.SetActive(false);
-                forkVis.Add(new ForkVis { seg = seg, root = root, exit = exit, exitLeft = goLeft });
+                case 1: // Pazarcı — cones among the roadworks, drifting from the verge toward the
+                        // lane line, and a dark figure beside them with a torch.
+                    {
+                        for (int c2 = 0; c2 < 9; c2++)
+                        {
+                            float z = -14f + c2 * 4f;
+                            float cx = Mathf.Lerp(x - 0.4f, x - 1.7f, Mathf.Clamp01(c2 / 3f));
+                            var cone = new GameObject("Koni").transform;
+                            cone.SetParent(ev.root, false);
+                            cone.localPosition = new Vector3(cx, 0f, z);
+                            var coneGo = MatLib.SolidMat(PrimitiveType.Cylinder, cone, new Vector3(0f, -0.4f, 0f),
+                                new Vector3(0.38f, 0.35f, 0.38f), MatLib.Get(new Color(1f, 0.45f, 0.05f), 0.5f), "Koni");
+                            MatLib.Visual(PrimitiveType.Cylinder, cone, new Vector3(0f, -0.3f, 0f),
+                                new Vector3(0.4f, 0.05f, 0.4f), Color.white, 0.8f);
+                            ev.parts.Add(coneGo.transform);
+                        }
+                        // barrier strip across the lane
+                        var strip = MatLib.Visual(PrimitiveType.Cube, ev.root, new Vector3(x - 1.2f, 0.15f, 20f),
+                            new Vector3(2.2f, 0.35f, 0.12f), new Color(0.9f, 0.9f, 0.9f), 0.2f).transform;
+                        for (int s = 0; s < 2; s++)
+                            ev.blinks.Add(MatLib.VisualMat(PrimitiveType.Sphere, strip,
+                                new Vector3(s == 0 ? -0.4f : 0.4f, 1.3f, 0f), new Vector3(0.12f, 0.6f, 1.6f), amberOff, "Lamba").GetComponent<Renderer>());
+                        ev.lights.Add(PointLight(ev.root, new Vector3(x - 1.2f, 0.85f, 19.5f), new Color(1f, 0.55f, 0.1f), 9f, 1.8f));
+                        // A dark worker holding a torch.
+                        var lrig = Figure(ev.root, new Vector3(x + 1.4f, -0.63f, -18f),
+                            -90f, look, 1.8f, "torch_idle", new Color(0.02f, 0.02f, 0.025f), 0.7f);
+                        if (lrig != null)
+                        {
+                            ev.rigs.Add(lrig);
+                            // Hi-vis vest drawn over it: dim but legible against the dark suit.
+                            MatLib.Visual(PrimitiveType.Cube, lrig.Root.transform, new Vector3(0f, 1.25f, 0.02f),
+                                new Vector3(0.42f, 0.45f, 0.26f), new Color(1f, 0.5f, 0.05f), 0.6f, "Yelek")
+                                .GetComponent<Renderer>().shadowCastingMode = ShadowCastingMode.Off;
+                        }
+                        break;
+                    }
+                case 2: // Gizli Personel — petrol station off the road: fluorescent strips, pumps,
+                    // lit shop, and an attendant standing statue-still.
+                    {
+                        var station = new GameObject("BenzinIstasyonu").transform;
+                        station.SetParent(ev.root, false);
+                        station.localPosition = new Vector3(x + 9f, 0f, 0f);
+                        var canopy = MatLib.Tex("facade_concrete", new Vector2(2f, 1f), new Color(0.55f, 0.55f, 0.55f));
+                        MatLib.VisualMat(PrimitiveType.Cube, station, new Vector3(0f, 3.65f, 0f), new Vector3(8f, 0.5f, 12f), canopy, "Saçak");
+                        foreach (float pz in new[] { -4.5f, 4.5f })
+                            MatLib.SolidMat(PrimitiveType.Cube, station, new Vector3(0f, 1.45f, pz),
+                                new Vector3(0.4f, 4.4f, 0.4f), canopy, "Ayak");
+                        for (int f = 0; f < 3; f++)
+                            ev.blinks.Add(MatLib.Visual(PrimitiveType.Cube, station,
+                                new Vector3(-1.5f + f * 1.5f, 3.35f, 0f), new Vector3(0.18f, 0.06f, 9f),
+                                new Color(0.85f, 1f, 0.9f), 3f, "Floresan").GetComponent<Renderer>()); // fluorescent strip
+                        foreach (float pz in new[] { -2f, 2f })
+                            MatLib.Visual(PrimitiveType.Cube, station, new Vector3(0f, 0.05f, pz),
+                                new Vector3(0.6f, 1.6f, 0.9f), new Color(0.5f, 0.08f, 0.06f), 0.15f, "Pompa");
+                        MatLib.VisualMat(PrimitiveType.Cube, station, new Vector3(7f, 0.95f, 0f), new Vector3(5f, 3.4f, 9f), canopy, "Dukkan");
+                        MatLib.Visual(PrimitiveType.Cube, station, new Vector3(4.47f, 0.85f, 0f), new Vector3(0.05f, 1.6f, 4f),
+                            new Color(1f, 0.85f, 0.45f), 1.6f, "Vitrin"); // the lit shop window
+                        var pGo = MatLib.Visual(PrimitiveType.Cube, station, new Vector3(-3.2f, 5.75f, -7f),
+                            new Vector3(0.2f, 1.6f, 2.8f), new Color(0.75f, 0.1f, 0.06f), 0.8f, "Tabela");
+                        Label(pGo.transform.parent, "PetrolYazi", "PETROL\n24 SAAT", new Vector3(-3.32f, 5.75f, -7f), 0.07f, Color.white, -90f);
+                        ev.lights.Add(PointLight(station, new Vector3(0f, 2.85f, 0f), new Color(0.85f, 1f, 0.9f), 13f, 2.2f));
+                        var att = Figure(station, new Vector3(4.85f, -0.7f, 0.6f), -90f, look, 1.72f, "idle",
+                            new Color(0.03f, 0.03f, 0.03f), 0.75f);
+                        if (att != null) { att.Anim.Freeze(); ev.rigs.Add(att); } // statue-still
+                        ev.loop = LoopSound(station, "light_buzz", 0.6f, 25f);
+                        break;
+                    }
+                case 3: // Yol Kardeşliği — three figures along the verge: one raising a hand as the bus
+                        // passes, one still, one dark and frozen with its back turned.
+                    {
+                        for (int p = 0; p < 3; p++)
+                        {
+                            float mz = p == 2 ? x + 1.2f : (p == 1 ? x + 0.3f : x + 1.4f);
+                            var rigp = Figure(ev.root, new Vector3(mz, p < 2 ? -0.63f : -0.73f, p * 160f),
+                                -90f + (p == 2 ? -90f : 0f), look, 1.76f, p == 0 ? "waving" : "idle");
+                            if (rigp != null)
+                            {
+                                if (p == 2) { rigp.Recolor(new Color(0.02f, 0.02f, 0.02f), 0.55f); rigp.Anim.Freeze(); }
+                                ev.rigs.Add(rigp);
+                            }
+                        }
+                        break;
+                    }
+                case 4: // Maske Takmış Mahalleli — a police saloon parked on the opposite verge, beacons
+                        // flashing, door open, radio static.
+                    {
+                        ev.side = -1;
+                        var car = SimpleCar(ev.root, new Vector3(-(x + 0.6f), 0.08f, 0f), 172f,
+                            new Color(0.85f, 0.85f, 0.88f), out var corners);
+                        MatLib.Visual(PrimitiveType.Cube, car, new Vector3(0f, -0.2f, 0f), new Vector3(1.92f, 0.25f, 4.22f), new Color(0.05f, 0.08f, 0.3f));
+                        MatLib.Visual(PrimitiveType.Cube, car, new Vector3(1.4f, 0f, 0.7f), new Vector3(0.05f, 0.7f, 1.1f), new Color(0.85f, 0.85f, 0.88f)).transform.localRotation = Quaternion.Euler(0f, -50f, 0f);
+                        // Lightbar on the roof — red left, blue right.
+                        ev.blinks.Add(MatLib.VisualMat(PrimitiveType.Cube, car, new Vector3(-0.35f, 0.77f, -0.3f), new Vector3(0.5f, 0.15f, 0.25f), redOn, "Tepe").GetComponent<Renderer>());
+                        ev.blinks.Add(MatLib.VisualMat(PrimitiveType.Cube, car, new Vector3(0.35f, 0.77f, -0.3f), new Vector3(0.5f, 0.15f, 0.25f), blueOn, "Tepe").GetComponent<Renderer>());
+                        ev.lights.Add(PointLight(car, new Vector3(-0.4f, 1.15f, -0.3f), new Color(1f, 0.1f, 0.08f), 12f, 2.5f));
+                        ev.lights.Add(PointLight(car, new Vector3(0.4f, 1.15f, -0.3f), new Color(0.15f, 0.3f, 1f), 12f, 2.5f));
+                        ev.loop = LoopSound(car, "radio_static", 0.7f, 30f);
+                        break;
+                    }
+                case 5: // Ölü Telefon — a lit phone booth on the verge, ringing.
+                    {
+                        var booth = new GameObject("TelefonKulubesi").transform;
+                        booth.SetParent(ev.root, false);
+                        booth.localPosition = new Vector3(x + 2.4f, 0f, 0f);
+                        var metal = MatLib.Get(new Color(0.55f, 0.08f, 0.06f), 0.2f);
+                        foreach (var p in new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 0f, -0.5f), new Vector3(-0.5f, 0f, 0.5f), new Vector3(0.5f, 0f, 0.5f) })
+                            MatLib.SolidMat(PrimitiveType.Cube, booth, p + new Vector3(0f, 0.5f, 0f), new Vector3(0.08f, 2.5f, 0.08f), metal, "Kulube");
+                        MatLib.VisualMat(PrimitiveType.Cube, booth, new Vector3(0f, 1.8f, 0f), new Vector3(1.1f, 0.12f, 1.1f), metal);
+                        foreach (var pos in new[] { new Vector3(0.5f, 0f, 0f), new Vector3(0f, 0f, 0.5f), new Vector3(0f, 0f, -0.5f) })
+                            MatLib.Quad(booth, pos + new Vector3(0f, 0.65f, 0f), new Vector2(1f, 2f), MatLib.Glass(), pos.x != 0f ? 90f : 0f);
+                        MatLib.Visual(PrimitiveType.Cube, booth, new Vector3(0.42f, 0.65f, 0f), new Vector3(0.1f, 0.35f, 0.22f),
+                            new Color(0.1f, 0.1f, 0.1f), 0f, "Telefon"); // the phone
+                        ev.lights.Add(PointLight(booth, new Vector3(0f, 1.55f, 0f), new Color(0.9f, 0.95f, 0.8f), 5f, 1.6f));
+                        ev.loop = LoopSound(booth, "phone_ring", 0.9f, 45f);
+                        break;
+                    }
+                case 6: // Gazete Fenerleri — a fire on the opposite verge with three dark figures around it.
+                    {
+                        ev.side = -1;
+                        var fire = new GameObject("Varil").transform;
+                        fire.SetParent(ev.root, false);
+                        fire.localPosition = new Vector3(-(x + 5f), 0f, 0f);
+                        MatLib.SolidMat(PrimitiveType.Cylinder, fire, new Vector3(0f, -0.3f, 0f), new Vector3(0.6f, 0.45f, 0.6f),
+                            MatLib.Get(new Color(0.18f, 0.12f, 0.08f), 0f), "Saman");
+                        // Crossed flame quads.
+                        for (int f = 0; f < 3; f++)
+                        {
+                            var flicker = MatLib.Visual(PrimitiveType.Quad, fire, new Vector3(0f, 0.4f, 0f),
+                                new Vector3(0.6f, 0.8f, 1f), new Color(1f, 0.45f, 0.08f), 6f, "Alev").transform;
+                            flicker.localRotation = Quaternion.Euler(0f, f * 60f, 0f);
+                            flicker.GetComponent<Renderer>().shadowCastingMode = ShadowCastingMode.Off;
+                            ev.parts.Add(flicker);
+                        }
+                        ev.lights.Add(PointLight(fire, new Vector3(0f, 0.65f, 0f), new Color(1f, 0.5f, 0.15f), 9f, 2.4f));
+                        for (int p = 0; p < 3; p++)
+                        {
+                            float z = p * 120f + 30f;
+                            var pos = Quaternion.Euler(0f, z, 0f) * Vector3.forward * 1.4f;
+                            var rigp = Figure(fire, pos + new Vector3(0f, -0.72f, 0f), z + 180f,
+                                look + p * 7, 1.7f + p * 0.05f, "idle", new Color(0.04f, 0.035f, 0.03f), 0.6f);
+                            if (rigp != null) ev.rigs.Add(rigp);
+                        }
+                        ev.loop = LoopSound(fire, "fire_crackle", 0.8f, 22f);
+                        break;
+                    }
+                case 7: // Hareketli Silüet — a dark crawling creature frozen on the verge.
+                    {
+                        var silhouette = new GameObject("Gecen").transform;
+                        silhouette.SetParent(ev.root, false);
+                        silhouette.localPosition = new Vector3(x + 2f, -0.73f, 0f);
+                        silhouette.localRotation = Quaternion.Euler(0f, -90f, 0f);
+                        var creature = CharacterLibrary.Available ? CharacterRig.Spawn(CharacterLibrary.Creature(look), silhouette, 1.9f) : null;
+                        if (creature != null)
+                        {
+                            creature.Recolor(new Color(0.03f, 0.03f, 0.035f), 0.8f);
+                            if (!creature.Anim.Play("crawl_fast", 0f, 1f, -1f)) creature.Anim.Play("z_crawl", 0f, 1f, -1f);
+                            creature.Anim.Freeze();
+                            ev.rigs.Add(creature);
+                        }
+                        ev.parts.Add(silhouette);
+                        break;
+                    }
+                case 8: // Yol Kenarındaki Kürdan — a giant dark figure standing far off the opposite verge.
+                    {
+                        ev.side = -1;
+                        var kurdan = Figure(ev.root, new Vector3(-(x + 34f), RoadY, 0f),
+                            90f, look, 17f, "idle", new Color(0.01f, 0.01f, 0.012f), 0.95f);
+                        if (kurdan != null)
+                        {
+                            kurdan.Anim.Freeze();
+                            foreach (var body in kurdan.Renderers)
+                                if (body != null) body.shadowCastingMode = ShadowCastingMode.Off;
+                            kurdan.NeckStretch = 0.08f;
+                            ev.rigs.Add(kurdan);
+                        }
+                        break;
+                    }
             }
+            ev.root.gameObject.SetActive(false);
+            return ev;
         }
 
-        void UpdateForkVis(float D, BusState bus)
+        /// <summary>Turns a figure's head toward the bus at the world origin.</summary>
+        static void LookAtBus(CharacterRig rig, float weight, float extraTilt = 0f)
         {
-            int taken = bus != null && bus.IsSpawned ? bus.RouteDone.Value : 0;
-            foreach (var v in forkVis)
-            {
-                if (v.root == null) continue;
-                float rel = BusState.ForkD(v.seg) - D;
-                bool show = rel > -Behind && rel < Ahead + 170f;
-                if (v.root.gameObject.activeSelf != show) v.root.gameObject.SetActive(show);
-                if (!show) continue;
-                v.root.localPosition = new Vector3(0f, 0f, rel);
-                bool yours = (taken & (1 << v.seg)) != 0;
-                if (v.exit != null && v.exit.gameObject.activeSelf == (yours && rel < -2f))
-                    v.exit.gameObject.SetActive(!yours || !(rel < -2f));
-            }
-        }
-
-        static float Frac(uint h) { return (h % 10007u) / 10007f; }
-
-        void Fill(Scatter sc, System.Func<int, Transform> make)
-        {
-            int mul = sc.side == 0 ? 2 : 1;
-            int count = Mathf.CeilToInt((sc.behind + sc.ahead) / sc.gap) + 1;
-            for (int i = 0; i < count * mul; i++)
-            {
-                var t = make(i);
-                t.SetParent(world, false);
-                t.gameObject.SetActive(false);
-                sc.items.Add(t);
-            }
-            scatters.Add(sc);
-        }
-
-        void BuildMapDecor()
-        {
-            float halfW = 5f;
-            BuildForest();
-            BuildIndustry();
-            BuildCoast(halfW);
-            BuildVillage();
-        }
-
-        void BuildForest()
-        {
-            // Çam
-            pineMesh = MakePineMesh();
-            Material trunkM = MatLib.Get(new Color(0.22f, 0.13f, 0.07f));
-            Material leafA = MatLib.Get(new Color(0.05f, 0.2f, 0.07f));
-            Material leafB = MatLib.Get(new Color(0.035f, 0.15f, 0.06f));
-            System.Func<bool, System.Func<int, Transform>> pine = collide => i =>
-            {
-                var go = new GameObject("Cam");
-                var mf = go.AddComponent<MeshFilter>(); mf.sharedMesh = pineMesh;
-                var mr = go.AddComponent<MeshRenderer>();
-                mr.sharedMaterials = new[] { trunkM, i % 3 == 0 ? leafB : leafA };
-                mr.shadowCastingMode = collide ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off;
-                if (collide)
-                {
-                    var cc = go.AddComponent<CapsuleCollider>();
-                    cc.center = new Vector3(0, 1.2f, 0); cc.height = 2.4f; cc.radius = 0.25f;
-                }
-                return go.transform;
-            };
-            var scp0 = new Scatter { mapMask = 1 << 1, side = 0, gap = 3.4f, offMin = 1.7f, offMax = 3.6f, jitterZ = 1.8f, chance = 0.88f, sMin = 0.85f, sMax = 1.35f, salt = 0x1111, y = -0.7f };
-            Fill(scp0, pine(true));
-            var scp1 = new Scatter { mapMask = 1 << 1, side = 0, gap = 4.2f, offMin = 4f, offMax = 9.5f, jitterZ = 3f, chance = 0.95f, sMin = 1f, sMax = 1.6f, salt = 0x2222, y = -0.7f };
-            Fill(scp1, pine(true));
-            var scp2 = new Scatter { mapMask = 1 << 1, side = 0, gap = 5.2f, offMin = 9.5f, offMax = 19f, jitterZ = 4f, chance = 1f, sMin = 1.2f, sMax = 1.9f, salt = 0x3333, y = -0.7f, ahead = 110f, behind = 35f };
-            Fill(scp2, pine(false));
-            var scp3 = new Scatter { mapMask = 1 << 1, side = 0, gap = 6.5f, offMin = 19f, offMax = 34f, jitterZ = 5f, chance = 1f, sMin = 1.4f, sMax = 2.2f, salt = 0x4444, y = -0.7f, ahead = 100f, behind = 30f };
-            Fill(scp3, pine(false));
-            // Çalı
-            Material bushA = MatLib.Get(new Color(0.04f, 0.16f, 0.05f));
-            Material bushB = MatLib.Get(new Color(0.06f, 0.13f, 0.04f));
-            var sc1 = new Scatter { mapMask = (1 << 1) | (1 << 4), side = 0, gap = FloorH, offMin = 2.2f, offMax = 4.5f, jitterZ = 1.5f, chance = 0.5f, sMin = 0.5f, sMax = 0.95f, salt = 0x5555, y = -0.7f };
-            Fill(sc1, i =>
-            {
-                var t = new GameObject("Cali").transform;
-                var m = i % 2 == 0 ? bushA : bushB;
-                for (int k = 0; k < 5; k++)
-                {
-                    float a = k * 1.256f + i * 0.7f;
-                    var b = MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(Mathf.Cos(a) * 0.32f, 0.22f + (k % 3) * 0.14f, Mathf.Sin(a) * 0.28f),
-                        new Vector3(0.55f, 0.42f, 0.5f), m);
-                    b.transform.localRotation = Quaternion.Euler(k * 23f, k * 47f + i * 13f, k * 31f);
-                    b.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                }
-                return t;
-            });
-            // Kütük
-            var logM = MatLib.Tex("metal", new Vector2(1, 3), new Color(0.32f, 0.22f, 0.14f));
-            var scl = new Scatter { mapMask = 1 << 1, side = 0, gap = 38f, offMin = 1.8f, offMax = 4f, jitterZ = 20f, chance = 0.45f, yawRange = 12f, salt = 0x6666, y = -0.5f };
-            Fill(scl, i =>
-            {
-                var t = new GameObject("Kutuk").transform;
-                var body = MatLib.SolidMat(PrimitiveType.Cylinder, t, Vector3.zero, new Vector3(0.45f, 2.2f, 0.45f), logM, "KutukGovde");
-                body.transform.localRotation = Quaternion.Euler(90f, 0, 0);
-                return t;
-            });
-            var eyeM = MatLib.Get(new Color(1f, 0.85f, 0.5f), 4f);
-            var scg = new Scatter { mapMask = (1 << 1) | (1 << 4), side = 0, gap = 70f, offMin = 7f, offMax = 15f,
-                jitterZ = 40f, chance = 0.4f, salt = 0x7777, y = 0.85f, yawRange = 0 };
-            scg.onPlace = (t, h, rel) =>
-            {
-                bool on = rel > 28f && Mathf.PerlinNoise(Time.time * 0.7f, h % 97) > 0.3f;
-                for (int i = 0; i < t.childCount; i++) t.GetChild(i).gameObject.SetActive(on);
-            };
-            Fill(scg, i =>
-            {
-                var t = new GameObject("Gozler").transform;
-                for (int k = 0; k < 2; k++)
-                    MatLib.VisualMat(PrimitiveType.Sphere, t, new Vector3(k == 0 ? -0.09f : 0.09f, 0, 0),
-                        Vector3.one * 0.06f, eyeM).GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                return t;
-            });
-        }
-
-        static Mesh MakePineMesh()
-        {
-            var verts = new System.Collections.Generic.List<Vector3>();
-            void Tri(System.Collections.Generic.List<int> tris, Vector3 a, Vector3 b, Vector3 c)
-            {
-                int start = verts.Count;
-                verts.Add(a); verts.Add(b); verts.Add(c);
-                tris.Add(start); tris.Add(start + 1); tris.Add(start + 2);
-            }
-            var tI = new System.Collections.Generic.List<int>(); // gövde
-            var tL = new System.Collections.Generic.List<int>(); // tepe
-            for (int s = 0; s < 7; s++)
-            {
-                float a0 = s * Mathf.PI * 2f / 7f, a1 = (s + 1) * Mathf.PI * 2f / 7f;
-                var p0 = new Vector3(Mathf.Cos(a0) * 0.2f, 0, Mathf.Sin(a0) * 0.2f);
-                var p1 = new Vector3(Mathf.Cos(a1) * 0.2f, 0, Mathf.Sin(a1) * 0.2f);
-                var q0 = new Vector3(Mathf.Cos(a0) * 0.13f, 1.8f, Mathf.Sin(a0) * 0.13f);
-                var q1 = new Vector3(Mathf.Cos(a1) * 0.13f, 1.8f, Mathf.Sin(a1) * 0.13f);
-                Tri(tI, p0, q0, q1); Tri(tI, p0, q1, p1);
-            }
-            float[,] tiers = { { 0.9f, 3.6f, 1.9f }, { 2.3f, 5.1f, 1.45f }, { 3.7f, 6.6f, 1f }, { 5f, 7.6f, 0.55f } };
-            for (int t = 0; t < tiers.GetLength(0); t++)
-            {
-                float baseY = tiers[t, 0], topY = tiers[t, 1], rad = tiers[t, 2];
-                var top = new Vector3(0, topY, 0);
-                var bot = new Vector3(0, baseY, 0);
-                for (int s = 0; s < 7; s++)
-                {
-                    float a0 = (s + t * 0.37f) * Mathf.PI * 2f / 7f, a1 = (s + 1 + t * 0.37f) * Mathf.PI * 2f / 7f;
-                    float r0 = rad * (s % 2 == 0 ? 1f : 0.86f), r1 = rad * ((s + 1) % 2 == 0 ? 1f : 0.86f);
-                    var p0 = new Vector3(Mathf.Cos(a0) * r0, baseY - (s % 2 == 0 ? 0.15f : 0f), Mathf.Sin(a0) * r0);
-                    var p1 = new Vector3(Mathf.Cos(a1) * r1, baseY - ((s + 1) % 2 == 0 ? 0.15f : 0f), Mathf.Sin(a1) * r1);
-                    Tri(tL, p0, top, p1);
-                    Tri(tL, p1, bot, p0);
-                }
-            }
-            var mesh = new Mesh { name = "Cam" };
-            mesh.SetVertices(verts);
-            // gövde (material 0), tepe (material 1)
-            mesh.subMeshCount = 2;
-            mesh.SetTriangles(tI, 0);
-            mesh.SetTriangles(tL, 1);
-            mesh.RecalculateNormals();
-            mesh.RecalculateBounds();
-            return mesh;
+            if (rig == null || rig.Root == null) return;
+            var t = rig.Root.transform;
+            var toBus = -t.position;
+            toBus.y = 0f;
+            if (toBus.sqrMagnitude < 0.01f) return;
+            float yaw = Vector3.SignedAngle(t.forward, toBus.normalized, Vector3.up);
+            yaw = Mathf.Clamp(yaw, -85f, 85f) * weight;
+            rig.HeadExtra = Quaternion.Euler(-8f * weight, yaw, extraTilt);
         }
     }
 }
