@@ -13,8 +13,8 @@ namespace BelvaBex.AmbientParticlesEssentials
 
         [Header("Volume")]
         [SerializeField, Range(0.05f, 1f)] private float density = 0.8f;
-        [SerializeField, Range(16, 1200)] private int maxParticles = 800;
-        [SerializeField, Min(2f)] private float spawnRadius = 20f;
+        [SerializeField, Range(16, AmbientBiomeParticles.MaximumParticles)] private int maxParticles = AmbientBiomeParticles.DefaultParticleBudget;
+        [SerializeField, Min(2f)] private float spawnRadius = AmbientBiomeParticles.DefaultSpawnRadius;
         [SerializeField] private Vector2 verticalRange = new Vector2(-1.5f, 4f);
         [SerializeField, Min(0f)] private float minimumCameraDistance = 1.25f;
         [SerializeField, Min(0.5f)] private float lifetime = 26f;
@@ -63,7 +63,7 @@ namespace BelvaBex.AmbientParticlesEssentials
         {
             displayName = "Floating Dust";
             description = "Subtle airborne dust designed for caves, ruins, dungeons and dry environments.";
-            density = 0.8f; maxParticles = 800; spawnRadius = 20;
+            density = 0.8f; maxParticles = AmbientBiomeParticles.DefaultParticleBudget; spawnRadius = AmbientBiomeParticles.DefaultSpawnRadius;
             verticalRange = new Vector2(-1.5f, 4);
             minimumCameraDistance = 1.25f;
             lifetime = 26;
@@ -92,7 +92,7 @@ namespace BelvaBex.AmbientParticlesEssentials
         {
             displayName = "Pollen & Spores";
             description = "Soft organic motes for forests, gardens, wetlands and magical biomes.";
-            density = 0.8f; maxParticles = 800; spawnRadius = 20;
+            density = 0.8f; maxParticles = AmbientBiomeParticles.DefaultParticleBudget; spawnRadius = AmbientBiomeParticles.DefaultSpawnRadius;
             verticalRange = new Vector2(-1f, 4.8f);
             minimumCameraDistance = 1.25f;
             lifetime = 30;
@@ -122,7 +122,7 @@ namespace BelvaBex.AmbientParticlesEssentials
         {
             displayName = "Ambient Ash";
             description = "Fine drifting ash for volcanic, burned, industrial and post-apocalyptic biomes.";
-            density = 0.8f; maxParticles = 800; spawnRadius = 20;
+            density = 0.8f; maxParticles = AmbientBiomeParticles.DefaultParticleBudget; spawnRadius = AmbientBiomeParticles.DefaultSpawnRadius;
             verticalRange = new Vector2(-1.2f, 4.5f);
             minimumCameraDistance = 1.25f;
             lifetime = 28;
@@ -151,7 +151,7 @@ namespace BelvaBex.AmbientParticlesEssentials
         {
             Revision++;
             brightness = Mathf.Clamp(brightness, 0, 8);
-            maxParticles = Mathf.Clamp(maxParticles, 16, 1200);
+            maxParticles = Mathf.Clamp(maxParticles, 16, AmbientBiomeParticles.MaximumParticles);
             spawnRadius = Mathf.Max(2f, spawnRadius);
             minimumCameraDistance = Mathf.Clamp(minimumCameraDistance, 0f, spawnRadius - .1f);
             lifetime = Mathf.Max(.5f, lifetime);
