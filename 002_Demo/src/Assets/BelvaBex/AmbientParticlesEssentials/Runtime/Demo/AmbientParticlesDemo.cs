@@ -63,7 +63,7 @@ namespace BelvaBex.AmbientParticlesEssentials.Demo
             }
             brightness = DrawSlider("Global Brightness", brightness, 0f, 8f);
             density = DrawSlider("Density", density, 0.01f, 1f);
-            particleCount = DrawIntSlider("Total Particle Budget", particleCount, 16, 1200);
+            particleCount = DrawIntSlider("Total Particle Budget", particleCount, 16, AmbientBiomeParticles.MaximumParticles);
             trailAmount = DrawSlider("Trail Amount (x)", trailAmount, 0f, 5f);
             particleSize = DrawSlider("Particle Size", particleSize, 0.1f, 4f);
             movementSpeed = DrawSlider("Movement Speed", movementSpeed, 0f, 4f);
