@@ -56,18 +56,17 @@ namespace SonDurak
             baseFog = RoadView.BaseFog;
 
             // Hava durumu farkındalığı: sürüş sırasında kötü havada sis yoğunlaşır
-            var s = BusState.Instance;
-            float wf = s != null && s.IsSpawned && s.CurrentPhase == GamePhase.Driving
-                ? (s.Weather.Value == 2 ? 1.7f : (s.Weather.Value == 1 ? 1.15f : 1f)) : 1f;
+            float wf = bus != null && bus.IsSpawned && bus.CurrentPhase == GamePhase.Driving
+                ? (bus.Weather.Value == Weather.Fog ? 1.7f : (bus.Weather.Value == Weather.Rain ? 1.15f : 1f)) : 1f;
             WeatherFog = Mathf.MoveTowards(WeatherFog, wf, Time.deltaTime * 0.12f); // yavaş yavaş
 
             if (pl == null || bus == null || !bus.IsSpawned) { Set(drone, 0.35f); Set(wind, 0.18f); Set(buzz, 0); Set(heart, 0); Set(breath, 0); Set(growl, 0); Set(dread, 0.12f); Set(choir, 0); return; }
 
-            bool out_ = pl.IsOutside;
+            bool outside = pl.IsOutside;
             bool door = bus.DoorOpen.Value;
 
-            Set(wind, out_ ? 0.6f : (door ? 0.25f : 0.08f));
-            Set(drone, out_ ? 0.42f : 0.30f);
+            Set(wind, outside ? 0.6f : (door ? 0.25f : 0.08f));
+            Set(drone, outside ? 0.42f : 0.30f);
 
             var ep = EpisodeDirector.Instance;
             bool lit = bus.LightsOn.Value && !(ep != null && ep.IsSpawned && ep.PowerOut.Value); // kesinti varsa floresan ölü
@@ -76,7 +75,7 @@ namespace SonDurak
 
             bool tunnel = RoadView.Instance != null && RoadView.Instance.InTunnel;
             bool dark = bus.DarkAt(bus.Distance.Value);
-            float targetFog = (out_ ? baseFog * 1.45f : baseFog) * (tunnel ? 1.6f : 1f) * (dark ? 1.25f : 1f) * (Time.time < RoadView.FogBoostUntil ? 3.2f : 1f) * WeatherFog;
+            float targetFog = (outside ? baseFog * 1.45f : baseFog) * (tunnel ? 1.6f : 1f) * (dark ? 1.25f : 1f) * (Time.time < RoadView.FogBoostUntil ? 3.2f : 1f) * WeatherFog;
             RenderSettings.fogDensity = Mathf.Lerp(RenderSettings.fogDensity, targetFog, 2f * Time.deltaTime);
 
             // kalp atma: yaklaşan duman / kovalayan yolcu / hasar
@@ -106,7 +105,7 @@ namespace SonDurak
 
             Set(heart, Mathf.Clamp01(danger * 1.3f));
             heart.pitch = 1f + danger * 0.6f; // kalp atışı hızlanır
-            Set(breath, out_ ? 0.15f + danger * 0.5f : danger * 0.4f);
+            Set(breath, outside ? 0.15f + danger * 0.5f : danger * 0.4f);
             if (PS1Screen.Instance != null) PS1Screen.Instance.FearBase = danger * 0.8f;
 
             // gerilim drone'u: bölge ağırlaşıyor (terminale yaklaştıkça) + kesinti/duman/ritüelde yükselir

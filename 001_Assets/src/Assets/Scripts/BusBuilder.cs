@@ -77,7 +77,7 @@ namespace SonDurak
         public static Vector3 SeatPosition(int index)
         {
             int row = index / 2;
-            return new Vector3(index % 2 == 0 ? -0.85f : 0.85f, 0f, SeatRowsZ[row]);
+            return new Vector3(index % 2 == 0 ? -SeatX : SeatX, 0f, SeatRowsZ[row]);
         }
 
         public static Vector3 AisleAt(float z)
@@ -145,26 +145,26 @@ namespace SonDurak
 
             // ========= DIŞ KAPLAMA (blokajlı) =========
             // Sol
-            float leftIcZ = -1.37f, leftDisZ = -1.43f;
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftIcZ, 0.475f, 0f), new Vector3(0.06f, 0.95f, L), wall, "SolAltIc");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftIcZ, 2.25f, 0f), new Vector3(0.06f, 0.5f, L), wallShort, "SolUstIc");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftDisZ, 0.125f, 0f), new Vector3(0.06f, 1.65f, L), ext, "SolAltDis");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftDisZ, 2.3f, 0f), new Vector3(0.06f, 0.6f, L), extShort, "SolUstDis");
+            float leftIcX = -1.37f, leftDisX = -1.43f;
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftIcX, 0.475f, 0f), new Vector3(0.06f, 0.95f, L), wall, "SolAltIc");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftIcX, 2.25f, 0f), new Vector3(0.06f, 0.5f, L), wallShort, "SolUstIc");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftDisX, 0.125f, 0f), new Vector3(0.06f, 1.65f, L), ext, "SolAltDis");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(leftDisX, 2.3f, 0f), new Vector3(0.06f, 0.6f, L), extShort, "SolUstDis");
             for (float x = -HalfLength + 0.8f; x < HalfLength; x += 1.6f)
-                MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(-1.40f, 1.475f, x), new Vector3(0.14f, 1.05f, 0.15f), metalDark, "Dikme");
-            MatLib.Quad(body, new Vector3(-1.40f, 1.475f, 0f), new Vector2(L, 1.05f), MatLib.Glass(), 90f, "SolCam");
+                MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(-HalfWidth, 1.475f, x), new Vector3(0.14f, 1.05f, 0.15f), metalDark, "Dikme");
+            MatLib.Quad(body, new Vector3(-HalfWidth, 1.475f, 0f), new Vector2(L, 1.05f), MatLib.Glass(), 90f, "SolCam");
             MatLib.Blocker(body, new Vector3(-1.45f, 1.25f, 0f), new Vector3(0.2f, 2.6f, L), "SolDuvarBlok");
 
             // Sağ — kapı boşluğu 3.8 ile 5.3 arası açık
-            float rz1a = 1.37f, rz1b = 1.43f;
+            float rightIcX = 1.37f, rightDisX = 1.43f;
             float rCamWidth = 10f;
             float rGap1Cz = -1.20f, rGap2Cz = 5.75f, rGap2Width = 0.9f;
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rz1a, 0.475f, rGap1Cz), new Vector3(0.06f, 0.95f, rCamWidth), wall, "SagAltIc");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rz1a, 0.475f, rGap2Cz), new Vector3(0.06f, 0.95f, rGap2Width), wall, "SagAltIc2");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rz1a, 2.25f, 0f), new Vector3(0.06f, 0.5f, L), wallShort, "SagUstIc");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rz1b, 0.125f, rGap1Cz), new Vector3(0.06f, 1.65f, rCamWidth), ext, "SagAltDis");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rz1b, 0.125f, rGap2Cz), new Vector3(0.06f, 1.65f, rGap2Width), ext, "SagAltDis2");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rz1b, 2.3f, 0f), new Vector3(0.06f, 0.6f, L), extShort, "SagUstDis");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rightIcX, 0.475f, rGap1Cz), new Vector3(0.06f, 0.95f, rCamWidth), wall, "SagAltIc");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rightIcX, 0.475f, rGap2Cz), new Vector3(0.06f, 0.95f, rGap2Width), wall, "SagAltIc2");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rightIcX, 2.25f, 0f), new Vector3(0.06f, 0.5f, L), wallShort, "SagUstIc");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rightDisX, 0.125f, rGap1Cz), new Vector3(0.06f, 1.65f, rCamWidth), ext, "SagAltDis");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rightDisX, 0.125f, rGap2Cz), new Vector3(0.06f, 1.65f, rGap2Width), ext, "SagAltDis2");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(rightDisX, 2.3f, 0f), new Vector3(0.06f, 0.6f, L), extShort, "SagUstDis");
             for (float x = -HalfLength + 0.8f; x < DoorBack; x += 1.6f)
                 MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(HalfWidth, 1.475f, x), new Vector3(0.14f, 1.05f, 0.15f), metalDark, "Dikme");
             MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(HalfWidth, 1.475f, DoorBack), new Vector3(0.14f, 1.05f, 0.12f), metalDark, "KapiKasasi");
@@ -178,18 +178,18 @@ namespace SonDurak
             var panel = new GameObject("KapiPaneli").transform;
             panel.SetParent(body, false);
             panel.localPosition = new Vector3(HalfWidth + 0.06f, 0f, 4.55f);
-            float zOuterWidth2 = DoorFront - DoorBack;
-            MatLib.VisualMat(PrimitiveType.Cube, panel, new Vector3(0f, 0.45f, 0f), new Vector3(0.06f, 0.9f, zOuterWidth2), ext);
-            MatLib.VisualMat(PrimitiveType.Cube, panel, new Vector3(0f, 2.05f, 0f), new Vector3(0.06f, 0.1f, zOuterWidth2), metalDark);
+            float doorWidth = DoorFront - DoorBack;
+            MatLib.VisualMat(PrimitiveType.Cube, panel, new Vector3(0f, 0.45f, 0f), new Vector3(0.06f, 0.9f, doorWidth), ext);
+            MatLib.VisualMat(PrimitiveType.Cube, panel, new Vector3(0f, 2.05f, 0f), new Vector3(0.06f, 0.1f, doorWidth), metalDark);
             MatLib.VisualMat(PrimitiveType.Cube, panel, new Vector3(0f, 1.45f, 0f), new Vector3(0.07f, 1.1f, 0.06f), metalDark);
-            MatLib.Quad(panel, new Vector3(0f, 1.45f, 0f), new Vector2(zOuterWidth2, 1.10f), MatLib.Glass(), 90f, "KapiCami");
+            MatLib.Quad(panel, new Vector3(0f, 1.45f, 0f), new Vector2(doorWidth, 1.10f), MatLib.Glass(), 90f, "KapiCami");
             doorPanel = panel;
-            doorCollider = MatLib.Blocker(body, new Vector3(1.45f, 1.0f, 4.55f), new Vector3(0.2f, 3.0f, zOuterWidth2), "KapiBlok");
-            float zOuterWidth3 = 4.55f;
-            MatLib.SolidMat(PrimitiveType.Cube, body, new Vector3(1.85f, -0.1f, zOuterWidth3), new Vector3(0.9f, 0.2f, zOuterWidth2),
+            doorCollider = MatLib.Blocker(body, new Vector3(1.45f, 1.0f, 4.55f), new Vector3(0.2f, 3.0f, doorWidth), "KapiBlok");
+            float doorZ = 4.55f;
+            MatLib.SolidMat(PrimitiveType.Cube, body, new Vector3(1.85f, -0.1f, doorZ), new Vector3(0.9f, 0.2f, doorWidth),
                 MatLib.Tex("floor_rubber", new Vector2(1f, 1.5f), new Color(0.8f, 0.8f, 0.8f)), "Basamak");
-            MatLib.SolidMat(PrimitiveType.Cube, body, new Vector3(2.6f, -0.525f, zOuterWidth3), new Vector3(0.6f, 0.35f, zOuterWidth2), metal, "Basamak2");
-            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(2.28f, -0.18f, zOuterWidth3), new Vector3(0.04f, 0.04f, zOuterWidth2),
+            MatLib.SolidMat(PrimitiveType.Cube, body, new Vector3(2.6f, -0.525f, doorZ), new Vector3(0.6f, 0.35f, doorWidth), metal, "Basamak2");
+            MatLib.VisualMat(PrimitiveType.Cube, body, new Vector3(2.28f, -0.18f, doorZ), new Vector3(0.04f, 0.04f, doorWidth),
                 MatLib.Get(new Color(0.95f, 0.8f, 0.1f)), "SariSerit");
 
             // Ön/Arka — önde hat tabelası var
@@ -643,7 +643,5 @@ namespace SonDurak
             st.AddComponent<BusStation>().type = type;
             st.SetActive(true);
         }
-
-        public BusBuilder() { }
     }
 }

@@ -39,12 +39,12 @@ namespace SonDurak
                                 ch.Anim.Play("idle", 0.4f, 1f);
                             }
                             if (e.stage == 1)
-                                LookAtBus(ch, Mathf.Clamp01((32f - rel) / TileLen), rel < TileLen ? 25f : 0f);
+                                LookAtBus(ch, Mathf.Clamp01((32f - rel) / 10f), rel < 10f ? 25f : 0f);
                             if (rel < 3f && e.stage == 1)
                             {
                                 e.stage = 2;
                                 ch.Root.SetActive(false);
-                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("whispers", new Vector3(1.8f, 1.5f, 0f), 0.6f, 0.8f, TileLen);
+                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("whispers", new Vector3(1.8f, 1.5f, 0f), 0.6f, 0.8f, 10f);
                             }
                         }
                         break;
@@ -85,7 +85,7 @@ namespace SonDurak
                                 if (SoundFx.Instance != null)
                                 {
                                     SoundFx.Instance.PlayUINamed("sub_boom", 0.8f);
-                                    SoundFx.Instance.PlayNamed("whispers", new Vector3(0f, 1.6f, 1f), 0.8f, 0.7f, TileLen);
+                                    SoundFx.Instance.PlayNamed("whispers", new Vector3(0f, 1.6f, 1f), 0.8f, 0.7f, 10f);
                                 }
                             }
                             else if (i < 2 && lr < -6f) ch.Root.SetActive(false);
@@ -121,20 +121,20 @@ namespace SonDurak
                     case 7:
                         if (e.parts.Count > 0 && e.parts[0] != null)
                         {
-                            var mouse = e.parts[0];
-                            CharacterRig rat = e.rigs.Count > 0 ? e.rigs[0] : null;
+                            var silhouette = e.parts[0];
+                            CharacterRig creature = e.rigs.Count > 0 ? e.rigs[0] : null;
                             if (e.stage == 0 && rel < 48f && rel > 15f)
                             {
                                 e.stage = 1;
-                                if (rat != null) rat.Anim.SetSpeed(1.4f);
-                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("skitter", mouse.position, 1f, 0.8f, 60f);
+                                if (creature != null) creature.Anim.SetSpeed(1.4f);
+                                if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("skitter", silhouette.position, 1f, 0.8f, 60f);
                             }
                             if (e.stage == 1)
                             {
-                                var lp = mouse.localPosition;
+                                var lp = silhouette.localPosition;
                                 lp.x -= 6.5f * Time.deltaTime;
-                                mouse.localPosition = lp;
-                                if (lp.x < -11f) { e.stage = 2; mouse.gameObject.SetActive(false); }
+                                silhouette.localPosition = lp;
+                                if (lp.x < -11f) { e.stage = 2; silhouette.gameObject.SetActive(false); }
                             }
                         }
                         break;
@@ -143,7 +143,7 @@ namespace SonDurak
                         {
                             float gz = Mathf.Clamp01((40f - Mathf.Abs(rel)) / 40f);
                             e.rigs[0].HeadExtra = Quaternion.Euler(12f * gz, -70f * gz, 0f);
-                            if (rel < TileLen && e.stage == 0)
+                            if (rel < 10f && e.stage == 0)
                             {
                                 e.stage = 1;
                                 if (SoundFx.Instance != null) SoundFx.Instance.PlayNamed("sub_boom", e.rigs[0].Root.transform.position + Vector3.up * 8f, 1f, 0.7f, 150f);
@@ -164,7 +164,7 @@ namespace SonDurak
                 if (abs < D - 170f || abs > D + 100f) continue;
                 if (Mathf.Abs(abs - (D - 40f)) < 5f) return true;
                 if (side > 0 && Mathf.Abs(abs - (D - 160f)) < 4f) return true;
-                if (side == ExitSide(seg) && abs > D - TileLen && abs < D + 96f) return true;
+                if (side == ExitSide(seg) && abs > D - 10f && abs < D + 96f) return true;
             }
             return false;
         }
@@ -201,7 +201,7 @@ namespace SonDurak
                 MatLib.VisualMat(PrimitiveType.Cylinder, root, pylon0, new Vector3(0.1f, 1.1f, 0.1f), topChrome);
                 MatLib.Visual(PrimitiveType.Cube, root, pylon0 + Vector3.up * 1.5f, new Vector3(0.08f, 1.1f, 1.6f), new Color(0.95f, 0.75f, 0.1f), 0.5f, "KavsakUyari");
                 Label(root, "UyariYazi", "KAVŞAK\n150 m", pylon0 + new Vector3(-0.08f, 1.5f, 0), 0.05f, Color.black, -90);
-                MatLib.Visual(PrimitiveType.Cube, root, new Vector3(-0.25f, -0.63f, -35f), new Vector3(0.45f, 0.18f, Behind), new Color(0.85f, 0.7f, 0.1f), 0.25f, "Ada");
+                MatLib.Visual(PrimitiveType.Cube, root, new Vector3(-0.25f, -0.63f, -35f), new Vector3(0.45f, 0.18f, 70f), new Color(0.85f, 0.7f, 0.1f), 0.25f, "Ada");
                 for (int i = 0; i < 6; i++)
                     MatLib.Visual(PrimitiveType.Cube, root, new Vector3(-0.25f, -0.25f, -66f + i * 13f), new Vector3(0.12f, 0.6f, 0.12f), Color.white, 0.6f, "AdaDikme");
                 foreach (float xs in new[] { -1f, 1f })
@@ -314,18 +314,18 @@ namespace SonDurak
                 }
                 return go.transform;
             };
-            var scp0 = new Scatter { mapMask = 1 << 1, side = 0, gap = 3.4f, offMin = 1.7f, offMax = 3.6f, jitterZ = 1.8f, chance = 0.88f, sMin = 0.85f, sMax = 1.35f, salt = 0x1111, y = -0.7f };
+            var scp0 = new Scatter { mapMask = MaskForest, side = 0, gap = 3.4f, offMin = 1.7f, offMax = 3.6f, jitterZ = 1.8f, chance = 0.88f, sMin = 0.85f, sMax = 1.35f, salt = 0x1111, y = -0.7f };
             Fill(scp0, pine(true));
-            var scp1 = new Scatter { mapMask = 1 << 1, side = 0, gap = 4.2f, offMin = 4f, offMax = 9.5f, jitterZ = 3f, chance = 0.95f, sMin = 1f, sMax = 1.6f, salt = 0x2222, y = -0.7f };
+            var scp1 = new Scatter { mapMask = MaskForest, side = 0, gap = 4.2f, offMin = 4f, offMax = 9.5f, jitterZ = 3f, chance = 0.95f, sMin = 1f, sMax = 1.6f, salt = 0x2222, y = -0.7f };
             Fill(scp1, pine(true));
-            var scp2 = new Scatter { mapMask = 1 << 1, side = 0, gap = 5.2f, offMin = 9.5f, offMax = 19f, jitterZ = 4f, chance = 1f, sMin = 1.2f, sMax = 1.9f, salt = 0x3333, y = -0.7f, ahead = 110f, behind = 35f };
+            var scp2 = new Scatter { mapMask = MaskForest, side = 0, gap = 5.2f, offMin = 9.5f, offMax = 19f, jitterZ = 4f, chance = 1f, sMin = 1.2f, sMax = 1.9f, salt = 0x3333, y = -0.7f, ahead = 110f, behind = 35f };
             Fill(scp2, pine(false));
-            var scp3 = new Scatter { mapMask = 1 << 1, side = 0, gap = 6.5f, offMin = 19f, offMax = 34f, jitterZ = 5f, chance = 1f, sMin = 1.4f, sMax = 2.2f, salt = 0x4444, y = -0.7f, ahead = 100f, behind = 30f };
+            var scp3 = new Scatter { mapMask = MaskForest, side = 0, gap = 6.5f, offMin = 19f, offMax = 34f, jitterZ = 5f, chance = 1f, sMin = 1.4f, sMax = 2.2f, salt = 0x4444, y = -0.7f, ahead = 100f, behind = 30f };
             Fill(scp3, pine(false));
             // Çalı
             Material bushA = MatLib.Get(new Color(0.04f, 0.16f, 0.05f));
             Material bushB = MatLib.Get(new Color(0.06f, 0.13f, 0.04f));
-            var sc1 = new Scatter { mapMask = (1 << 1) | (1 << 4), side = 0, gap = FloorH, offMin = 2.2f, offMax = 4.5f, jitterZ = 1.5f, chance = 0.5f, sMin = 0.5f, sMax = 0.95f, salt = 0x5555, y = -0.7f };
+            var sc1 = new Scatter { mapMask = MaskForest | MaskVillage, side = 0, gap = 3.2f, offMin = 2.2f, offMax = 4.5f, jitterZ = 1.5f, chance = 0.5f, sMin = 0.5f, sMax = 0.95f, salt = 0x5555, y = -0.7f };
             Fill(sc1, i =>
             {
                 var t = new GameObject("Cali").transform;
@@ -342,7 +342,7 @@ namespace SonDurak
             });
             // Kütük
             var logM = MatLib.Tex("metal", new Vector2(1, 3), new Color(0.32f, 0.22f, 0.14f));
-            var scl = new Scatter { mapMask = 1 << 1, side = 0, gap = 38f, offMin = 1.8f, offMax = 4f, jitterZ = 20f, chance = 0.45f, yawRange = 12f, salt = 0x6666, y = -0.5f };
+            var scl = new Scatter { mapMask = MaskForest, side = 0, gap = 38f, offMin = 1.8f, offMax = 4f, jitterZ = 20f, chance = 0.45f, yawRange = 12f, salt = 0x6666, y = -0.5f };
             Fill(scl, i =>
             {
                 var t = new GameObject("Kutuk").transform;
@@ -351,7 +351,7 @@ namespace SonDurak
                 return t;
             });
             var eyeM = MatLib.Get(new Color(1f, 0.85f, 0.5f), 4f);
-            var scg = new Scatter { mapMask = (1 << 1) | (1 << 4), side = 0, gap = 70f, offMin = 7f, offMax = 15f,
+            var scg = new Scatter { mapMask = MaskForest | MaskVillage, side = 0, gap = 70f, offMin = 7f, offMax = 15f,
                 jitterZ = 40f, chance = 0.4f, salt = 0x7777, y = 0.85f, yawRange = 0 };
             scg.onPlace = (t, h, rel) =>
             {

@@ -6,27 +6,27 @@ namespace SonDurak
     {
         private void BuildIndustry()
         {
-            const int bins = 64;
-            var c32 = new Color32[bins * bins];
-            for (int y = 0; y < bins; y++)
-                for (int x = 0; x < bins; x++)
+            const int size = 64;
+            var c32 = new Color32[size * size];
+            for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
                 {
-                    int d1 = (x + y) % MaskVillage, d2 = (x - y + bins) % MaskVillage;
-                    bool fence = d1 == 0 || d2 == 0 || y < 2 || y > bins - 3;
-                    c32[y * bins + x] = fence ? new Color32(200, 200, 205, 255) : new Color32(0, 0, 0, 0);
+                    int d1 = (x + y) % 16, d2 = (x - y + size) % 16;
+                    bool fence = d1 == 0 || d2 == 0 || y < 2 || y > size - 3;
+                    c32[y * size + x] = fence ? new Color32(200, 200, 205, 255) : new Color32(0, 0, 0, 0);
                 }
-            var bins2 = new Texture2D(bins, bins, TextureFormat.RGBA32, false)
+            var fenceTex = new Texture2D(size, size, TextureFormat.RGBA32, false)
             { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Repeat, name = "TelOrgu" };
-            bins2.SetPixels32(c32);
-            bins2.Apply();
+            fenceTex.SetPixels32(c32);
+            fenceTex.Apply();
             var fenceMat = new Material(MatLib.Cutout("__telorgu__", new Color(0.55f, 0.56f, 0.58f), 0, 0.30f));
-            fenceMat.SetTexture("_BaseMap", bins2);
+            fenceMat.SetTexture("_BaseMap", fenceTex);
             fenceMat.SetTextureScale("_BaseMap", new Vector2(4f, 1.6f));
             var postMat = MatLib.Tex("metal", new Vector2(1, 3), new Color(0.35f, 0.35f, 0.37f), 0f);
 
             // T-tel perdesi
             Fill(new Scatter {
-                mapMask = 4, side = 0, gap = 6f, offMin = 1.5f, offMax = 1.5f,
+                mapMask = MaskIndustry, side = 0, gap = 6f, offMin = 1.5f, offMax = 1.5f,
                 chance = 0.93f, alongRoad = true, salt = 0x8181, y = -0.7f
             }, i => {
                 var g = new GameObject("TelCit").transform;
@@ -48,7 +48,7 @@ namespace SonDurak
             for (int i = 0; i < contColors.Length; i++)
                 contM[i] = MatLib.Tex("metal", new Vector2(6, 1), contColors[i], 0f);
             Fill(new Scatter {
-                mapMask = 4, side = 0, gap = 8.5f, offMin = 4.5f, offMax = 12f, jitterZ = 2f,
+                mapMask = MaskIndustry, side = 0, gap = 8.5f, offMin = 4.5f, offMax = 12f, jitterZ = 2f,
                 chance = 0.72f, yawRange = 0f, salt = 0x9191, y = -0.7f,
                 onPlace = (t, h, rel) => {
                     int n = 1 + (int)(h % 3);   // 1-3 kutu
@@ -72,20 +72,20 @@ namespace SonDurak
             // Su kulesi
             var tankM = MatLib.Tex("metal", new Vector2(4, 2), new Color(0.5f, 0.5f, 0.48f), 0f);
             Fill(new Scatter {
-                mapMask = 4, side = 0, gap = 42f, offMin = 17f, offMax = 26f, jitterZ = 12f,
+                mapMask = MaskIndustry, side = 0, gap = 42f, offMin = 17f, offMax = 26f, jitterZ = 12f,
                 chance = 0.65f, salt = 0xA1A1, y = RoadY, ahead = 150f
             }, i => {
                 var c = new GameObject("Tank").transform;
-                MatLib.SolidMat(PrimitiveType.Cylinder, c, new Vector3(0, 4.5f, 0), new Vector3(TileLen, 4.5f, TileLen), tankM, "TankGovde");
+                MatLib.SolidMat(PrimitiveType.Cylinder, c, new Vector3(0, 4.5f, 0), new Vector3(10f, 4.5f, 10f), tankM, "TankGovde");
                 MatLib.Visual(PrimitiveType.Cube, c, new Vector3(4.6f, 4.5f, 2.4f), new Vector3(0.3f, 9f, 0.5f), new Color(0.25f, 0.24f, 0.22f), 0f, "Merdiven");
                 MatLib.Visual(PrimitiveType.Sphere, c, new Vector3(0, 9.2f, 0), Vector3.one * 0.4f, new Color(1, 0.08f, 0.04f), 4f, "UyariIsigi");
                 return c;
             });
 
             // Boru hattı köprüsü
-            var pipeM = MatLib.Tex("metal", new Vector2(TileLen, 1), new Color(0.45f, 0.38f, 0.3f), 0f);
+            var pipeM = MatLib.Tex("metal", new Vector2(10, 1), new Color(0.45f, 0.38f, 0.3f), 0f);
             Fill(new Scatter {
-                mapMask = 4, side = 1, gap = 75f,
+                mapMask = MaskIndustry, side = 1, gap = 75f,
                 chance = 0.75f, centered = true, alongRoad = true, salt = 0xB1B1, y = RoadY, ahead = 170f
             }, i => {
                 var c = new GameObject("BoruKoprusu").transform;
@@ -103,7 +103,7 @@ namespace SonDurak
             // Reflektör kulesi
             var mastM = MatLib.Tex("metal", new Vector2(1, 6), new Color(0.3f, 0.3f, 0.32f), 0f);
             Fill(new Scatter {
-                mapMask = 4, side = 0, gap = 36f, offMin = FloorH, offMax = 3.6f, jitterZ = 6f,
+                mapMask = MaskIndustry, side = 0, gap = 36f, offMin = 3.2f, offMax = 3.6f, jitterZ = 6f,
                 chance = 0.85f, yawRange = 0f, salt = 0xC1C1, y = RoadY, ahead = 120f,
                 onPlace = (t, h, rel) => {
                     var l = t.GetComponentInChildren<Light>(true);
@@ -145,7 +145,7 @@ namespace SonDurak
             // Korkuluk bariyeri — denize bakan kenar
             var railM = MatLib.Tex("metal", new Vector2(4, 1), new Color(0.6f, 0.6f, 0.62f), 0f);
             Fill(new Scatter {
-                mapMask = 8, side = -1, gap = 4f,
+                mapMask = MaskCoast, side = -1, gap = 4f,
                 offMin = 1.3f, offMax = 1.3f, alongRoad = true, salt = 0xD1D1, y = RoadY
             }, i => {
                 var c = new GameObject("Bariyer").transform;
@@ -158,7 +158,7 @@ namespace SonDurak
             // Kıyı kayaları
             var rockM = MatLib.Tex("facade_concrete", new Vector2(1, 1), new Color(0.32f, 0.31f, 0.3f), 0f);
             Fill(new Scatter {
-                mapMask = 8, side = -1, gap = 5f, offMin = 2.5f, offMax = 6f, jitterZ = 2f,
+                mapMask = MaskCoast, side = -1, gap = 5f, offMin = 2.5f, offMax = 6f, jitterZ = 2f,
                 sMin = 0.8f, sMax = 1.8f, salt = 0xE1E1, y = -1.3f
             }, i => {
                 var c = new GameObject("Kaya").transform;
@@ -169,11 +169,11 @@ namespace SonDurak
 
             // Yamaç — iç tarafta
             Fill(new Scatter {
-                mapMask = 8, side = 1, gap = 6.5f, offMin = 3.5f, offMax = 9f,
+                mapMask = MaskCoast, side = 1, gap = 6.5f, offMin = 3.5f, offMax = 9f,
                 jitterZ = 3f, sMin = 1.2f, sMax = 2.6f, salt = 0xF1F1, y = RoadY
             }, i => {
                 var c = new GameObject("Yamac").transform;
-                MatLib.SolidMat(PrimitiveType.Cube, c, new Vector3(0, 2, 0), new Vector3(3, 4.5f, FloorH), rockM, "Kaya").transform.localRotation = Quaternion.Euler(6, 20, -8);
+                MatLib.SolidMat(PrimitiveType.Cube, c, new Vector3(0, 2, 0), new Vector3(3, 4.5f, 3.2f), rockM, "Kaya").transform.localRotation = Quaternion.Euler(6, 20, -8);
                 MatLib.VisualMat(PrimitiveType.Cube, c, new Vector3(1.4f, 4.6f, 0.5f), new Vector3(2.4f, 3, 2.6f), rockM).transform.localRotation = Quaternion.Euler(-12, 40, 10f);
                 return c;
             });
@@ -182,13 +182,13 @@ namespace SonDurak
             var white = MatLib.Get(new Color(0.85f, 0.85f, 0.82f), 0f);
             var red = MatLib.Get(new Color(0.55f, 0.06f, 0.05f), 0f);
             Fill(new Scatter {
-                mapMask = 8, side = -1, gap = 420f, offMin = 55f, offMax = Behind,
+                mapMask = MaskCoast, side = -1, gap = 420f, offMin = 55f, offMax = 70f,
                 chance = 1f, yawRange = 0f, salt = 0x1F1F, y = -1.05f, ahead = 600f, behind = 200f
             }, i => {
                 var c = new GameObject("DenizFeneri").transform;
                 for (int k = 0; k < 6; k++)   // silindirik gövde dereceli küçülür
-                    MatLib.VisualMat(PrimitiveType.Cylinder, c, new Vector3(0, 1.6f + k * FloorH, 0),
-                        new Vector3(FloorH - k * 0.2f, 1.6f, FloorH - k * 0.2f), (k % 2 == 0) ? white : red);
+                    MatLib.VisualMat(PrimitiveType.Cylinder, c, new Vector3(0, 1.6f + k * 3.2f, 0),
+                        new Vector3(3.2f - k * 0.2f, 1.6f, 3.2f - k * 0.2f), (k % 2 == 0) ? white : red);
                 MatLib.Visual(PrimitiveType.Sphere, c, new Vector3(0, 20.2f, 0), Vector3.one * 1.6f,
                               new Color(1, 0.95f, 0.7f), 5f, "Lamba");
                 var pivot = new GameObject("DonenIsik").transform;
@@ -204,7 +204,7 @@ namespace SonDurak
             });
             var hullM = MatLib.Get(new Color(0.12f, 0.1f, 0.09f), 0);
             Fill(new Scatter {
-                mapMask = 8, side = -1, gap = Behind,
+                mapMask = MaskCoast, side = -1, gap = 70f,
                 offMin = 35f, offMax = 120f, jitterZ = 40f,
                 chance = 0.6f, salt = 0x2F2F, y = -1.05f, ahead = 200f, behind = 60f
             }, i => {
@@ -329,11 +329,11 @@ namespace SonDurak
             });
         }
 
-        bool InLoopZone(float abs) => zoneRoots[2] != null &&
-            abs > zoneStart[2] - 40f && abs < zoneStart[2] + zoneLen[2] + 40f;
+        bool InLoopZone(float abs) => zoneRoots[(int)Zone.Loop] != null &&
+            abs > zoneStart[(int)Zone.Loop] - 40f && abs < zoneStart[(int)Zone.Loop] + zoneLen[(int)Zone.Loop] + 40f;
         static bool NearStop(float abs, float margin)
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < BusState.StopCount; i++)
                 if (Mathf.Abs(abs - BusState.StopDistance(i)) < margin) return true;
             return false;
         }

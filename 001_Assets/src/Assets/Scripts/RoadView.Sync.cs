@@ -156,7 +156,7 @@ namespace SonDurak
             {
                 int idx = firstLamp + i;
                 float worldLampAbs = idx * 25f;
-                for (int z = 0; z < 8; z++)                     // never on a landmark stop
+                for (int z = 0; z < BusState.StopCount; z++)                     // never on a landmark stop
                     if (Mathf.Abs(worldLampAbs - BusState.StopDistance(z)) < 6f)
                     { worldLampAbs = BusState.StopDistance(z) + 9f; break; }
                 if (ghostStop != null && Mathf.Abs(worldLampAbs - 205f) < 6f) worldLampAbs = 196f;
@@ -168,11 +168,10 @@ namespace SonDurak
                 uint lh = Hash((uint)(idx * 7 + 3));
                 var light = lampLights[i];
                 bool neonFlick = lh % 5 == 0;         // flickering neon
-                bool beamOff = bent || lh % 11 == 0 || IsDark(worldLampAbs)
+                bool lampOff = bent || lh % 11 == 0 || IsDark(worldLampAbs)
                            || (spawned && st.DarkAt(worldLampAbs) && idx % 5 != 0)
                            || (MapAt(worldLampAbs) == 1 && idx % 4 != 0)
                            || (MapAt(worldLampAbs) == 4 && idx % 3 != 0);
-                bool lampOff = beamOff;
                 light.enabled = !lampOff && (i % 2 == 0 || neonFlick || LampOverride != null);
                 if (neonFlick)
                     light.intensity = Mathf.PerlinNoise(Time.time * 9f, i) > 0.45f ? 2.4f : 0.1f;
@@ -194,10 +193,10 @@ namespace SonDurak
                 int idx = firstB + (i % side);
                 uint h = Hash((uint)(idx * 2 + (sgn > 0 ? 1 : 0)));
                 int floors = 2 + (int)(h % 5);
-                int variant = (int)((h >> 8) % 2);
-                int wq = (int)((h >> 12) % 3);
+                int wq = (int)((h >> 8) % 2);
+                int variant = (int)((h >> 12) % 3);
                 float fh = floors * FloorH;
-                float width = variant == 0 ? 7f : 10.5f;
+                float width = wq == 0 ? 7f : 10.5f;
                 float depth = 8f + ((h >> 17) % 100) / 100f * 4f;
 
                 var T = buildings[i];
@@ -212,20 +211,20 @@ namespace SonDurak
                     fh = floors * FloorH * 1.5f;
                     width = 12.5f;
                     depth = 16f + ((h >> 17) % 100) / 100f * 8f;
-                    wq = 1;
-                    variant = 0;
+                    variant = 1;
+                    wq = 0;
                 }
                 if (T.gameObject.activeSelf == buildingOff) T.gameObject.SetActive(!buildingOff);
-                if (TallBuildings && zoneRoots[2] != null && absB > zoneStart[2] - 30f && absB < zoneStart[2] + zoneLen[2] + 30f) fh *= 2.8f;
+                if (TallBuildings && zoneRoots[(int)Zone.Loop] != null && absB > zoneStart[(int)Zone.Loop] - 30f && absB < zoneStart[(int)Zone.Loop] + zoneLen[(int)Zone.Loop] + 30f) fh *= 2.8f;
                 T.localScale = new Vector3(depth, fh, width);
                 float gap = bMap == 2 && !inLoop ? 18f : 7f;
                 T.localPosition = new Vector3(sgn * (5f + gap + depth * 0.5f), RoadY + fh * 0.5f, absB - D);
                 bool darkB = IsDark(absB) || (bMap == 2 && !inLoop && ((h >> 3) % 3) != 0);
-                string key = wq + "_" + floors + "_" + variant + (darkB ? "_d" : "");
+                string key = variant + "_" + floors + "_" + wq + (darkB ? "_d" : "");
                 if (buildingMatKeys[i] != key)
                 {
                     buildingMatKeys[i] = key;
-                    buildingRenderers[i].sharedMaterial = darkB ? DarkFacadeMat(wq, floors, variant) : FacadeMat(wq, floors, variant);
+                    buildingRenderers[i].sharedMaterial = darkB ? DarkFacadeMat(variant, floors, wq) : FacadeMat(variant, floors, wq);
                 }
             }
 
@@ -258,14 +257,14 @@ namespace SonDurak
             // Fabrika bacaları
             if (Map == 2 || prevMap == 2)            // Fabrika->Köy geçişinde de güncellenir
             {
-                int firstC = Mathf.FloorToInt((D - Behind) / Behind);
+                int firstC = Mathf.FloorToInt((D - Behind) / 70f);
                 for (int i = 0; i < chimneys.Count; i++)
                 {
                     int idx = firstC + i;
                     uint h = Hash((uint)(idx * 17 + 1));
                     float cSide = (h % 2 == 0) ? 1f : -1f;
-                    chimneys[i].localPosition = new Vector3(cSide * (35f + (h >> 5) % 10), 0f, idx * Behind - D);
-                    bool cMap = MapAt(idx * Behind) == 2;
+                    chimneys[i].localPosition = new Vector3(cSide * (35f + (h >> 5) % 10), 0f, idx * 70f - D);
+                    bool cMap = MapAt(idx * 70f) == 2;
                     if (chimneys[i].gameObject.activeSelf != cMap) chimneys[i].gameObject.SetActive(cMap);
                 }
             }
@@ -278,7 +277,7 @@ namespace SonDurak
             {
                 var o = obstacles[i];
                 float localZ = o.d - D;
-                if (localZ < -70f || localZ > Ahead) continue;
+                if (localZ < -Behind || localZ > Ahead) continue;
                 Vector3 pos = new Vector3(o.x, 0f, localZ);
                 Quaternion rot = Quaternion.identity;
                 if (hitTimes.TryGetValue(i, out float hitTime) && o.type != 1)
@@ -286,7 +285,7 @@ namespace SonDurak
                     float k = Mathf.Clamp01((Time.time - hitTime) / 0.6f);
                     float away = o.x >= SmoothBusX ? 1f : -1f;
                     pos.x += away * k * 5f;
-                    rot = Quaternion.Euler(0f, away * k * Behind, away * k * 25f);
+                    rot = Quaternion.Euler(0f, away * k * 70f, away * k * 25f);
                 }
                 Transform t = null;
                 if (o.type == 0) { if (cIdx < carPool.Count) t = carPool[cIdx++]; }
@@ -318,10 +317,10 @@ namespace SonDurak
 
             // Waiting silhouettes around the next stop
             int people = 0;
-            float stopAhead = nextStop < 8 ? (BusState.StopDistance(nextStop) - D) : 9999f;
+            float stopAhead = nextStop < BusState.StopCount ? (BusState.StopDistance(nextStop) - D) : 9999f;
             for (int i = 0; i < waitingDummies.Count; i++)
             {
-                bool show = i < people && stopAhead < Ahead && stopAhead > -70f;
+                bool show = i < people && stopAhead < Ahead && stopAhead > -Behind;
                 waitingDummies[i].gameObject.SetActive(show);
                 if (show) waitingDummies[i].localPosition = new Vector3(6.4f, 0.1f, stopAhead - 1.8f + i * 1.2f);
             }
@@ -352,7 +351,7 @@ namespace SonDurak
             var root = new GameObject("Durak13").transform;
             root.SetParent(world, false);
             ghostStop = root;
-            MatLib.VisualMat(PrimitiveType.Cube, root, new Vector3(0f, 1.8499999f, 0f), new Vector3(2.2f, 0.12f, 5f),
+            MatLib.VisualMat(PrimitiveType.Cube, root, new Vector3(0f, 1.85f, 0f), new Vector3(2.2f, 0.12f, 5f),
                              MatLib.Tex("metal", Vector2.one, new Color(0.12f, 0.12f, 0.12f)), null);
             MatLib.SolidMat(PrimitiveType.Cube, root, new Vector3(1f, 0.65f, 0f), new Vector3(0.1f, 2.4f, 5f), metal, "DurakArka");
             MatLib.Quad(root, new Vector3(0.94f, 0.75f, 1.2f), new Vector2(0.9f, 1.3f), MatLib.Tex("poster_kayip", 1f, 1f), 90f, "DurakPanosu");
@@ -461,20 +460,20 @@ namespace SonDurak
                 if (!show) continue;
 
                 int type = c.kind & 15;
-                bool oncoming = type != 0;
-                bool village = (c.kind & MaskVillage) != 0;
-                bool parked = village && Mathf.Abs(c.v) < 0.05f;
+                bool oncoming = type != BusState.CarSame;
+                bool hit = (c.kind & BusState.CarHitFlag) != 0;
+                bool parked = hit && Mathf.Abs(c.v) < 0.05f;
                 float yaw = oncoming ? 180f : 0f;
                 float dx = c.xT - cx;
                 if (Mathf.Abs(dx) > 0.05f && c.xRate > 0f)
-                    yaw += Mathf.Clamp(dx, -1f, 1f) * TileLen * (oncoming ? -1f : 1f);
-                if (village)
-                    yaw += parked ? 28f : Mathf.Sin(age * TileLen) * 22f * Mathf.Clamp01(1f - age / 1.3f);
+                    yaw += Mathf.Clamp(dx, -1f, 1f) * 10f * (oncoming ? -1f : 1f);
+                if (hit)
+                    yaw += parked ? 28f : Mathf.Sin(age * 10f) * 22f * Mathf.Clamp01(1f - age / 1.3f);
                 c.t.localPosition = new Vector3(cx, 0f, localZ);
                 c.t.localRotation = Quaternion.Euler(0f, yaw, parked ? 6f : 0f);
 
                 bool lit = !parked && !IsDark(absD);
-                if (type == 2) lit &= Mathf.PerlinNoise(Time.time * 9f, i * 3.1f) > 0.35f;
+                if (type == BusState.CarGhost) lit &= Mathf.PerlinNoise(Time.time * 9f, i * 3.1f) > 0.35f;
                 c.beam.enabled = lit;
                 var head = lit ? headOn : headOff;
                 foreach (var r in c.heads)
@@ -508,7 +507,7 @@ namespace SonDurak
                 {
                     t = piece.transform,
                     x = roadX,
-                    y = 0.050000012f + Random.value,
+                    y = 0.05f + Random.value,
                     abs = absD,
                     life = Random.Range(2.5f, 4f),
                     v = new Vector3(Random.Range(-1.5f, 1.5f) + side * 2f, Random.Range(2f, 5f), Random.Range(1f, 6f)),

@@ -56,7 +56,7 @@ namespace SonDurak
             var curbMat = MatLib.Get(new Color(0.45f, 0.45f, 0.42f), 0f);
             var churned = MatLib.Tex("asphalt", new Vector2(1f, 2.5f), new Color(0.45f, 0.42f, 0.38f));
 
-            int tileCount = Mathf.CeilToInt(26f) + 1;
+            int tileCount = Mathf.CeilToInt((Behind + Ahead) / TileLen) + 1;
             float halfRoad = 5f;
             for (int i = 0; i < tileCount; i++)
             {
@@ -178,35 +178,35 @@ namespace SonDurak
                 var tb = Color.HSVToRGB(Random.value, 0.25f + Random.value * 0.2f, 0.3f + Random.value * 0.2f);
                 var bodyMat = MatLib.Tex("metal", Vector2.one, tb * 1.4f);
                 // Her üçüncü araç daha yüksek kasalı.
-                bool touch = i % 3 == 2;
-                float bodyLen = touch ? 1.3f : 0.8f;
-                float cabHigh = touch ? 0.75f : 0.6f;
-                float cabLen = touch ? FloorH : 2.2f;
+                bool truck = i % 3 == 2;
+                float bodyLen = truck ? 1.3f : 0.8f;
+                float cabHigh = truck ? 0.75f : 0.6f;
+                float cabLen = truck ? 3.2f : 2.2f;
                 MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(0, -0.6f + bodyLen * 0.5f, 0), new Vector3(1.9f, bodyLen, 4.2f), bodyMat, "Kasa");
-                MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(0, -0.6f + bodyLen + cabHigh * 0.5f, touch ? -0.4f : -0.3f), new Vector3(1.7f, cabHigh, cabLen), bodyMat);
-                MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(0, -0.6f + bodyLen + cabHigh * 0.5f, touch ? -0.4f : -0.3f), new Vector3(1.72f, cabHigh * 0.75f, cabLen - 0.2f), window);
-                var headMats = new Renderer[2];
-                var tailM2 = new Renderer[2];
+                MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(0, -0.6f + bodyLen + cabHigh * 0.5f, truck ? -0.4f : -0.3f), new Vector3(1.7f, cabHigh, cabLen), bodyMat);
+                MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(0, -0.6f + bodyLen + cabHigh * 0.5f, truck ? -0.4f : -0.3f), new Vector3(1.72f, cabHigh * 0.75f, cabLen - 0.2f), window);
+                var heads = new Renderer[2];
+                var tails = new Renderer[2];
                 for (int s = 0; s < 2; s++)
                 {
                     float x = s == 0 ? -0.65f : 0.65f;
                     var h = MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(x, -0.07f, 2.11f), new Vector3(0.38f, 0.16f, 0.05f), headOn, "Far");
                     var tg = MatLib.VisualMat(PrimitiveType.Cube, t, new Vector3(x, -0.05f, -2.11f), new Vector3(0.35f, 0.15f, 0.05f), tailDim, "StopLambasi");
-                    headMats[s] = h.GetComponent<Renderer>();
-                    tailM2[s] = tg.GetComponent<Renderer>();
+                    heads[s] = h.GetComponent<Renderer>();
+                    tails[s] = tg.GetComponent<Renderer>();
                 }
                 var beam = new GameObject("FarIsigi").AddComponent<Light>();
                 beam.transform.SetParent(t, false);
                 beam.transform.localPosition = new Vector3(0, -0.05f, 2.4f);
                 beam.transform.localRotation = Quaternion.Euler(5, 0, 0);
-                beam.type = LightType.Spot; beam.spotAngle = Behind; beam.range = 30f; beam.intensity = FloorH;
+                beam.type = LightType.Spot; beam.spotAngle = 70f; beam.range = 30f; beam.intensity = 3.2f;
                 beam.color = new Color(1f, 0.93f, 0.8f);
                 beam.shadows = LightShadows.None;
                 for (int w = 0; w < 4; w++)
                     MatLib.Visual(PrimitiveType.Cylinder, t, new Vector3(w < 2 ? -0.9f : 0.9f, -0.4f, w % 2 == 0 ? 1.3f : -1.3f),
                         new Vector3(0.7f, 0.12f, 0.7f), new Color(0.05f, 0.05f, 0.05f)).transform.localRotation = Quaternion.Euler(0, 0, 90);
                 t.gameObject.SetActive(false);
-                tcars[i] = new TCar { t = t, beam = beam, heads = headMats, tails = tailM2 };
+                tcars[i] = new TCar { t = t, beam = beam, heads = heads, tails = tails };
             }
 
             // Duraklar: çatı, arka duvar, panolar (son durakta kayıp ilanı), cam, bank, tabela ve ışık.
@@ -214,7 +214,7 @@ namespace SonDurak
             bulbOn = MatLib.Get(new Color(1f, 0.6f, 0.2f), 3f);
             bulbOff = MatLib.Get(new Color(0.15f, 0.1f, 0.06f), 0f);
             var glass = MatLib.Glass();
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < BusState.StopCount; i++)
             {
                 bool isFinal = i == 7;
                 var s = new GameObject("Durak" + (i + 1)).transform;
@@ -367,7 +367,7 @@ namespace SonDurak
             switch (map)
             {
                 case 1: groundMat = MatLib.Tex("ground", new Vector2(8f, 2.5f), new Color(0.2f, 0.3f, 0.14f)); break;
-                case 2: groundMat = MatLib.Tex("sidewalk", new Vector2(TileLen, 3f), new Color(0.48f, 0.47f, 0.45f)); break;
+                case 2: groundMat = MatLib.Tex("sidewalk", new Vector2(10f, 3f), new Color(0.48f, 0.47f, 0.45f)); break;
                 case 3: groundMat = MatLib.Tex("ground", new Vector2(8f, 2.5f), new Color(0.45f, 0.44f, 0.4f)); break;
                 case 4: groundMat = MatLib.Tex("ground", new Vector2(8f, 2.5f), new Color(0.52f, 0.45f, 0.3f)); break;
                 default: groundMat = MatLib.Tex("ground", new Vector2(8f, 2.5f), Color.white); break;

@@ -35,7 +35,7 @@ namespace SonDurak
                 {
                     MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(0, 6.85f, ez), new Vector3(side * 2 + 8, 2.6f, 1.2f), concrete, "TunelAgzi");
                     foreach (float ex in new float[] { -1, 1 })
-                        MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (side + FloorH), 2.45f, ez), new Vector3(5f, 7f, 1.2f), concrete, "TunelAgzi");
+                        MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (side + 3.2f), 2.45f, ez), new Vector3(5f, 7f, 1.2f), concrete, "TunelAgzi");
                 }
                 Label(z, "TunelTabela", "TÜNEL\n450 m", new Vector3(0, 6.65f, -0.65f), 0.12f, new Color(0.9f, 0.75f, 0.2f));
                 fixtureOn = MatLib.Get(new Color(1f, 0.55f, 0.15f), 3.5f);
@@ -70,7 +70,7 @@ namespace SonDurak
                 var post = MatLib.Get(new Color(0.85f, 0.85f, 0.85f));
                 // Ray yatağı + travers
                 MatLib.VisualMat(PrimitiveType.Cube, z, new Vector3(0, -0.71f, 0), new Vector3(140f, 0.1f, 4.4f), asphaltWide, "RayYatagi");
-                foreach (float rx in new float[] { RoadY, 0.75f })
+                foreach (float rx in new float[] { -0.75f, 0.75f })
                     MatLib.VisualMat(PrimitiveType.Cube, z, new Vector3(0, -0.59f, rx), new Vector3(140f, 0.12f, 0.1f), rail, "Ray");
                 for (float x = -60; x <= 60; x += 1.25f)
                     MatLib.VisualMat(PrimitiveType.Cube, z, new Vector3(x, -0.65f, 0), new Vector3(0.28f, 0.06f, 2.5f), tie, "Travers");
@@ -110,18 +110,18 @@ namespace SonDurak
                             var barrierPivot = new GameObject("BariyerPivot").transform;
                             barrierPivot.SetParent(z, false);
                             barrierPivot.localPosition = new Vector3(row * (w + 0.75f), 0.25f, side * 2.7f);
-                            float distance = w + 0.4f, start = distance / 6f;
+                            float armLen = w + 0.4f, secLen = armLen / 6f;
                             for (int sec = 0; sec < 6; sec++)
-                                MatLib.Visual(PrimitiveType.Cube, barrierPivot, new Vector3(-row * (start * (sec + .5f)), 0, 0),
-                                    new Vector3(start * 1.01f, 0.12f, 0.08f), sec % 2 == 0 ? new Color(.85f, .08f, .06f) : Color.white, .25f, "BariyerKolu");
+                                MatLib.Visual(PrimitiveType.Cube, barrierPivot, new Vector3(-row * (secLen * (sec + .5f)), 0, 0),
+                                    new Vector3(secLen * 1.01f, 0.12f, 0.08f), sec % 2 == 0 ? new Color(.85f, .08f, .06f) : Color.white, .25f, "BariyerKolu");
                             MatLib.Visual(PrimitiveType.Cube, barrierPivot, new Vector3(0, -0.5f, 0), new Vector3(0.3f, 1f, 0.3f), new Color(0.2f, 0.2f, 0.22f), 0f, "BariyerKutusu");
                             CrossingArms[id++] = barrierPivot;
                         }
                 }
-                var bellPill = new GameObject("GecitCani");
-                bellPill.transform.SetParent(z, false);
-                bellPill.transform.localPosition = new Vector3(w + 1.1f, 2.25f, -3.4f);
-                CrossingBell = bellPill.AddComponent<AudioSource>();
+                var bell = new GameObject("GecitCani");
+                bell.transform.SetParent(z, false);
+                bell.transform.localPosition = new Vector3(w + 1.1f, 2.25f, -3.4f);
+                CrossingBell = bell.AddComponent<AudioSource>();
                 CrossingBell.clip = GameAssets.Clip("crossing_bell");
                 CrossingBell.loop = true; CrossingBell.spatialBlend = 1f;
                 CrossingBell.rolloffMode = AudioRolloffMode.Linear;
@@ -182,7 +182,7 @@ namespace SonDurak
                             MatLib.Quad(car, new Vector3(px, 2f, -1.52f), new Vector2(1.3f, 0.9f), operatorPane ? MatLib.Glass() : windowGlass,
                                 0f, "TrenPenceresi");
                             if (!operatorPane && ((seatHash % 10) < 6))
-                                MatLib.Quad(car, new Vector3(px + ((float)((seatHash >> 4) % 3) - 1f) * 0.15f, 1.95f, -1.535f), new Vector2(0.62f, 0.8f), face, 0, "Yuz");
+                                MatLib.Quad(car, new Vector3(px + ((seatHash >> 4) % 3 - 1f) * 0.15f, 1.95f, -1.535f), new Vector2(0.62f, 0.8f), face, 0, "Yuz");
                             if (operatorPane)
                             {
                                 var hook = new GameObject("PencereYeri").transform;
@@ -261,8 +261,8 @@ namespace SonDurak
                 foreach (float ex in new float[] { -1, 1 })
                 {
                     MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (w + 0.9f), 1.85f, 0), new Vector3(0.9f, 5.2f, 0.9f), steel, "KapiAyagi");
-                    MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (w + 3.5f), RoadY + FloorH * 0.5f, -30f), new Vector3(0.12f, FloorH, 60), dark, "Cit");
-                    MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (w + 2.2f), RoadY + FloorH * 0.5f, 0), new Vector3(2.6f, FloorH, 0.12f), dark, "CitKose");
+                    MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (w + 3.5f), RoadY + 3.2f * 0.5f, -30f), new Vector3(0.12f, 3.2f, 60), dark, "Cit");
+                    MatLib.SolidMat(PrimitiveType.Cube, z, new Vector3(ex * (w + 2.2f), RoadY + 3.2f * 0.5f, 0), new Vector3(2.6f, 3.2f, 0.12f), dark, "CitKose");
                 }
                 gatePanel = new GameObject("DepoKapisi").transform;
                 gatePanel.SetParent(z, false);

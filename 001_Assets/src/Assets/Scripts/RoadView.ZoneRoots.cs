@@ -30,7 +30,7 @@ namespace SonDurak
                 abs < zoneStart[(int)Zone.Arc] + zoneLen[(int)Zone.Arc] + 6f) return true;
             if (zoneRoots[(int)Zone.Gap] != null && abs > zoneStart[(int)Zone.Gap] - 18f &&
                 abs < zoneStart[(int)Zone.Gap] + 18f) return true;
-            if (zoneRoots[(int)Zone.Trees] != null && abs > zoneStart[(int)Zone.Trees] - Behind &&
+            if (zoneRoots[(int)Zone.Trees] != null && abs > zoneStart[(int)Zone.Trees] - 70f &&
                 abs < zoneStart[(int)Zone.Trees] + 60f && (!tree || side == 0)) return true;
             return false;
         }

@@ -22,14 +22,14 @@ namespace SonDurak
                 bool on = lz < 270f && lz + zoneLen[z] > -110f; // görüş mesafesi
                 if (root.gameObject.activeSelf != on) root.gameObject.SetActive(on);
                 if (on) root.localPosition = new Vector3(0f, 0f, lz);
-                if (z == 0 && D > zoneStart[z] - 2f && D < zoneStart[z] + zoneLen[z] + 2f)
+                if (z == (int)Zone.Tunnel && D > zoneStart[z] - 2f && D < zoneStart[z] + zoneLen[z] + 2f)
                     InTunnel = true;
             }
             // Tünel floresanları: girişe yakın olanlar yanar, ortadakiler titrer; ışıklar yalnız
             // otobüse yakınken açık.
-            if (zoneRoots[0] != null && zoneRoots[0].gameObject.activeSelf)
+            if (zoneRoots[(int)Zone.Tunnel] != null && zoneRoots[(int)Zone.Tunnel].gameObject.activeSelf)
             {
-                float L = zoneLen[0];
+                float L = zoneLen[(int)Zone.Tunnel];
                 // Tünel gizemi modunda bütün floresanlar söner.
                 bool gizm = EpisodeDirector.Instance != null && EpisodeDirector.Instance.IsSpawned
                     && EpisodeDirector.Instance.CurrentType == EpisodeType.Tunnel
@@ -45,7 +45,7 @@ namespace SonDurak
                     if (f % 2 == 0 && li < tunnelLights.Count)
                     {
                         Light L2 = tunnelLights[li++];
-                        float lzw = zoneStart[0] + tunnelFixtureZ[f] - D;
+                        float lzw = zoneStart[(int)Zone.Tunnel] + tunnelFixtureZ[f] - D;
                         L2.enabled = on && lzw > -40f && lzw < 90f;
                     }
                 }
@@ -55,7 +55,7 @@ namespace SonDurak
             {
                 var dir = EpisodeDirector.Instance;
                 bool open = dir != null && dir.IsSpawned && dir.GateOpen.Value;
-                float targetY = open ? 5.05f : 0.95000005f;
+                float targetY = open ? 5.05f : 0.95f;
                 Vector3 gp = gatePanel.localPosition;
                 gp.y = Mathf.MoveTowards(gp.y, targetY, 1.2f * Time.deltaTime);
                 gatePanel.localPosition = gp;
@@ -124,10 +124,10 @@ namespace SonDurak
             public float abs;
             public Transform root;
             public AudioSource loop;
-            public readonly System.Collections.Generic.List<Transform> parts = new System.Collections.Generic.List<Transform>();
-            public readonly System.Collections.Generic.List<CharacterRig> rigs = new System.Collections.Generic.List<CharacterRig>();
-            public readonly System.Collections.Generic.List<Light> lights = new System.Collections.Generic.List<Light>();
-            public readonly System.Collections.Generic.List<Renderer> blinks = new System.Collections.Generic.List<Renderer>();
+            public readonly List<Transform> parts = new List<Transform>();
+            public readonly List<CharacterRig> rigs = new List<CharacterRig>();
+            public readonly List<Light> lights = new List<Light>();
+            public readonly List<Renderer> blinks = new List<Renderer>();
             public int stage;
             public float t;
         }
@@ -143,7 +143,7 @@ namespace SonDurak
             public float offMin, offMax, jitterZ, y; public int side; public int mapMask; public uint salt;
             public bool alongRoad, centered;
             public System.Action<Transform, uint, float> onPlace;
-            public readonly System.Collections.Generic.List<UnityEngine.Transform> items = new System.Collections.Generic.List<UnityEngine.Transform>();
+            public readonly List<Transform> items = new List<Transform>();
             public float gap = 10f, chance = 1f, yawRange = 360f, sMin = 1f, sMax = 1f, behind = 45f, ahead = 130f;
         }
         public static uint Hash(uint x) { x ^= x >> 16; x *= 0x7feb352d; x ^= x >> 15; x *= 0x846ca68b; x ^= x >> 16; return x; }

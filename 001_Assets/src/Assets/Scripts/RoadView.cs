@@ -289,8 +289,8 @@ namespace SonDurak
                     {
                         for (int p = 0; p < 3; p++)
                         {
-                            float mz = p == 2 ? x + 1.2f : (p == 1 ? x + 0.3f : x + 1.4f);
-                            var rigp = Figure(ev.root, new Vector3(mz, p < 2 ? -0.63f : -0.73f, p * 160f),
+                            float px = p == 2 ? x + 1.2f : (p == 1 ? x + 0.3f : x + 1.4f);
+                            var rigp = Figure(ev.root, new Vector3(px, p < 2 ? -0.63f : -0.73f, p * 160f),
                                 -90f + (p == 2 ? -90f : 0f), look, 1.76f, p == 0 ? "waving" : "idle");
                             if (rigp != null)
                             {
@@ -353,9 +353,9 @@ namespace SonDurak
                         ev.lights.Add(PointLight(fire, new Vector3(0f, 0.65f, 0f), new Color(1f, 0.5f, 0.15f), 9f, 2.4f));
                         for (int p = 0; p < 3; p++)
                         {
-                            float z = p * 120f + 30f;
-                            var pos = Quaternion.Euler(0f, z, 0f) * Vector3.forward * 1.4f;
-                            var rigp = Figure(fire, pos + new Vector3(0f, -0.72f, 0f), z + 180f,
+                            float ang = p * 120f + 30f;
+                            var pos = Quaternion.Euler(0f, ang, 0f) * Vector3.forward * 1.4f;
+                            var rigp = Figure(fire, pos + new Vector3(0f, -0.72f, 0f), ang + 180f,
                                 look + p * 7, 1.7f + p * 0.05f, "idle", new Color(0.04f, 0.035f, 0.03f), 0.6f);
                             if (rigp != null) ev.rigs.Add(rigp);
                         }

@@ -224,7 +224,7 @@ namespace SonDurak
 
 namespace SonDurak
 {
-    public enum EpisodeType : int
+    public enum EpisodeType
     {
         None = 0,
         Tunnel = 1,
@@ -244,14 +244,14 @@ namespace SonDurak
         Lineside = None,   // bölüm yok: arada yalnız yol kenarı olayları
     }
 
-    public enum GamePhase : int
+    public enum GamePhase
     {
         Garage = 0,
         Driving = 1,
         Finished = 2,
     }
 
-    public enum HorrorEvent : int
+    public enum HorrorEvent
     {
         FaceInWindow = 0,
         FigureOnRoad = 1,
@@ -280,7 +280,7 @@ namespace SonDurak
         void RequestUse(PlayerController p, int action);
     }
 
-    public enum ItemType : int
+    public enum ItemType
     {
         Battery = 0,
         Fuse = 1,
@@ -298,7 +298,7 @@ namespace SonDurak
         public float halfWidth;
     }
 
-    public enum PassengerState : int
+    public enum PassengerState
     {
         Boarding = 0,
         Seated = 1,
@@ -312,7 +312,7 @@ namespace SonDurak
         Hunting = 9,
     }
 
-    public enum StationType : int
+    public enum StationType
     {
         DriverSeat = 0,
         Door = 1,
@@ -324,7 +324,7 @@ namespace SonDurak
     }
 
     [System.Flags]
-    public enum Trait : int
+    public enum Trait
     {
         None = 0,
         BadTicket = 1,
@@ -354,7 +354,7 @@ namespace SonDurak
         Old = 32768,
     }
 
-    public enum Upgrade : int
+    public enum Upgrade
     {
         Headlights = 0,
         Door = 1,
