@@ -39,7 +39,7 @@ namespace SonDurak
         /// <summary>Gun → tohum (multiplikatif hash, her gun farklı ama tek "rota").</summary>
         public static int DailySeed(int day)
         {
-            uint u = (uint)((long)day * 2654435761L);
+            uint u = (uint)(day * 2654435761L);
             return (int)(u % 2000000000u) + 1;
         }
 

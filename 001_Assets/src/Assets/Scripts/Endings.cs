@@ -115,7 +115,7 @@ namespace SonDurak
             {
                 int m = SeenMask;
                 int c = 0;
-                for (int i = 1; i <= 13; i++)
+                for (int i = 1; i <= Count; i++)
                     if ((m & (1 << i)) != 0) c++;
                 return c;
             }
@@ -123,7 +123,7 @@ namespace SonDurak
         /// <summary>Yeni keşifse true (toast için).</summary>
         public static bool MarkSeen(int e)
         {
-            if (e <= 0 || e > 13 || Seen(e)) return false;
+            if (e <= 0 || e > Count || Seen(e)) return false;
             PlayerPrefs.SetInt(PrefKey, SeenMask | (1 << e));
             PlayerPrefs.Save();
             return true;

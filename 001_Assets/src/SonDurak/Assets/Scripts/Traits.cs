@@ -10,7 +10,7 @@ namespace SonDurak
         public static bool IsAnomaly(int t) => (t & AnomalyMask) != 0;
         public static bool Has(int t, Trait x) => (t & (int)x) != 0;
 
-        public static int Roll(System.Random r, int stop, bool anomaly, bool twinOk, int night = 0,
+        public static int Roll(Random r, int stop, bool anomaly, bool twinOk, int night = 0,
             bool returnedOk = false)
         {
             int t = 0;

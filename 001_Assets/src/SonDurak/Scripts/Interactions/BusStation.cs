@@ -32,8 +32,8 @@ namespace SonDurak
                     if (b.EngineBroken.Value) return "[E basılı tut] MOTORU TAMİR ET";
                     return $"Motor ısısı %{Mathf.RoundToInt(b.EngineHeat.Value)}  [E basılı tut] Soğut";
                 case StationType.Vending:
-                    var powered = EpisodeDirector.Instance;
-                    if (powered != null && powered.IsSpawned && powered.PowerOut.Value) return "Otomatın ekranı karanlık (akım yok)";
+                    var ep = EpisodeDirector.Instance;
+                    if (ep != null && ep.IsSpawned && ep.PowerOut.Value) return "Otomatın ekranı karanlık (akım yok)";
                     string aid = p.IsWounded ? "  ·  ilk yardım var" : "";
                     return $"OTOMAT\n[E basılı tut] Feneri şarj et (pil %{Mathf.RoundToInt(p.Battery * 100f)})\n[G] Satın al: pil, sigorta, tuz... (kasa: {b.Money.Value}₺){aid}";
                 case StationType.Radio:
@@ -55,17 +55,17 @@ namespace SonDurak
             var b = BusState.Instance;
             if (type == StationType.Vending)
             {
-                var powered = EpisodeDirector.Instance;
-                if (powered != null && powered.IsSpawned && powered.PowerOut.Value) return 0f;
+                var ep = EpisodeDirector.Instance;
+                if (ep != null && ep.IsSpawned && ep.PowerOut.Value) return 0f;
                 if (p.Battery >= 0.99f) return 0f;
                 return 2.5f;
             }
             if (type == StationType.Radio) return 1.4f;
             if (type == StationType.Engine && b != null)
             {
-                bool trucker = p.Role.Value == (int)RoleType.Mechanic;
-                if (!b.EngineBroken.Value) return trucker ? 0.7f : 1.5f;
-                return trucker ? 1.2f : 3f;
+                bool mechanic = p.Role.Value == (int)RoleType.Mechanic;
+                if (!b.EngineBroken.Value) return mechanic ? 0.7f : 1.5f;
+                return mechanic ? 1.2f : 3f;
             }
             return 0f;
         }
@@ -77,8 +77,8 @@ namespace SonDurak
 
             if (type == StationType.Vending)
             {
-                var powered = EpisodeDirector.Instance;
-                if (powered != null && powered.IsSpawned && powered.PowerOut.Value) return;
+                var ep = EpisodeDirector.Instance;
+                if (ep != null && ep.IsSpawned && ep.PowerOut.Value) return;
                 if (action == 0 && p.Battery < 0.99f)
                 {
                     p.RechargeBattery();

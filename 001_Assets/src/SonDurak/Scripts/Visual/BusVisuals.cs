@@ -78,9 +78,9 @@ namespace SonDurak
             if (glow && Time.time < HorrorDirector.FlickerUntil)
                 glow = Mathf.PerlinNoise(Time.time * 22f, 0.3f) > 0.42f;
 
-            var power = EpisodeDirector.Instance;
-            bool blackout = power != null && power.IsSpawned && power.PowerOut.Value;
-            bool flat = power != null && power.IsSpawned && power.TireFlat.Value;
+            var ep = EpisodeDirector.Instance;
+            bool blackout = ep != null && ep.IsSpawned && ep.PowerOut.Value;
+            bool flat = ep != null && ep.IsSpawned && ep.TireFlat.Value;
             if (blackout) glow = false;
 
             Color clean = InteriorTint ?? new Color(0.85f, 1f, 0.9f); // GİYDİRME: tonu buradan akar
@@ -201,7 +201,7 @@ namespace SonDurak
                     engineSource.clip = SoundFx.Instance.engineLoop;
                     engineSource.Play();
                 }
-                float speedNorm = b.Speed.Value / 15f;
+                float speedNorm = b.Speed.Value / BusState.MaxSpeed;
                 bool driving = b.CurrentPhase == GamePhase.Driving && !blackout;
                 engineSource.pitch = Mathf.Lerp(engineSource.pitch, (driving ? 0.7f : 0.5f) + speedNorm * 1.1f - (broken ? 0.2f : 0f), 4f * dt);
                 engineSource.volume = Mathf.Lerp(engineSource.volume, (driving ? 0.22f + speedNorm * 0.15f : 0.08f) * GameSettings.Sfx, 3f * dt);

@@ -149,7 +149,7 @@ namespace SonDurak
         public static void ForkInfo(int seed, int seg, out int target, out int wrong,
                                     out bool correctLeft, out bool fake)
         {
-            var rg = new global::System.Random(seed ^ (seg * 7919) ^ 0x41F7);
+            var rg = new System.Random(seed ^ (seg * 7919) ^ 0x41F7);
             int n = MapNames.Length;
             target = rg.Next(n);                           // hedef: doğru rotada varmak istediğin yer
             wrong = (target + 1 + rg.Next(n - 1)) % n;     // yanlış rota: geleceği yer
@@ -267,7 +267,7 @@ namespace SonDurak
         readonly Dictionary<ulong, int[]> stats = new Dictionary<ulong, int[]>();
         readonly Dictionary<ulong, float> driveTime = new Dictionary<ulong, float>();
         List<Obstacle> obstacles = new List<Obstacle>();
-        global::System.Random rng = new global::System.Random(1);
+        System.Random rng = new System.Random(1);
 
         [NonSerialized] public float ServerBarrierD = -1f;
 
@@ -463,7 +463,7 @@ namespace SonDurak
                         PropMessage(nm, true); TestLog.Log($"ÖNDEN {nm} ox={ox:F2} giriş={depth:F2}");
                     }
                     sp = 0f;
-                    latVel = ((x >= 0 ? -1f : 1f)) * 2.6f;
+                    latVel = (x >= 0 ? -1f : 1f) * 2.6f;
                 }
                 else
                 {
@@ -525,19 +525,19 @@ namespace SonDurak
         void AutopilotTick()
         {
             float sp = Speed.Value, bx = BusX.Value, now = NowT;
-            float tDist = 11f, tLane = autoLane;
+            float tSpeed = 11f, tLane = autoLane;
             int ns = NextStop.Value;
             if (ns < StopCount)
             {
                 float dist = StopDistance(ns) - Distance.Value;
-                if (dist < 90f && dist > -14f) { tLane = 3.5f; tDist = Mathf.Clamp(dist * 0.3f + 1f, 0f, 11f); }
+                if (dist < 90f && dist > -14f) { tLane = 3.5f; tSpeed = Mathf.Clamp(dist * 0.3f + 1f, 0f, 11f); }
                 if (autoStoppedFor != ns && Mathf.Abs(dist) < 3f)
                 {
-                    tDist = 0f;
+                    tSpeed = 0f;
                     if (sp < 0.4f) { autoStoppedFor = ns; autoStopUntil = Time.time + 5f; }
                 }
-                if (autoStoppedFor == ns && Time.time < autoStopUntil) tDist = 0f;
-                else if (autoStoppedFor == ns) tDist = 11f;
+                if (autoStoppedFor == ns && Time.time < autoStopUntil) tSpeed = 0f;
+                else if (autoStoppedFor == ns) tSpeed = 11f;
             }
             bool follow = false;
             foreach (var c in cars)
@@ -549,7 +549,7 @@ namespace SonDurak
                     autoLane = CarX(in c, now) > 1.6f ? 0f : 3.4f;
             }
             if (!follow) autoLane = 0f;
-            throttle = sp < tDist - 0.5f ? 1f : sp > tDist + 0.6f ? -1f : 0f;
+            throttle = sp < tSpeed - 0.5f ? 1f : sp > tSpeed + 0.6f ? -1f : 0f;
             steer = Mathf.Clamp((tLane - bx) * 0.6f, -1f, 1f);
             lastInputTime = Time.time;
             if (Mathf.Abs(SteerInput.Value - steer) > 0.02f) SteerInput.Value = steer;   // normalde istemci yönetiyor (bkz. DriveInputRpc)
@@ -856,7 +856,7 @@ namespace SonDurak
             if (prefab != null)
             {
                 var h = Instantiate(prefab, BusBuilder.DoorInside, Quaternion.Euler(0, -90, 0));
-                h.GetComponent<Passenger>().ServerSetupHunter(8388612, rng.Next(1, 1000000));
+                h.GetComponent<Passenger>().ServerSetupHunter((int)(Trait.Uninvited | Trait.GlowEyes), rng.Next(1, 1000000));
                 h.GetComponent<NetworkObject>().Spawn(true);
             }
             var epCtrl = EpisodeDirector.Instance;
@@ -886,7 +886,7 @@ namespace SonDurak
             int traits = Traits.Roll(rng, stop, mimic, true, Night.Value, leftLooks.Count > 0);
             if (Traits.Has(traits, Trait.Returned) || Traits.Has(traits, Trait.Twin))
                 traits = Traits.Roll(rng, stop, mimic, false, Night.Value, false);
-            int actual = mimic ? 7 : rng.Next(stop + 1, 8);
+            int actual = mimic ? 7 : rng.Next(stop + 1, StopCount);
             int wIdx = Mathf.Max(0, WaitingCount.Value); WaitingCount.Value = wIdx + 1;
             var obj = Instantiate(prefab, new Vector3(0, -0.7f, 80), Quaternion.Euler(0, -90, 0));
             obj.GetComponent<Passenger>().ServerSetupWaiting(stop, wIdx, actual, traits, rng.Next(1, 1000000));
@@ -1183,7 +1183,7 @@ namespace SonDurak
             UpdateNightRules();
             ApplyArmor();
             ApplyDiffDamage();
-            if (Damage.Value >= 100f) EndRound("Otobüs hurdaya döndü!", 6);
+            if (Damage.Value >= 100f) EndRound("Otobüs hurdaya döndü!", Endings.Wreck);
             CheckAllDead();
         }
 
@@ -1398,7 +1398,7 @@ namespace SonDurak
             else stopActionTimer = 0.6f;
 
             // Durağı geçmek: bekleyenler geride kalır, inemeyenler söylenir
-            if (rel < -14f)
+            if (rel < -StopZone)
             {
                 if (final)
                 {
@@ -1411,7 +1411,7 @@ namespace SonDurak
                         FinalStopDone = true;
                         MessageRpc("Son durağı geçtiniz! Yolcular karanlığa karıştı.");
                     }
-                    NextStop.Value = 8;
+                    NextStop.Value = StopCount;
                     return;
                 }
                 int left = 0;
@@ -1500,7 +1500,7 @@ namespace SonDurak
                     {
                         var obj = Instantiate(prefab, BusBuilder.SeatPosition(seat), Quaternion.identity);
                         var pass = obj.GetComponent<Passenger>();
-                        int traits = 8388608 | (rng.NextDouble() < 0.5 ? 16384 : 0);
+                        int traits = (int)Trait.Uninvited | (rng.NextDouble() < 0.5 ? (int)Trait.Tired : 0);
                         pass.ServerSetupSeated(seat, 7, traits, rng.Next(1, 1000000));
                         obj.GetComponent<NetworkObject>().Spawn(true);
                         if (ep != null && ep.IsSpawned) ep.FlickerRpc(0.6f);
@@ -1555,7 +1555,7 @@ namespace SonDurak
             if (prefab != null)
             {
                 var h = Instantiate(prefab, BusBuilder.DoorInside, Quaternion.Euler(0, -90, 0));
-                h.GetComponent<Passenger>().ServerSetupHunter(8388612, rng.Next(1, 1000000));
+                h.GetComponent<Passenger>().ServerSetupHunter((int)(Trait.Uninvited | Trait.GlowEyes), rng.Next(1, 1000000));
                 h.GetComponent<NetworkObject>().Spawn(true);
             }
             LightsOn.Value = false; LightsLockUntil = 0f;
@@ -1632,7 +1632,7 @@ namespace SonDurak
         {
             var id = rpcParams.Receive.SenderClientId;
             var p = PlayerController.Of(id);
-            if (p == null || p.IsDead || p.Role.Value != 3) return;
+            if (p == null || p.IsDead || p.Role.Value != (int)RoleType.Mechanic) return;
             if (CurrentPhase != GamePhase.Driving) return;
             if (!SenderNear(id, StationType.Engine, 2.6f))
             {
@@ -1704,7 +1704,7 @@ namespace SonDurak
                     for (int tr = 0; tr < 6 && taken.Contains(look % 997); tr++) look = rng.Next(1, 1000000);
                 }
                 taken.Add(look % 997);
-                int actual = mimic ? 7 : rng.Next(stop + 1, 8);
+                int actual = mimic ? 7 : rng.Next(stop + 1, StopCount);
                 var obj = Instantiate(prefab, new Vector3(0, -0.7f, 80), Quaternion.Euler(0, -90, 0));
                 obj.GetComponent<Passenger>().ServerSetupWaiting(stop, i, actual, traits, look);
                 obj.GetComponent<NetworkObject>().Spawn(true);
@@ -1751,7 +1751,7 @@ namespace SonDurak
             if (total > 0 && dead == total)
             {
                 if (total == 1 && soloRevives < Difficulty.Revives(Diff.Value)) { if (soloReviveAt <= 0f) { soloReviveAt = Time.time + 3.5f; TestLog.Log("TEK KİŞİ: uyanma bekleniyor"); } return; }
-                EndRound("Hepiniz öldünüz.", 5);
+                EndRound("Hepiniz öldünüz.", Endings.Nobody);
             }
         }
 
@@ -1821,7 +1821,7 @@ namespace SonDurak
                 int slot = item - 10;
                 int bag = who.Bag.Value;
                 int have = Shop.BagCount(bag, slot);
-                if (have >= 3) { ServerTellPlayer(sender, $"Çantanda zaten {have} {Shop.ItemNames[slot]} var."); return; }
+                if (have >= Shop.MaxPerItem) { ServerTellPlayer(sender, $"Çantanda zaten {have} {Shop.ItemNames[slot]} var."); return; }
                 int cost = Shop.ItemCash[slot];
                 if (Money.Value < cost) { ServerTellPlayer(sender, $"Kasada yeterli para yok ({cost}₺ lazım)."); return; }
                 Money.Value -= cost;
