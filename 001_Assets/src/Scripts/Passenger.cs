@@ -413,20 +413,20 @@ namespace SonDurak
             bus.ServerStat(sender, IsMimic ? BusState.Stat.GoodCall : BusState.Stat.BadCall, 1);
             if (IsMimic)
             {
-                bus.Money.Value += 50; bus.MimicsCaught.Value++;
+                bus.Money.Value += BusState.MimicReward; bus.MimicsCaught.Value++;
                 AddExitPath(new Vector3(7f, 0f, -16f));
                 if (!bus.DoorOpen.Value) bus.DoorOpen.Value = true;
                 State.Value = (int)PassengerState.Fleeing;
                 RevealRpc(transform.position + Vector3.up * 1.5f);
                 if (EpisodeDirector.Instance != null) EpisodeDirector.Instance.FlickerRpc(1.6f);
-                bus.MessageRpc($"{who} onu indirdi: O BİR ANOMALİYDİ! (+{50}₺)");
+                bus.MessageRpc($"{who} onu indirdi: O BİR ANOMALİYDİ! (+{BusState.MimicReward}₺)");
             }
             else
             {
-                bus.Money.Value -= 40; bus.InnocentsThrown.Value++;
+                bus.Money.Value -= BusState.InnocentPenalty; bus.InnocentsThrown.Value++;
                 AddExitPath(new Vector3(2.6f, 0f, 9f));
                 State.Value = (int)PassengerState.Refused;
-                bus.MessageRpc($"{who}, masum bir yolcuyu ({DisplayName}) geri indirdi. (-{40}₺)");
+                bus.MessageRpc($"{who}, masum bir yolcuyu ({DisplayName}) geri indirdi. (-{BusState.InnocentPenalty}₺)");
             }
         }
 
@@ -455,11 +455,11 @@ namespace SonDurak
             }
             else
             {
-                bus.Money.Value -= 40; bus.InnocentsThrown.Value++;
+                bus.Money.Value -= BusState.InnocentPenalty; bus.InnocentsThrown.Value++;
                 bus.ServerStat(sender, BusState.Stat.BadCall, 1);
                 AddExitPath(new Vector3(2.2f, 0f, -7f));
                 State.Value = (int)PassengerState.Leaving;
-                bus.MessageRpc($"{who}, {Tr.Acc(DisplayName)} koltuğundan kaldırıp indirdi. Masummuş! (-{40}₺)");
+                bus.MessageRpc($"{who}, {Tr.Acc(DisplayName)} koltuğundan kaldırıp indirdi. Masummuş! (-{BusState.InnocentPenalty}₺)");
             }
         }
 
@@ -739,7 +739,7 @@ namespace SonDurak
                     SeatIndex = -1; stateTimer = 0f;
                     State.Value = (int)PassengerState.Fleeing;
                     RevealRpc(anchor);
-                    bus.MessageRpc($"{lit.DisplayName} feneri o şeyin yüzüne tuttu: çığlık atıp karanlığa kaçtı! (+{25}₺)");
+                    bus.MessageRpc($"{lit.DisplayName} feneri o şeyin yüzüne tuttu: çığlık atıp karanlığa kaçtı! (+25₺)");
                 }
                 return;
             }
@@ -971,7 +971,7 @@ namespace SonDurak
                     r.shadowCastingMode = noShadow ? UnityEngine.Rendering.ShadowCastingMode.Off : UnityEngine.Rendering.ShadowCastingMode.On;
                 // NoReflection: yansımada görünmesin diye ayrı katmana al
                 if (Traits.Has(t, Trait.NoReflection))
-                    foreach (var tr in visualRoot.GetComponentsInChildren<Transform>(true)) tr.gameObject.layer = 30;
+                    foreach (var tr in visualRoot.GetComponentsInChildren<Transform>(true)) tr.gameObject.layer = BusMirror.HiddenLayer;
             }
 
             // Hızdan yürüyüş
@@ -1057,8 +1057,7 @@ namespace SonDurak
             {
                 tellTime += dt;
                 float p = Mathf.Clamp01(tellTime / tellDuration);
-                int tt = tellType;
-                switch (tt)
+                switch (tellType)
                 {
                     case 0: look = Quaternion.Euler(0, Mathf.Sin(p * Mathf.PI) * 170f, 0); break;
                     case 1:

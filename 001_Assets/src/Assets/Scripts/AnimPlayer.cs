@@ -88,7 +88,7 @@ namespace SonDurak
             p.SetSpeed(spd);
             p.SetApplyFootIK(true);
             float t0 = startNormalized >= 0f ? startNormalized
-                     : (clip.isLooping ? UnityEngine.Random.value : 0f);
+                     : (clip.isLooping ? Random.value : 0f);
             p.SetTime(t0 * clip.length);
             mixer.ConnectInput(next, p, 0, 0f);
             slots[next] = p;

@@ -68,8 +68,7 @@ namespace SonDurak
             var b = rig.Bounds();
             if (b.size.y > 0.01f)
             {
-                float target = height;
-                float s = target / b.size.y;
+                float s = height / b.size.y;
                 inst.transform.localScale *= s;
                 // Olceklenen modeli zemine oturt
                 b = rig.Bounds();
@@ -159,12 +158,12 @@ namespace SonDurak
         {
             if (Hips == null || visualRoot == null || space == null) return;
             Vector3 cur = space.InverseTransformPoint(Hips.position);
-            Vector3 tgt = visualRoot.localPosition;
-            Vector3 want = tgt;
-            want.x = Mathf.Clamp(tgt.x + (desiredLocal.x - cur.x), -0.40f, 0.40f);
-            want.z = Mathf.Clamp(tgt.z + (desiredLocal.z - cur.z), -0.50f, 0.50f);
-            if (alignY) want.y = Mathf.Clamp(tgt.y + (desiredLocal.y - cur.y), -0.50f, 0.40f);
-            visualRoot.localPosition = Vector3.Lerp(tgt, want, Mathf.Clamp01(6f * dt));
+            Vector3 rootPos = visualRoot.localPosition;
+            Vector3 want = rootPos;
+            want.x = Mathf.Clamp(rootPos.x + (desiredLocal.x - cur.x), -0.40f, 0.40f);
+            want.z = Mathf.Clamp(rootPos.z + (desiredLocal.z - cur.z), -0.50f, 0.50f);
+            if (alignY) want.y = Mathf.Clamp(rootPos.y + (desiredLocal.y - cur.y), -0.50f, 0.40f);
+            visualRoot.localPosition = Vector3.Lerp(rootPos, want, Mathf.Clamp01(6f * dt));
         }
 
         /// <summary>LateUpdate'te (animasyondan sonra) kemik tabanli prosedurel ofsetler.</summary>

@@ -498,7 +498,7 @@ namespace SonDurak
         {
             Battery = 1f;
             batteryWarned = false;
-            if (Role.Value == 1) UvCharge = 1f;
+            if (Role.Value == (int)RoleType.Conductor) UvCharge = 1f;
         }
 
         [Rpc(SendTo.Server)]
@@ -506,7 +506,7 @@ namespace SonDurak
         {
             if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
             int clean = 0;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Shop.ItemCount; i++)
                 clean = Shop.BagSet(clean, i, Shop.BagCount(bag, i));
             Bag.Value = clean;
         }
@@ -514,16 +514,16 @@ namespace SonDurak
         [Rpc(SendTo.Server)]
         public void AddItemRpc(int item, RpcParams rpcParams = default)
         {
-            if (rpcParams.Receive.SenderClientId != OwnerClientId || item < 0 || item >= 6) return;
+            if (rpcParams.Receive.SenderClientId != OwnerClientId || item < 0 || item >= Shop.ItemCount) return;
             int count = Shop.BagCount(Bag.Value, item);
-            if (count >= 3) return;
+            if (count >= Shop.MaxPerItem) return;
             Bag.Value = Shop.BagSet(Bag.Value, item, count + 1);
         }
 
         [Rpc(SendTo.Server)]
         void UseItemRpc(int item, RpcParams rpcParams = default)
         {
-            if (rpcParams.Receive.SenderClientId != OwnerClientId || IsDead || item < 0 || item >= 6) return;
+            if (rpcParams.Receive.SenderClientId != OwnerClientId || IsDead || item < 0 || item >= Shop.ItemCount) return;
             var bus = BusState.Instance;
             if (bus == null || !bus.IsSpawned) return;
             int count = Shop.BagCount(Bag.Value, item);
@@ -596,8 +596,8 @@ namespace SonDurak
         [Rpc(SendTo.Owner)]
         void ItemEffectRpc(int item)
         {
-            if (item == 0) RechargeBattery();
-            else if (item == 5)
+            if (item == (int)ItemType.Battery) RechargeBattery();
+            else if (item == (int)ItemType.UvLamp)
             {
                 UvCharge = 1f;
                 if (!UvOn.Value) UvOn.Value = true;
@@ -610,38 +610,38 @@ namespace SonDurak
         {
             int role = Role.Value;
             // Gözcü: T ya da sağ tık ile yakınlaştırma
-            bool zoom = ok && role == 2 && !driving
+            bool zoom = ok && role == (int)RoleType.Lookout && !driving
                             && (kb.tKey.isPressed || (mouse != null && mouse.rightButton.isPressed));
             if (Zoom.Value != zoom) Zoom.Value = zoom;
             if (ok && kb.tKey.wasPressedThisFrame)
             {
-                if (role == 0 && driving && bus != null && bus.IsSpawned) bus.HighBeamRpc(!bus.HighBeam.Value);
-                else if (role == 0)
+                if (role == (int)RoleType.Driver && driving && bus != null && bus.IsSpawned) bus.HighBeamRpc(!bus.HighBeam.Value);
+                else if (role == (int)RoleType.Driver)
                     GameUI.Toast("Uzun far: şoför koltuğundayken [T]. Korna (Boşluk) yakındaki ölüleri ürkütür.");
-                else if (role == 1)
+                else if (role == (int)RoleType.Conductor)
                 {
                     if (UvOn.Value) UvOn.Value = false;
                     else if (UvCharge > 0.05f) { UvOn.Value = true; if (FlashOn.Value) FlashOn.Value = false; }
                     else GameUI.Toast("UV lambanın pili bitmiş. Biraz bekle ya da otomatta şarj et.");
                 }
-                else if (role == 3 && bus != null && bus.IsSpawned) bus.MechanicToolRpc();
+                else if (role == (int)RoleType.Mechanic && bus != null && bus.IsSpawned) bus.MechanicToolRpc();
                 if (SoundFx.Instance != null) SoundFx.Instance.PlayUI(SoundFx.Instance.click, 0.3f);
             }
             // UV lamba yanarken tükeniyor, biletçide kendiliğinden yavaşça doluyor
             if (UvOn.Value)
             {
-                UvCharge = Mathf.Max(0f, UvCharge - dt / (role == 1 ? 16f : 30f));
+                UvCharge = Mathf.Max(0f, UvCharge - dt / (role == (int)RoleType.Conductor ? 16f : 30f));
                 if (UvCharge <= 0f) { UvOn.Value = false; GameUI.Toast("UV lamba söndü."); }
             }
-            else if (role == 1) UvCharge = Mathf.Min(1f, UvCharge + dt / 70f);
-            else if (UvCharge > 0f && role != 1) UvCharge = Mathf.Max(0f, UvCharge);
+            else if (role == (int)RoleType.Conductor) UvCharge = Mathf.Min(1f, UvCharge + dt / 70f);
+            else if (UvCharge > 0f && role != (int)RoleType.Conductor) UvCharge = Mathf.Max(0f, UvCharge);
 
             int bag = Bag.Value;
             if (ok)
             {
                 if (!GameUI.VendingOpen)
                 {
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < Shop.ItemCount; i++)
                         if (DigitPressed(kb, i)) SelectedItem = i;
                 }
                 if (mouse != null && !Zoom.Value)
@@ -651,9 +651,9 @@ namespace SonDurak
                     if (dir != 0)
                     {
                         int next = SelectedItem;
-                        for (int tries = 0; tries < 6; tries++)
+                        for (int tries = 0; tries < Shop.ItemCount; tries++)
                         {
-                            next = (next + dir + 6) % 6;
+                            next = (next + dir + Shop.ItemCount) % Shop.ItemCount;
                             if (Shop.BagCount(bag, next) > 0 || Shop.BagTotal(bag) == 0) break;
                         }
                         SelectedItem = next;
@@ -750,7 +750,7 @@ namespace SonDurak
         public float HoldDuration(PlayerController p)
         {
             if (!IsWounded || p == this) return 0f;
-            return p.Role.Value != 3 ? 3.5f : 1.5f;
+            return p.Role.Value != (int)RoleType.Mechanic ? 3.5f : 1.5f;
         }
 
         public void RequestUse(PlayerController p, int action)
@@ -896,7 +896,7 @@ namespace SonDurak
             {
                 Vector2 md = mouse.delta.ReadValue() * GameUI.MouseSensitivity * (Zoom.Value ? 0.3f : 1f);
                 yaw += md.x;
-                pitch = Mathf.Clamp(pitch - md.y * ((GameSettings.InvertY ? -1f : 1f)), -85, 85);
+                pitch = Mathf.Clamp(pitch - md.y * (GameSettings.InvertY ? -1f : 1f), -85, 85);
             }
 
             if (driving)
@@ -981,7 +981,7 @@ namespace SonDurak
             float roadLean = 0f;
             if (bus != null && bus.IsSpawned && !IsOutside)
             {
-                float drive = Mathf.Clamp01(bus.Speed.Value / 15f);
+                float drive = Mathf.Clamp01(bus.Speed.Value / BusState.MaxSpeed);
                 roadLean = -bus.SteerInput.Value * drive * 3f;
             }
             float eye = driving ? 1.58f : (IsSeated ? 1.15f : 1.6f);
@@ -1137,7 +1137,7 @@ namespace SonDurak
         void GhostTick(bool ok, Keyboard kb)
         {
             if (!ok || kb == null || Time.time < ghostReady) return;
-            ulong targetId = (ulong)(spectateTarget != null ? (long)spectateTarget.OwnerClientId : -1L);
+            ulong targetId = spectateTarget != null ? spectateTarget.OwnerClientId : ulong.MaxValue;
             if (kb.eKey.wasPressedThisFrame) { GhostRpc(0, targetId); ghostReady = Time.time + 5f; }
             else if (kb.fKey.wasPressedThisFrame) { GhostRpc(1, targetId); ghostReady = Time.time + 9f; }
         }
@@ -1166,7 +1166,7 @@ namespace SonDurak
                     if (az < best) { best = az; wi = i; }
                 }
                 int side = tp.x >= 0f ? 1 : -1;
-                if (side > 0 && BusBuilder.WindowZ[wi] > 3.1999998f) side = -1;
+                if (side > 0 && BusBuilder.WindowZ[wi] > 3.2f) side = -1;
                 GhostFxRpc(0, BusBuilder.WindowOutside(side, wi), side);
             }
             else GhostFxRpc(1, tp + Vector3.up * 2f, 0);
@@ -1230,19 +1230,19 @@ namespace SonDurak
             Vector3 frame = Vector3.zero;
             if (bus != null && bus.IsSpawned)
             {
-                float esp = bus.Speed.Value;
-                float acc = (esp - lastBusSpeed) / Mathf.Max(dt, 0.0001f);
-                lastBusSpeed = esp;
+                float busSpeed = bus.Speed.Value;
+                float acc = (busSpeed - lastBusSpeed) / Mathf.Max(dt, 0.0001f);
+                lastBusSpeed = busSpeed;
                 smoothedAccel = Mathf.Lerp(smoothedAccel, acc, 3f * dt);
                 float curvedX = RoadView.Instance != null ? RoadView.Instance.SmoothBusX : 0f;
                 float dx = curvedX - lastBusX;
                 lastBusX = curvedX;
                 // Dışarıda yol geriye akıyor; içeride dönüş ve ivme oyuncuyu itiyor
                 if (IsOutside)
-                    frame = new Vector3(-dx / Mathf.Max(dt, 0.0001f), 0f, -esp);
+                    frame = new Vector3(-dx / Mathf.Max(dt, 0.0001f), 0f, -busSpeed);
                 else
                 {
-                    float sf = Mathf.Clamp01(esp / 15f);
+                    float sf = Mathf.Clamp01(busSpeed / BusState.MaxSpeed);
                     frame = new Vector3(-bus.SteerInput.Value * sf * 1.4f, 0f, -smoothedAccel * 0.18f);
                 }
             }
