@@ -130,18 +130,18 @@ namespace SonDurak
                 }
 
                 int ending;
-                if (inside == 0) ending = 5;
-                else if (Bus.MimicsEscaped.Value >= 2) ending = 4;
-                else if (Bus.Money.Value < BusState.Quota) ending = 3;
-                else if (lost > 0) ending = 7;
+                if (inside == 0) ending = Endings.Nobody;
+                else if (Bus.MimicsEscaped.Value >= 2) ending = Endings.Passengers;
+                else if (Bus.Money.Value < BusState.Quota) ending = Endings.Debt;
+                else if (lost > 0) ending = Endings.Left;
                 else if (Bus.MimicsEscaped.Value == 0 && Bus.InnocentsThrown.Value == 0 && Bus.Deaths.Value == 0
-                         && Bus.Money.Value >= 200) ending = 8;
-                else if (Bus.MimicsEscaped.Value == 0 && Bus.InnocentsThrown.Value <= 1) ending = 1;
-                else ending = 2;
+                         && Bus.Money.Value >= 200) ending = Endings.Perfect;
+                else if (Bus.MimicsEscaped.Value == 0 && Bus.InnocentsThrown.Value <= 1) ending = Endings.Dawn;
+                else ending = Endings.Shift;
 
-                bool goodEnd = ending == 1 || ending == 2 || ending == 8;
-                if (goodEnd && Bus.DarkCount >= 1 && Bus.Night.Value == 5) ending = 13;
-                if (Bus.Night.Value == 5 && inside > 0 && Bus.Money.Value >= BusState.Quota && ending != 4 && ending != 13)
+                bool goodEnd = ending == Endings.Dawn || ending == Endings.Shift || ending == Endings.Perfect;
+                if (goodEnd && Bus.DarkCount >= 1 && Bus.Night.Value == (int)BusState.NightId.Finale) ending = Endings.OldLine;
+                if (Bus.Night.Value == (int)BusState.NightId.Finale && inside > 0 && Bus.Money.Value >= BusState.Quota && ending != Endings.Passengers && ending != Endings.OldLine)
                 {
                     D.Stage.Value = 5;
                     mobs.Clear(D);
@@ -198,7 +198,7 @@ namespace SonDurak
                 }
 
                 if (ServerTime - sceneStart > 210f)
-                    Bus.ServerEndRound("Kimse telsize dokunmadı. Kemal Usta vardiyasına döndü.", 2);
+                    Bus.ServerEndRound("Kimse telsize dokunmadı. Kemal Usta vardiyasına döndü.", Endings.Shift);
             }
         }
 
@@ -223,7 +223,7 @@ namespace SonDurak
                 if (d.magnitude > 3.6f) return;
                 bool pull = action == 1;
                 if (action != 0 && action != 1) return;
-                chosenEnding = pull ? 12 : 11;
+                chosenEnding = pull ? Endings.LineClosed : Endings.Handover;
                 chosenReason = pull ? me.DisplayName + " telsizin fişini çekti." : me.DisplayName + " telsizi aldı.";
                 D.Stage.Value = 7;
                 endAt = ServerTime + (pull ? 5f : 4.5f);

@@ -284,20 +284,20 @@ namespace SonDurak
             RoadView rv = RoadView.Instance;
             if (rv == null) return;
             int st = D.Stage.Value;
-            bool fir = D.Mode.Value == 1;
-            bool shut = !fir && st >= 1 && st <= 4;                      // stall variant: barrier never comes down
-            bool warn = shut || (fir && (st == 6 || st == 3));
+            bool stall = D.Mode.Value == 1;
+            bool shut = !stall && st >= 1 && st <= 4;                      // stall variant: barrier never comes down
+            bool warn = shut || (stall && (st == 6 || st == 3));
             armUp = Mathf.MoveTowards(armUp, shut ? 0f : 1f, dt * 0.5f);
             if (rv.CrossingArms != null)
                 foreach (Transform a in rv.CrossingArms)
                     if (a != null) a.localRotation = Quaternion.Euler(0f, 0f, (a.localPosition.x > 0 ? -1f : 1f) * 80f * armUp);
             // Beacons (red) and bell on during waits
-            bool beacons = warn || (fir && st == 1);
-            int ph = (Mathf.Repeat(Time.time, fir ? 0.6f : 1f) < (fir ? 0.3f : 0.5f)) ? 0 : 1;
+            bool beacons = warn || (stall && st == 1);
+            int ph = (Mathf.Repeat(Time.time, stall ? 0.6f : 1f) < (stall ? 0.3f : 0.5f)) ? 0 : 1;
             SetLamps(rv, beacons, ph);
             if (rv.CrossingBell != null)
             {
-                bool rings = warn || (fir && st == 1);
+                bool rings = warn || (stall && st == 1);
                 if (rings && !rv.CrossingBell.isPlaying && rv.CrossingBell.clip != null) rv.CrossingBell.Play();
                 rv.CrossingBell.volume = rings ? 0.9f * GameSettings.Sfx : 0f;
                 rv.CrossingBell.pitch = st == 3 || st == 6 ? 1.18f : 1f;   // train mode → faster/higher
@@ -334,8 +334,7 @@ namespace SonDurak
             }
             if (figure != null)
             {
-                float ad = Route.SegStart(D.Segment.Value) + 330f;
-                figure.position = EpisodeUtil.RoadToBus(ad + 0.2f, (RoadView.Instance != null ? RoadView.Instance.SmoothBusX : 0f) + 0.6f, -0.7f);
+                figure.position = EpisodeUtil.RoadToBus(CrossAbs + 0.2f, (RoadView.Instance != null ? RoadView.Instance.SmoothBusX : 0f) + 0.6f, -0.7f);
                 if (Time.time > figureUntil)
                 {
                     HorrorDirector.FlickerUntil = Mathf.Max(HorrorDirector.FlickerUntil, Time.time + 0.5f);

@@ -122,10 +122,10 @@ namespace SonDurak
                     if (seen || cooldown > 0f) { SetFrozen(); break; }
                     var targets = group.FindAll(p => !p.IsDriving && !p.IsSalted);
                     if (targets.Count == 0) targets = group.FindAll(p => !p.IsSalted);
-                    var snd = EpisodeDirector.Nearest(targets, pos, out float d);
-                    if (snd == null) { SetFrozen(); break; }
+                    var victim = EpisodeDirector.Nearest(targets, pos, out float d);
+                    if (victim == null) { SetFrozen(); break; }
                     if (EpisodeUtil.SaltedNear(pos, 2.4f)) { SetFrozen(); break; }
-                    var tp = snd.transform.position;
+                    var tp = victim.transform.position;
                     Vector3 desired;
                     if (Mathf.Abs(pos.z - tp.z) > 0.8f && Mathf.Abs(pos.x) > 0.25f) desired = new Vector3(0f, 0f, pos.z);
                     else if (Mathf.Abs(pos.z - tp.z) > 0.8f) desired = new Vector3(0f, 0f, tp.z);
@@ -147,12 +147,12 @@ namespace SonDurak
                         D.Stage.Value = (int)Mode.Grab;
                         D.Mode.Value = (int)Mode.Grab;
                         grabTimer = solo ? 3.5f : 2.6f;
-                        grabbed = snd.OwnerClientId;
+                        grabbed = victim.OwnerClientId;
                         D.Holder.Value = grabbed;
                         var look = tp - pos; look.y = 0f;
                         if (look.sqrMagnitude > 0.001f) D.Yaw.Value = Quaternion.LookRotation(look).eulerAngles.y;
                         D.EventRpc((int)Type, 1, pos + Vector3.up * 1.5f, 0f);
-                        D.ServerHurt(snd, pos, 2.6f, "Kontrolör {0}'in boğazına yapıştı!");
+                        D.ServerHurt(victim, pos, 2.6f, "Kontrolör {0}'in boğazına yapıştı!");
                     }
                     break;
             }

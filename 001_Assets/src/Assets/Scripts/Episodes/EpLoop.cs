@@ -81,12 +81,12 @@ namespace SonDurak
 
             bool wentLeft = Bus.BusX.Value < 0f;
             bool anomaly = D.I2.Value != 0;
-            bool answeredLeft = anomaly == wentLeft;   // yeni: ANOMALİ varsa sola, yoksa sağa
+            bool correct = anomaly == wentLeft;   // ANOMALİ varsa sola, yoksa sağa
 
             int lap = Mathf.RoundToInt(D.F1.Value) + 1;
             D.F1.Value = lap;
 
-            if (answeredLeft){
+            if (correct){
                 D.I1.Value++;
             }else{
                 D.I1.Value = 0;
@@ -104,12 +104,12 @@ namespace SonDurak
             }
 
             // Asla bitmez olmasın diye üst sınır
-            if (!(answeredLeft && D.I1.Value >= 3) && lap >= 10)
+            if (!(correct && D.I1.Value >= 3) && lap >= 10)
             {
-                Bus.ServerEndRound("Döngüden çıkamadınız.", 9); return;
+                Bus.ServerEndRound("Döngüden çıkamadınız.", Endings.Loop); return;
             }
 
-            if (answeredLeft && D.I1.Value >= 3)
+            if (correct && D.I1.Value >= 3)
             {
                 // yeni anomali YOK → döngü ÇIKIŞ olarak işler
                 D.Stage.Value = 2;
@@ -119,7 +119,7 @@ namespace SonDurak
                 return;
             }
 
-            if (answeredLeft)
+            if (correct)
             {
                 if (anomaly) Bus.MessageRpc($"Doğru. Bir şey vardı: {AnomalyNames[Mathf.Clamp(D.I2.Value, 0, AnomalyCount)]}. ({D.I1.Value}/3)");
                 else         Bus.MessageRpc($"Doğru. Her şey normaldi. ({D.I1.Value}/3)");
@@ -162,7 +162,7 @@ namespace SonDurak
             stopLabel = FindText(root, "LoopStopLabel");
             counter   = FindText(root, "LoopCounter");
 
-            // ===== 1 — Yolda duran adam =====
+            // ===== 2 — Yolda duran adam =====
             standingMan = new GameObject("YoldaDuranAdam");
             standingMan.transform.SetParent(root, false);
             standingMan.transform.localPosition = new Vector3(-1.6f, -0.7f, 112f);
@@ -185,7 +185,7 @@ namespace SonDurak
                 t.SetParent(hanged.transform, false);
                 t.localPosition = new Vector3(5.3f, 1.6f, 45f + i * 50f);
                 t.localRotation = Quaternion.Euler(0f, -90f + i * 30f, 0f);
-                var rig = CharacterRig.Spawn(CharacterLibrary.Passenger(AnomalyCount + i*3), t, 1.75f);
+                var rig = CharacterRig.Spawn(CharacterLibrary.Passenger(11 + i*3), t, 1.75f);
                 if (rig != null)
                 {
                     rig.Anim.Play("falling", 0f, 0.15f, -1);
@@ -222,7 +222,7 @@ namespace SonDurak
                 d.transform.localRotation = Quaternion.Euler(0f, i * 23f, 0f);
             }
 
-            // ===== 12 — Yüzsüz kalabalık =====
+            // ===== 11 — Yüzsüz kalabalık =====
             crowd = new GameObject("YuzsuzKalabalik");
             crowd.transform.SetParent(root, false);
             for (int i = 0; i < 5; i++)
@@ -240,7 +240,7 @@ namespace SonDurak
                 }
             }
 
-            // ===== 11 — Radyoda müzik kutusu =====
+            // ===== 10 — Radyoda müzik kutusu =====
             var rad = new GameObject("MuzikKutusu");
             rad.transform.position = BusBuilder.RadioPos;
             music = rad.AddComponent<AudioSource>();
@@ -286,7 +286,7 @@ namespace SonDurak
             if (hanged != null) hanged.SetActive(a == 5);
             if (mannequins != null) mannequins.SetActive(a == 6);
             if (roadBlood != null) roadBlood.SetActive(a == 8);
-            if (crowd != null) crowd.SetActive(a == AnomalyCount);
+            if (crowd != null) crowd.SetActive(a == 11);
 
             if (stopLabel != null)
             {

@@ -67,7 +67,7 @@ namespace SonDurak
 
         public override void ServerTick(float dt)
         {
-            float bus = Bus.Speed.Value;
+            float busSpeed = Bus.Speed.Value;
             int stage = D.Stage.Value;
             float window = 520f;
 
@@ -76,7 +76,7 @@ namespace SonDurak
             // Köprü: durur ve bakar, sonra bölüm kapanır.
             if (stage == 4)
             {
-                gap += (bus + 6f) * dt;
+                gap += (busSpeed + 6f) * dt;
                 Sync();
                 if (ServerTime > endAt) D.ServerFinish(true);
                 return;
@@ -116,12 +116,12 @@ namespace SonDurak
             if (stunned) chase = 4f;
             cSpeed = Mathf.MoveTowards(cSpeed, chase, (stunned ? 14f : 4f) * dt);
 
-            if (stage == 3) cSpeed = bus;
+            if (stage == 3) cSpeed = busSpeed;
 
-            gap = Mathf.Clamp(gap + (bus - cSpeed) * dt, 0f, 150f);
+            gap = Mathf.Clamp(gap + (busSpeed - cSpeed) * dt, 0f, 150f);
 
             // Kovalama motoru da kızdırır; tek kişilik oyunda ısınmaz.
-            if (!solo && bus > 12f && !Bus.EngineBroken.Value)
+            if (!solo && busSpeed > 12f && !Bus.EngineBroken.Value)
                 Bus.EngineHeat.Value = Mathf.Min(99f, Bus.EngineHeat.Value + 0.45f * dt);
 
             int want = stage == 3 ? (ServerTime < attackUntil ? 3 : 1)
@@ -150,7 +150,7 @@ namespace SonDurak
 
                 if (D.I1.Value >= MaxCatches)
                 {
-                    Bus.ServerEndRound("Arkanızdaki şey otobüsü yuttu.", 10);
+                    Bus.ServerEndRound("Arkanızdaki şey otobüsü yuttu.", Endings.Swallowed);
                     return;
                 }
 
@@ -203,9 +203,9 @@ namespace SonDurak
 
         public override string ClientHud()
         {
-            int used = D.I2.Value;
-            string crates = used > 0
-                ? $"   ·   Sandık: {used}"
+            int left = D.I2.Value;
+            string crates = left > 0
+                ? $"   ·   Sandık: {left}"
                 : "   ·   <color=#9a948a>sandık kalmadı</color>";
             string caught = D.I1.Value > 0
                 ? $"   ·   <color=#ff6a50>Yetişti: {D.I1.Value}/{MaxCatches}</color>"
@@ -357,7 +357,7 @@ namespace SonDurak
             if (beast == null) return;
 
             var busState = BusState.Instance;
-            float bus = busState != null ? busState.Speed.Value : 0f;
+            float busSpeed = busState != null ? busState.Speed.Value : 0f;
             float target = D.F1.Value;
             // Büyük sıçramada doğrudan atla, küçük farkta süzülerek yaklaş
             smoothGap = Mathf.Abs(target - smoothGap) > 30f ? target : Mathf.Lerp(smoothGap, target, 6f * dt);
@@ -423,8 +423,7 @@ namespace SonDurak
             // Köprü — segmentin 600. metresinde
             if (bridge != null)
             {
-                float bridgeAt = Route.SegStart(D.Segment.Value) + 600f;
-                bridge.position = EpisodeUtil.RoadToBus(bridgeAt, 0f, 0f);
+                bridge.position = EpisodeUtil.RoadToBus(BridgeAbs, 0f, 0f);
             }
 
             // Yığında kalan sandık kadarı görünür
@@ -439,7 +438,7 @@ namespace SonDurak
                 var f = flying[i];
                 if (f.go == null) { flying.RemoveAt(i); continue; }
                 f.vel += Vector3.down * 12f * dt;
-                Vector3 p = f.go.position + (f.vel + Vector3.back * bus) * dt;
+                Vector3 p = f.go.position + (f.vel + Vector3.back * busSpeed) * dt;
                 if (p.y < -0.5f) { p.y = -0.5f; f.vel = new Vector3(f.vel.x * 0.5f, -f.vel.y * 0.25f, f.vel.z * 0.4f); }
                 f.go.position = p;
                 f.go.Rotate(200f * dt, 90f * dt, 0);

@@ -88,7 +88,7 @@ namespace SonDurak
                         int pick = 0; float best = 99f;
                         for (int i = 0; i < BusBuilder.WindowZ.Length; i++)
                         {
-                            if (side > 0 && BusBuilder.WindowZ[i] > 3.1999998f) continue;
+                            if (side > 0 && BusBuilder.WindowZ[i] > 3.2f) continue;
                             float d = Mathf.Abs(BusBuilder.WindowZ[i] - pos.z);
                             if (d < best) { best = d; pick = i; }
                         }
@@ -155,7 +155,7 @@ namespace SonDurak
                 if (slowTimer > (BusState.Solo ? 7f : 4f) && attackCooldown <= 0f)
                 {
                     slowTimer = 0f;
-                    pos = new Vector3(0f, 0f, -5.7999997f);
+                    pos = new Vector3(0f, 0f, -5.8f);
                     SetMode(5, 4f);
                     D.EventRpc((int)Type, 3, new Vector3(0f, 1.4f, -6.2f), 1f);   // breach!
                     D.FearRpc(pos, 14f, 1f);

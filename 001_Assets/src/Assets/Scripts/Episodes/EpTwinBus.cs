@@ -77,8 +77,8 @@ namespace SonDurak
                     break;
                 case 1: // alongside
                     {
-                        float bz = Bus.BusX.Value;
-                        twinX = Mathf.MoveTowards(twinX, bz - 3.3f, 2.2f * dt);       // pulling level on our left
+                        float busX = Bus.BusX.Value;
+                        twinX = Mathf.MoveTowards(twinX, busX - 3.3f, 2.2f * dt);       // pulling level on our left
                         gap = Mathf.MoveTowards(gap, -12.4f, 5f * dt);
                         alongsideT += dt;
                         if (alongsideT > 6.5f)

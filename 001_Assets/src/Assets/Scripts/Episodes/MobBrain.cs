@@ -5,7 +5,7 @@ namespace SonDurak;
 
 public class MobBrain
 {
-	private class M
+	private class Mob
 	{
 		public float timer;
 
@@ -16,7 +16,7 @@ public class MobBrain
 		public Vector3 wander;
 	}
 
-	private readonly List<M> mobs = new List<M>();
+	private readonly List<Mob> mobs = new List<Mob>();
 
 	public float Speed = 1.1f;
 
@@ -36,7 +36,7 @@ public class MobBrain
 	public void Spawn(EpisodeDirector d, Vector3 pos, bool rise = true)
 	{
 		d.Mobs.Add(new Vector4(pos.x, pos.y, pos.z, rise ? 1 : 2));
-		mobs.Add(new M
+		mobs.Add(new Mob
 		{
 			timer = (rise ? RiseTime : 0f),
 			wander = new Vector3(Random.Range(-1.6f, -2.4f), -0.7f, Random.Range(-5f, 5f))
@@ -52,7 +52,7 @@ public class MobBrain
 		bool hornScare = bus != null && Time.time < bus.HornScareUntil;
 		for (int i = 0; i < mobs.Count && i < d.Mobs.Count; i++)
 		{
-			M mob = mobs[i];
+			Mob mob = mobs[i];
 			Vector4 packed = d.Mobs[i];
 			int state = Mathf.RoundToInt(packed.w);
 			if (state == 0)
@@ -100,15 +100,15 @@ public class MobBrain
 				Vector3 head = pos + Vector3.up * (crawler ? 0.5f : 1.4f);
 				bool lit = false;
 				bool seen = false;
-				foreach (PlayerController item in alive)
+				foreach (PlayerController p in alive)
 				{
-					if (!(item == null))
+					if (p != null)
 					{
-						if (!lit && EpisodeUtil.Lights(item, head, 18f, 13f))
+						if (!lit && EpisodeUtil.Lights(p, head, 18f, 13f))
 						{
 							lit = true;
 						}
-						if (!seen && EpisodeUtil.Sees(item, head, 38f, 28f))
+						if (!seen && EpisodeUtil.Sees(p, head, 38f, 28f))
 						{
 							seen = true;
 						}
@@ -144,7 +144,7 @@ public class MobBrain
 					PlayerController target = EpisodeDirector.Nearest(targets, pos, out var targetDist);
 					Vector3 toTarget = ((target != null) ? target.transform.position : mob.wander) - pos;
 					toTarget.y = 0f;
-					float speed = ((!seen) ? ((!(target != null) || !(targetDist < 5f)) ? Mathf.Min(Speed * (crawler ? 2.5f : 2.1f), 3.3f) : Mathf.Min(Speed * 3.4f, 4.6f)) : (Speed * 0.2f));
+					float speed = ((!seen) ? ((target == null || !(targetDist < 5f)) ? Mathf.Min(Speed * (crawler ? 2.5f : 2.1f), 3.3f) : Mathf.Min(Speed * 3.4f, 4.6f)) : (Speed * 0.2f));
 					if (target != null && targetDist < 1.2f && mob.cooldown <= 0f && !seen)
 					{
 						state = 3;
@@ -154,7 +154,7 @@ public class MobBrain
 					else if (toTarget.magnitude > 0.3f)
 					{
 						pos += toTarget.normalized * Mathf.Min(speed * dt, toTarget.magnitude);
-						state = (seen ? 7 : ((!(target != null)) ? 2 : 6));
+						state = (seen ? 7 : ((target == null) ? 2 : 6));
 					}
 					else if (target == null)
 					{
