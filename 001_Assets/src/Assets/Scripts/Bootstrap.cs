@@ -357,7 +357,7 @@ namespace SonDurak
             switch ((GamePhase)b.Phase.Value)
             {
                 case GamePhase.Driving:
-                    return "Yolda · Durak " + Mathf.Min(b.NextStop.Value + 1, 8) + "/" + 8;
+                    return "Yolda · Durak " + Mathf.Min(b.NextStop.Value + 1, BusState.StopCount) + "/" + BusState.StopCount;
                 case GamePhase.Finished:
                     return "Sefer bitti · yeni sefer bekleniyor";
                 default:

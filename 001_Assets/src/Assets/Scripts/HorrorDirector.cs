@@ -121,7 +121,7 @@ namespace SonDurak
             var alive = EpisodeDirector.Alive();
             if (alive.Count == 0) return;
             var p = alive[rng.Next(alive.Count)];
-            LocalEventRpc(6, rng.Next(), p.transform.position + Random.insideUnitSphere * 1.5f + Vector3.up, 0f, RpcTarget.Single(p.OwnerClientId, RpcTargetUse.Temp));
+            LocalEventRpc((int)HorrorEvent.Whispers, rng.Next(), p.transform.position + Random.insideUnitSphere * 1.5f + Vector3.up, 0f, RpcTarget.Single(p.OwnerClientId, RpcTargetUse.Temp));
         }
 
         // ================= ZAMANLAYICI / SEÇİM ==================
@@ -271,7 +271,7 @@ namespace SonDurak
                     break;
                 case HorrorEvent.LightsOut:
                     bus.LightsOn.Value = false;
-                    EventRpc(4, seed, Vector3.zero, 1.2f); // flicker saniyesi
+                    EventRpc((int)HorrorEvent.Flicker, seed, Vector3.zero, 1.2f); // flicker saniyesi
                     bus.MessageRpc("Bir şak sesi... ışıklar söndü. Ön tarafta sarı bir şalter parlıyor.");
                     break;
                 case HorrorEvent.PhoneRing:

@@ -141,13 +141,13 @@ namespace SonDurak
                 { if (page == Page.Settings) GameSettings.Save(); Go(Page.Title); }
 
                 AnimateMenuCamera();
-                var gbM = GameBootstrap.Instance;
-                if (page == Page.Play && gbM != null && !gbM.Busy && !gbM.Refreshing && Time.unscaledTime - gbM.LastRefresh > 5f)
-                    gbM.RefreshRooms();
-                if (gbM != null)
+                var gb = GameBootstrap.Instance;
+                if (page == Page.Play && gb != null && !gb.Busy && !gb.Refreshing && Time.unscaledTime - gb.LastRefresh > 5f)
+                    gb.RefreshRooms();
+                if (gb != null)
                 {
-                    if (page == Page.Play && !gbM.LanListening) gbM.StartLanListen();
-                    else if (page != Page.Play && gbM.LanListening) gbM.StopLanListen();
+                    if (page == Page.Play && !gb.LanListening) gb.StartLanListen();
+                    else if (page != Page.Play && gb.LanListening) gb.StopLanListen();
                 }
             }
             flicker = Mathf.MoveTowards(flicker, 0f, Time.unscaledDeltaTime * 4f);
@@ -325,7 +325,7 @@ namespace SonDurak
             { if (GameBootstrap.Instance != null) GameBootstrap.Instance.LastRefresh = -999f; Go(Page.Play); }
             if (MenuItem(new Rect(x, y + 70, 420, 58), "AYARLAR", "settings")) { settingsBack = Page.Title; Go(Page.Settings); }
             if (MenuItem(new Rect(x, y + 140, 420, 58), "NASIL OYNANIR", "howto")) { Go(Page.HowTo); }
-            if (MenuItem(new Rect(x, y + 210, 420, 58), $"SONLAR  <size=20><color=#9a948a>{Endings.SeenCount}/{13}</color></size>", "endings")) { Go(Page.Endings); }
+            if (MenuItem(new Rect(x, y + 210, 420, 58), $"SONLAR  <size=20><color=#9a948a>{Endings.SeenCount}/{Endings.Count}</color></size>", "endings")) { Go(Page.Endings); }
             if (MenuItem(new Rect(x, y + 280, 420, 58), "YAPIMCILAR", "credits")) Go(Page.Credits);
             if (MenuItem(new Rect(x, y + 350, 420, 58), "ÇIKIŞ", "quit")) Quit();
 
@@ -627,7 +627,7 @@ namespace SonDurak
         public static readonly string HowToText =
             "<b>AMAÇ</b>\nHat 13'ün gece seferini 8 durak boyunca tamamlayın (az kişiyle oynarken kota ve olaylar " +
             "kolaylaşır). DOĞRU YOL görevi: merkez telsizden semti söyler, kavşakta o semte giden şeride geç " +
-            "(sahte tabelaya dikkat: yazısı ters olur). Kasayı kotayla depoya getirin. HİKÂYE: 5" +
+            "(sahte tabelaya dikkat: yazısı ters olur). Kasayı kotayla depoya getirin. HİKÂYE: " + Campaign.Nights +
             " gece (menü > OYNA > Gece); her gecenin kendi kuralı var, geceyi kotayla bitirince sonraki gece " +
             "açılır. SERBEST SEFER: karışık, hikâyesiz.\n\n" +
             "<b>BİLET KONTROLÜ</b>\nDurakta kapıyı açın; yolcu kontrol lambasının altına gelir. <b>[E]</b> bilet/konuş, " +
@@ -640,7 +640,7 @@ namespace SonDurak
             "<b>ÇANTA VE DÜKKÂN</b>\nSefer sonunda coin kazanırsınız. Garajda <b>[B]</b> DEPO DÜKKÂNI: pil, sigorta, tamir kiti, sandık, tuz, UV lamba; otobüs yükseltmeleri; üniforma ve nazarlık. Seferde otomattan <b>[G]</b> kasadan da alınır. Çantada <b>[1-6]</b>/tekerlek seç, <b>[Q]</b> kullan.\n\n" +
             "<b>BOŞTA KALMA</b>\nKoltuğa [E] ile otur (yara çabuk kapanır, fener şarj olur). Telsiz [E basılı]: merkezden ipucu. Arka cam [E]: gözcülük.\n\n" +
             "<b>YARALANMA</b>\nİlk darbede yaralanırsın, arkadaşın sarar (E basılı). İkincide ölürsün; sonraki durakta " +
-            "yeniden binersin. Kararlarınız sonu belirler: " + 13.ToString() + " son (menü > SONLAR).";
+            "yeniden binersin. Kararlarınız sonu belirler: " + Endings.Count + " son (menü > SONLAR).";
 
         void DrawHowTo(float w, float h, bool inGame)
         {
@@ -672,14 +672,14 @@ namespace SonDurak
             float panW = Mathf.Min(1180f, w - 200f), panH = Mathf.Min(760f, h - 180f);
             Fill(new Rect(x - 30, y - 30, panW + 60, panH + 60), new Color(.02f, .02f, .025f, .9f));
             Fill(new Rect(x - 30, y - 30, 4, panH + 60), new Color(.6f, .07f, .05f, .9f));
-            GUI.Label(new Rect(x, y, 700, 50), $"SONLAR   <size=26><color=#9a948a>{Endings.SeenCount}/{13}</color></size>", sHeader);
+            GUI.Label(new Rect(x, y, 700, 50), $"SONLAR   <size=26><color=#9a948a>{Endings.SeenCount}/{Endings.Count}</color></size>", sHeader);
 
-            const int cols = 7;                       // two tall columns — every ending starts visible
+            const int rows = 7;                       // two tall columns — every ending starts visible
             float colW = (panW - 30f) / 2f;
-            float rowH = Mathf.Min(112f, (panH - 150f) / cols);
-            for (int i = 1; i <= 13; i++)
+            float rowH = Mathf.Min(112f, (panH - 150f) / rows);
+            for (int i = 1; i <= Endings.Count; i++)
             {
-                int idx = i - 1, col = idx / cols, row = idx % cols;
+                int idx = i - 1, col = idx / rows, row = idx % rows;
                 var r = new Rect(x + col * (colW + 30), y + 70 + row * rowH, colW, rowH - 10);
                 bool seen = Endings.Seen(i);
                 Fill(r, seen ? new Color(.08f, .07f, .06f, .9f) : new Color(.05f, .05f, .055f, .7f));

@@ -141,7 +141,7 @@ namespace SonDurak
 
         void Update()
         {
-            var kb = UnityEngine.InputSystem.Keyboard.current;
+            var kb = Keyboard.current;
             var bus = BusState.Instance;
             bool finished = bus != null && bus.IsSpawned && bus.CurrentPhase == GamePhase.Finished;
             if (InGame && kb != null && !MenuUI.Paused)
@@ -257,8 +257,8 @@ namespace SonDurak
             float w = Screen.width / scale;
             float h = Screen.height / scale;
 
-            var netState = NetworkManager.Singleton;
-            if (netState == null || !netState.IsListening) return;
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsListening) return;
 
             // Death flash
             float fa = Mathf.Clamp01(1f - (Time.time - flashTime) / 1.2f);
@@ -352,8 +352,8 @@ namespace SonDurak
             note.normal.textColor = new Color(0.3f, 0.28f, 0.25f);
 
             // Tonight's extra rule.
-            var gb = BusState.Instance;
-            string nightRule = gb != null && gb.IsSpawned ? Campaign.NightRule(gb.Night.Value) : null;
+            var bus = BusState.Instance;
+            string nightRule = bus != null && bus.IsSpawned ? Campaign.NightRule(bus.Night.Value) : null;
             if (!string.IsNullOrEmpty(nightRule))
             {
                 Fill(new Rect(px + 26, py + ph - 104, pw - 52, 46), new Color(0.6f, 0.07f, 0.05f, 0.12f));
@@ -424,8 +424,8 @@ namespace SonDurak
             var meters = UiStyle.C(1009, sSmall, () => new GUIStyle(sSmall) { richText = true, wordWrap = false, clipping = TextClipping.Clip });
             GUI.Label(new Rect(42, panelY + 66, 440, 24), ToolLine(me, bus), meters);
             GUI.Label(new Rect(42, panelY + 90, 440, 24), BagLine(me), meters);
-            string netStatus = ProximityVoice.Instance != null ? ProximityVoice.Instance.StatusText : "Ses: yok";
-            GUI.Label(new Rect(42, panelY + 116, 440, 26), $"{netStatus}   <color=#9a948a>[F1] yardım</color>", sSmall);
+            string voiceStatus = ProximityVoice.Instance != null ? ProximityVoice.Instance.StatusText : "Ses: yok";
+            GUI.Label(new Rect(42, panelY + 116, 440, 26), $"{voiceStatus}   <color=#9a948a>[F1] yardım</color>", sSmall);
 
             // Event banner (hint / darkness)
             float y = 150f;
@@ -715,7 +715,7 @@ namespace SonDurak
         }
 
         // ---------- Vending machine: numbers 1-7 buy with the bus cash ----------
-        void VendingTick(UnityEngine.InputSystem.Keyboard kb, BusState bus)
+        void VendingTick(Keyboard kb, BusState bus)
         {
             if (!VendingOpen) return;
             var me = PlayerController.Local;
